@@ -1,0 +1,10 @@
+namespace DorriTix
+{
+    public enum AccionLicencia
+    {
+        Cerrar,
+        Renovar,
+        Demo,
+        Continuar
+    }
+}

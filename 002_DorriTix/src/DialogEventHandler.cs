@@ -1,0 +1,4 @@
+namespace DorriTix
+{
+    public delegate void DialogEventHandler(object sender, DialogEventArgs args);
+}

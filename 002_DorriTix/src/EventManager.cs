@@ -1,0 +1,4 @@
+namespace DorriTix
+{
+    public delegate void EventManager();
+}

@@ -1,0 +1,10 @@
+namespace DorriTix
+{
+    public enum MotivoBloqueo
+    {
+        Ninguno,
+        DemoCaducada,
+        FullCaducada,
+        SinLicencia
+    }
+}

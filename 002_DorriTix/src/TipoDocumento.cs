@@ -1,0 +1,8 @@
+namespace DorriTix
+{
+    public enum TipoDocumento
+    {
+        Venta,
+        PagoParcial
+    }
+}

@@ -1,0 +1,11 @@
+namespace DorriTix
+{
+    public enum TipoMensaje
+    {
+        Info,
+        Exito,
+        Advertencia,
+        Error,
+        Pregunta
+    }
+}
