@@ -10,7 +10,6 @@ using System.Windows.Documents;
 using System.Windows.Forms;
 using System.Windows.Input;
 using System.Windows.Media;
-using Xceed.Wpf.Toolkit;
 using TextBox = System.Windows.Controls.TextBox;
 
 namespace DorriTix
@@ -43,6 +42,7 @@ namespace DorriTix
             decimal tot = 0;
             for (int f = 0; f <= tblDetail.Rows.Count - 1; f++)
             {
+                if (tblDetail.Rows[f]["Subtotal"].ToString() == "MD") continue;
                 tot = tot + Convert.ToDecimal(tblDetail.Rows[f]["Subtotal"]);
             }
             DataRow dr = tblDetail.NewRow();
@@ -61,6 +61,12 @@ namespace DorriTix
             dr["disc"] = 0;
             dr["disreason"] = string.Empty;
             dr["dispercent"] = 0;
+            dr["TipoIva"] = IvaMenu.ParaLaRejilla(IvaMenu.TipoPorDefecto);
+            dr["nroitem"] = tblDetail.Rows.Count + 1;
+            dr["Elim"] = 0;
+            dr["grupocombo"] = 0;
+            dr["esmenu"] = "NO";
+            dr["RecFrio"] = 0;
             tblDetail.Rows.Add(dr);
             CalTotal();
         }
@@ -240,6 +246,12 @@ namespace DorriTix
             dr["disreason"] = string.Empty;
             dr["dispercent"] = 0;
             dr["escombo"] = 0;
+            dr["TipoIva"] = IvaMenu.ParaLaRejilla(IvaMenu.TipoPorDefecto);
+            dr["nroitem"] = tblDetail.Rows.Count + 1;
+            dr["Elim"] = 0;
+            dr["grupocombo"] = 0;
+            dr["esmenu"] = "NO";
+            dr["RecFrio"] = 0;
             tblDetail.Rows.Add(dr);
             CalTotal();
             txtbarcode.Focus();
@@ -278,6 +290,12 @@ namespace DorriTix
             dr["disreason"] = string.Empty;
             dr["dispercent"] = 0;
             dr["escombo"] = 0;
+            dr["TipoIva"] = IvaMenu.ParaLaRejilla(IvaMenu.TipoPorDefecto);
+            dr["nroitem"] = tblDetail.Rows.Count + 1;
+            dr["Elim"] = 0;
+            dr["grupocombo"] = 0;
+            dr["esmenu"] = "NO";
+            dr["RecFrio"] = 0;
             tblDetail.Rows.Add(dr);
             CalTotal();
             txtbarcode.Focus();

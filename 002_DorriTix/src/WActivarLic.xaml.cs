@@ -19,7 +19,7 @@ namespace DorriTix
     public partial class WActivarLic : Window
     {
 
-        ClassCifrado objcifrar;
+        SQLClassFB objcifrar;
         ClassAPI objApi;
         public bool swactivada { get; set; }
         public int op { get; set; }
@@ -34,7 +34,7 @@ namespace DorriTix
         public WActivarLic()
         {
             InitializeComponent();
-            objcifrar = new ClassCifrado();
+            objcifrar = new SQLClassFB();
             objApi = new ClassAPI();
         }
 

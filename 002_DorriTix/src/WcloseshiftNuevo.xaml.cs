@@ -543,6 +543,8 @@ namespace DorriTix
                     totVisa = totVisa + valauxCC;
                     tot = tot + valauxcash + valauxCC;
                 }
+                DataTable tblalba = sqlaccfb.LoadTable("select Sum(h.TOTAL) tot from VENTA_CABECERA h WHERE ORDER_COMPLETED=1 and ORDER_CANCELED=0 AND FAC_ALBARAN=0 AND ORDER_TYPE='5' and h.SHIFT_NO=" + ParametersClass.NbShift);
+                if (tblalba.Rows.Count != 0 && !Convert.IsDBNull(tblalba.Rows[0][0])) totAlba = Convert.ToDecimal(tblalba.Rows[0][0]);
 
                 // Lo que debería quedar: fondo de entrada + cobros en efectivo + entradas − salidas de la caja.
                 // El parcial cobrado en efectivo entra en estos cobros en efectivo.
@@ -723,6 +725,7 @@ namespace DorriTix
                 swcargando = true;
                 txtimporteRet.Text = retiro.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
                 swcargando = false;
+                if (lblFondoCierre != null) lblFondoCierre.Text = ArqueoCaja.FondoCierre(fondoFin, retiro).ToString("#,#0.00");
             }
         }
 

@@ -385,7 +385,13 @@ namespace DorriTix
                                 if (!PromCupon)
                                 {
 
+                                    suboferta = precioitem;
                                     AplicarOfertaCli(words[0], ref suboferta, ref DiscProm);
+                                    if (promCli)
+                                    {
+                                        dr["Price"] = (suboferta + items + tcostos).ToString("#,#0.00");
+                                        dr["Subtotal"] = (Convert.ToDecimal(dr["Qty"]) * (suboferta + items + tcostos)).ToString("#,#0.00");
+                                    }
                                     if (!promCli)
                                         if (tbloferta.Rows[0]["ENOFERTA"].ToString() == "1")
                                         {
@@ -487,7 +493,7 @@ namespace DorriTix
                                     return;
                                 }
 
-                                WdisctipNuevo wdisctip = new WdisctipNuevo();
+                                Wdisctip wdisctip = new Wdisctip();
                                 decimal suma;
                                 suma = 0;
                                 DiscReason = "";
@@ -721,7 +727,7 @@ namespace DorriTix
 
         private void pcategory_ShowOptions(object sender, DialogEventArgs args)
         {
-            PItemOptionsNuevo popitems = new PItemOptionsNuevo();
+            PItemOptions popitems = new PItemOptions();
             popitems.SelectOption += new DialogEventHandler(pOptions_SelectOption);
             string[] words = args.Text.Split(',');
             popitems.iditem = Convert.ToInt16(words[0]);

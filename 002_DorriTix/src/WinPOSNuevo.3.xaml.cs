@@ -118,11 +118,11 @@ namespace DorriTix
                         break;
 
                     case "6":
-                        lbltypeorder.Text = " PARA LLEVAR ";
+                        lbltypeorder.Text = " PARA RECOGER ";
                         break;
 
                     case "9":
-                        lbltypeorder.Text = " PARA RECOGER ";
+                        lbltypeorder.Text = " PARA LLEVAR ";
                         break;
                 }
 

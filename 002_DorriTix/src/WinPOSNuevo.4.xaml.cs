@@ -50,7 +50,7 @@ namespace DorriTix
         /// </summary>
         private void btnselMesa_Click(object sender, RoutedEventArgs e)
         {
-            WMesasNuevo _wmesa = new WMesasNuevo();
+            WMesas _wmesa = new WMesas();
             _wmesa.ShowDialog();
 
             if (_wmesa.IDMesa == 0) return;
@@ -285,7 +285,7 @@ namespace DorriTix
         private void btnrespon_Click(object sender, RoutedEventArgs e)
         {
             opselitem = 4;
-            PcategoryitemsNuevo _category = new PcategoryitemsNuevo();
+            Pcategoryitems _category = new Pcategoryitems();
             _category.ShowOptions += new DialogEventHandler(pcategory_ShowOptions);
             _category.SelectItem += new DialogEventHandler(pcategory_SelectItem);
             _category.idcate = "-13";
@@ -295,7 +295,8 @@ namespace DorriTix
 
         private void btnempleado_Click(object sender, RoutedEventArgs e)
         {
-            WResponsableNuevo _wemple = new WResponsableNuevo();
+            WEmple2 _wemple = new WEmple2();
+            _wemple.op = 2;
             _wemple.SelectEmple += new DialogEventHandler(wemple_SelectEmple);
             _wemple.ShowDialog();
             txtbarcode.Focus();
@@ -590,7 +591,11 @@ namespace DorriTix
 
                 DataRow tc2 = tblDetail.NewRow();
                 tc2["ID"] = tc1.Rows[0]["CODIGODEARTICULO"].ToString();
+                tc2["nroitem"] = tblDetail.Rows.Count + 1;
                 tc2["Qty"] = unidades;
+                tc2["CantRe"] = 0;
+                tc2["qtyenviada"] = 0;
+                tc2["descenviada"] = "";
                 tc2["Unidades"] = unidades;
                 tc2["Descrip"] = tc1.Rows[0]["LABEL_VALUE"].ToString();
                 tc2["Unidad"] = tc1.Rows[0]["UNIDAD"].ToString();
@@ -618,6 +623,7 @@ namespace DorriTix
                 tc2["esmenu"] = "NO";
                 tc2["grupocombo"] = 0;
                 tc2["RecFrio"] = Convert.ToInt16(swrecargoFrio);
+                tc2["envprep"] = "NO";
                 tblDetail.Rows.Add(tc2);
 
                 grdDetail.ItemsSource = tblDetail.DefaultView;
@@ -646,14 +652,11 @@ namespace DorriTix
         {
             int c = 0;
             int r = 0;
-            posiback = (posiback / 5 - 1) * 5;
+            posiback = ((posiback - 1) / 5 - 1) * 5;
             if (posiback < 0) return;
 
 
-            if (posiback != 0)
-            {
-                gridcategorias.Children.Clear();
-            }
+            gridcategorias.Children.Clear();
 
             int i;
             for (i = posiback; i <= tblFamilias.Rows.Count - 1; i++)
@@ -714,6 +717,7 @@ namespace DorriTix
             }
 
             posibtn = i;
+            posiback = i;
 
         }
         /// <summary>
@@ -802,7 +806,7 @@ namespace DorriTix
         private void btncombos_Click(object sender, RoutedEventArgs e)
         {
             opselitem = 1;
-            PcategoryitemsNuevo _category = new PcategoryitemsNuevo();
+            Pcategoryitems _category = new Pcategoryitems();
             _category.ShowOptions += new DialogEventHandler(pcategory_ShowOptions);
             _category.SelectItem += new DialogEventHandler(pcategory_SelectItem);
             _category.idcate = "-20";

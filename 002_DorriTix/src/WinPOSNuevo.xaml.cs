@@ -9,8 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Newtonsoft.Json.Linq;
-using DorriTix.Helpers;
-using DorriTix.Services;
 using FastReport;
 
 using Newtonsoft.Json;
@@ -334,7 +332,7 @@ namespace DorriTix
 
             Button lvi = (Button)sender;
 
-            PcategoryitemsNuevo p1 = new PcategoryitemsNuevo();
+            Pcategoryitems p1 = new Pcategoryitems();
             p1.ShowOptions += new DialogEventHandler(pcategory_ShowOptions);
             p1.SelectItem += new DialogEventHandler(pcategory_SelectItem);
 
@@ -356,7 +354,7 @@ namespace DorriTix
 
             Button lvi = (Button)sender;
 
-            PcategoryitemsNuevo p1 = new PcategoryitemsNuevo();
+            Pcategoryitems p1 = new Pcategoryitems();
             p1.ShowOptions += new DialogEventHandler(pcategory_ShowOptions);
             p1.SelectItem += new DialogEventHandler(pcategory_SelectItem);
 

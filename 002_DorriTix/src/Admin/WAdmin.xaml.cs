@@ -1,6 +1,5 @@
 using DevExpress.Xpf.Core;
 using DorriTix;
-using DorriTix.admin;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -293,7 +292,7 @@ namespace DorriTix.Admin
 
         private void navBarItem12_Click(object sender, System.EventArgs e)
         {
-            PeditorArticulos ppage = new PeditorArticulos();
+            PConfigArticulos ppage = new PConfigArticulos();
             if (OpcionCargada(ppage.Title))
                 return;
             MyCustomTabItem tabpagina = new MyCustomTabItem();

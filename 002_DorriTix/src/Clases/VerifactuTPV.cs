@@ -113,6 +113,7 @@ namespace DorriTix
         /// </summary>
         public static Reimpresion ParaReimprimir(SQLClassFB sql, object ordenId)
         {
+            AsegurarDireccion();
             try
             {
                 Cabecera cab = LeerCabecera(sql, ordenId);

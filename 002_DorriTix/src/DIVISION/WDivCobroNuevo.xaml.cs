@@ -403,7 +403,7 @@ namespace DorriTix
 			{
 				qry += "update VENTA_DETALLE SET PAID=1 , ID_PAGO_PAR=" + 
 					idpago.ToString() + " where  CAB_ID=" + 
-					this.IDOrden.ToString() + "and NUMBEROFITEM=" + this.tblDetParcial.Rows[i]["nroitem"].ToString() + ";\r";
+					this.IDOrden.ToString() + " and NUMBEROFITEM=" + this.tblDetParcial.Rows[i]["nroitem"].ToString() + ";\r";
 			}
 			this.sqlacc.ExeSqltran(qry);
 			this.tblDetParcial.Rows.Clear();

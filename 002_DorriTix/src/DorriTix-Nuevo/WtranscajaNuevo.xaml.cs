@@ -357,13 +357,16 @@ namespace DorriTix
                                             " where idturno = " + ParametersClass.NbShift + " and tipo='A' group by  tipo ");
 
             if (dt2.Rows.Count != 0) tot = Convert.ToDecimal(dt2.Rows[0][1]);
+            DataTable dt3 = fbobj.LoadTable("select sum(monto) Monto , Tipo from CAJA_TRANS  where ESTADO='A' and  turno = " + ParametersClass.NbShift + " GROUP by Tipo");
+            foreach (DataRow dr in dt3.Rows)
+                if (Convert.ToInt16(dr["TIPO"]) == 1) tot -= Convert.ToDecimal(dr[0]); else if (Convert.ToInt16(dr["TIPO"]) == 2) tot += Convert.ToDecimal(dr[0]);
 
             foreach (DataRow dr in dt.Rows)
             {
                 switch (dr[1].ToString()[0])
                 {
                     case '4': //efectivo
-                        A = Convert.ToDecimal(dr[0]);
+                        A += Convert.ToDecimal(dr[0]);
                         break;
                     default:
                         break;

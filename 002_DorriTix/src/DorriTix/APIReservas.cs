@@ -46,7 +46,7 @@ namespace DorriTix
                         return null;
 
                     string responseJson = response.Content.ReadAsStringAsync().Result;
-                    DataTable dt = (DataTable)JsonConvert.DeserializeObject(responseJson, typeof(DataTable));
+                    DataTable dt = (DataTable)JsonConvert.DeserializeObject(responseJson, typeof(DataTable), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
                     return dt;
                 }
             }
@@ -407,7 +407,7 @@ namespace DorriTix
             string s = v.ToString();
             if (string.IsNullOrWhiteSpace(s)) return DBNull.Value;
             DateTime dt;
-            return DateTime.TryParse(s, out dt) ? (object)dt : DBNull.Value;
+            return DateTime.TryParse(s, null, System.Globalization.DateTimeStyles.RoundtripKind, out dt) ? (object)dt : DBNull.Value;
         }
 
         // ------------------------------------------------------------------

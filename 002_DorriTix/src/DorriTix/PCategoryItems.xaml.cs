@@ -70,12 +70,12 @@ namespace DorriTix
                     switch (Convert.ToInt32(idcate))
                     {
                         case -20:
-                            sqlqry = "Select DISTINCT a.CODIGO BUTTON_ID,a.DESCRIPCION LABEL_VALUE,a.IMAGEN   from ARTICULOS a  WHERE a.ES_COMBO = 1  and trim(a.CODIGOBARRAS_EAN13)= '' and a.OCULTARENTPV = 0  AND a.PRECIO > 0 and a.CODIGO in (select ca.CODIGO_COMBO from COMBO_ARTICULOS ca  group by ca.CODIGO_COMBO having COUNT(ca.COD_ARTICULO) > 0) ORDER BY  a.DESCRIPCION ASC ";
+                            sqlqry = "Select DISTINCT a.CODIGO BUTTON_ID,a.DESCRIPCION LABEL_VALUE,a.IMAGEN ,0 subop, 0.0 precio,'GEN' tipo  from ARTICULOS a  WHERE a.ES_COMBO = 1  and trim(a.CODIGOBARRAS_EAN13)= '' and a.OCULTARENTPV = 0  AND a.PRECIO > 0 and a.CODIGO in (select ca.CODIGO_COMBO from COMBO_ARTICULOS ca  group by ca.CODIGO_COMBO having COUNT(ca.COD_ARTICULO) > 0) ORDER BY  a.DESCRIPCION ASC ";
                             tbl = sqlaccfb.LoadTable(sqlqry);
                             lblcate.Text = namecate + "(" + tbl.Rows.Count.ToString() + ")";
                             break;
                         case -10:
-                            sqlqry = "Select sum(od.qty) as MaxQty,pm.CODIGODEARTICULO BUTTON_ID,pm.DESCRIPCION LABEL_VALUE   from VENTA_DETALLE od   inner Join ARTICULOS pm on (pm.CODIGODEARTICULO = od.ITEM_ID)   wHERE pm.OCULTARENVENTAS = 0 And od.SUBOP_OF = 0  GROUP by pm.CODIGODEARTICULO,pm.DESCRIPCION,pm.IMAGEN  ORDER BY MaxQty DESC ";
+                            sqlqry = "Select sum(od.qty) as MaxQty,pm.CODIGODEARTICULO BUTTON_ID,pm.DESCRIPCION LABEL_VALUE,pm.IMAGEN ,0 subop, 0.0 precio,'GEN' tipo   from VENTA_DETALLE od   inner Join ARTICULOS pm on (pm.CODIGODEARTICULO = od.ITEM_ID)   wHERE pm.OCULTARENVENTAS = 0 And od.SUBOP_OF = 0  GROUP by pm.CODIGODEARTICULO,pm.DESCRIPCION,pm.IMAGEN  ORDER BY MaxQty DESC ";
                             tbl = sqlaccfb.LoadTable(sqlqry);
 
                             sqlqry = " Select sum(od.qty) as MaxQty,pm.CODIGODEARTICULO BUTTON_ID,pm.DESCRIPCION LABEL_VALUE  from VENTA_DETALLE od  inner Join ARTICULOS pm on (pm.CODIGODEARTICULO = cast(od.SUBOP_OF as varchar(31)) )  wHERE pm.OCULTARENVENTAS = 0  and od.SUBOP_OF<>0  GROUP by pm.CODIGODEARTICULO, pm.DESCRIPCION, pm.IMAGEN  ORDER BY MaxQty DESC ";
@@ -90,6 +90,9 @@ namespace DorriTix
                                     dataRow["MaxQty"] = dataTable2.Rows[i]["MaxQty"];
                                     dataRow["BUTTON_ID"] = dataTable2.Rows[i]["BUTTON_ID"];
                                     dataRow["LABEL_VALUE"] = dataTable2.Rows[i]["LABEL_VALUE"];
+                                    dataRow["subop"] = 0;
+                                    dataRow["precio"] = 0.0;
+                                    dataRow["tipo"] = "GEN";
                                     tbl.Rows.Add(dataRow);
                                 }
                             }
@@ -100,6 +103,10 @@ namespace DorriTix
                             lblcate.Text = namecate + "(" + tbl.Rows.Count.ToString() + ")";
                             break;
                         case -12:
+                            break;
+                        case -13:
+                            tbl = sqlaccfb.LoadTable("Select CODIGO BUTTON_ID,NOMBRE LABEL_VALUE,'' IMAGEN ,0 subop, 0.0 precio,'GEN' tipo From VENDEDORES  WHERE ACTIVO=1  ORDER BY NOMBRE");
+                            lblcate.Text = namecate + "(" + tbl.Rows.Count.ToString() + ")";
                             break;
                     }
                 }

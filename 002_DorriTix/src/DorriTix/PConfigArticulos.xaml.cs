@@ -1,5 +1,6 @@
 using DevExpress.Xpf.Editors;
 using DevExpress.Xpf.Grid;
+using DevExpress.Xpf.Grid.LookUp;
 using Microsoft.Win32;
 using System;
 using System.Data;

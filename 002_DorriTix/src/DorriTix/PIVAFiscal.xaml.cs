@@ -1,4 +1,3 @@
-using DevExpress.Xpf.Grid.Native;
 using System;
 using System.Linq;
 using System.Data;
@@ -10,15 +9,9 @@ using System.Security.Cryptography;
 #region using
 using DevExpress;
 using DevExpress.Data;
-using DevExpress.Data.Filtering;
-using DevExpress.Data.Linq;
-using DevExpress.Data.Linq.Helpers;
-using DevExpress.Mvvm.DataModel;
 using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Grid;
-using DevExpress.Xpf.Bars;
 using DevExpress.Xpf.Charts;
-using DevExpress.Xpf.Controls;
 using System.Data.SqlClient;
 using System.Management;
 using FirebirdSql.Data.FirebirdClient;

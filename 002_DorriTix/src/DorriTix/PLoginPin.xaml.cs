@@ -1,20 +1,12 @@
-using DevExpress.Data.Extensions;
-using DevExpress.Utils.Extensions;
 using System.Windows;
 using System.Windows.Controls;
 
 #region using
 using DevExpress;
 using DevExpress.Data;
-using DevExpress.Data.Filtering;
-using DevExpress.Data.Linq;
-using DevExpress.Data.Linq.Helpers;
-using DevExpress.Mvvm.DataModel;
 using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Grid;
-using DevExpress.Xpf.Bars;
 using DevExpress.Xpf.Charts;
-using DevExpress.Xpf.Controls;
 using System.Data.SqlClient;
 using System.Management;
 using FirebirdSql.Data.FirebirdClient;

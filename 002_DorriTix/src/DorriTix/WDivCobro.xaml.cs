@@ -396,7 +396,7 @@ namespace DorriTix
             {
 
                 _strsql = _strsql + "update VENTA_DETALLE SET PAID=1 , ID_PAGO_PAR=" + idpago.ToString() + " where " +
-                                   " CAB_ID=" + IDOrden.ToString() + "and NUMBEROFITEM=" + tblDetParcial.Rows[i]["nroitem"].ToString() + ";\r";
+                                   " CAB_ID=" + IDOrden.ToString() + " and NUMBEROFITEM=" + tblDetParcial.Rows[i]["nroitem"].ToString() + ";\r";
             }
             
             sqlacc.ExeSqltran(_strsql);

@@ -117,6 +117,7 @@ namespace DorriTix
                             titulo.Text = dato[1] + " (" + (pnl.Children.Count).ToString() + "/" + dato[2] + ")";
                             WrapPanel wpn = new WrapPanel();
                             wpn.Tag = dr["iditem"].ToString() + "," + j.ToString() + "," + dr["subopde"].ToString();
+                            wpn.DataContext = dr;
                             wpn.Background = (Brush)(new BrushConverter().ConvertFrom("#FFE7E7F0"));
                             wpn.MouseDown += new MouseButtonEventHandler(Wpnl_MouseDown);
                             wpn.LostMouseCapture += new MouseEventHandler(Wpnl_LostMouseCapture);
@@ -189,15 +190,7 @@ namespace DorriTix
                                 {
                                     if (wpn.Tag == WpnItem.Tag)
                                     {
-                                        string[] id = wpn.Tag.ToString().Split(',');
-                                        foreach (DataRow dTRow in tblitemsMenu.Rows)
-                                        {
-                                            if (dTRow["iditem"].ToString() == id[0])
-                                            {
-                                                dTRow.Delete();
-                                                break;
-                                            }
-                                        }
+                                        ((DataRow)wpn.DataContext).Delete();
 
                                         spn.Children.Remove(wpn);
                                         return;
@@ -242,7 +235,7 @@ namespace DorriTix
             if (wsel.NotasInst == "")
                 return;
 
-            int isel = Convert.ToInt16(dato2[1]);
+            DataRow fila = (DataRow)WpnItem.DataContext;
             foreach (var item in WpnItem.Children)
             {
                 if (item is TextBlock txt)
@@ -250,7 +243,7 @@ namespace DorriTix
                     if (!txt.Text.Contains(wsel.NotasInst))
                     {
                         txt.Text += wsel.NotasInst;
-                        tblitemsMenu.Rows[isel]["descrip"] = tblitemsMenu.Rows[isel]["descrip"].ToString() + wsel.NotasInst;
+                        fila["descrip"] = fila["descrip"].ToString() + wsel.NotasInst;
                     }
                 }
             }
@@ -404,6 +397,7 @@ namespace DorriTix
                         titulo.Text = dato[1] + " (" + (pnl.Children.Count).ToString() + "/" + dato[2] + ")";
                         WrapPanel wpn = new WrapPanel();
                         wpn.Tag = cDatos[0] + "," + (tblitemsMenu.Rows.Count - 1).ToString() + "," + cDatos[2];
+                        wpn.DataContext = dtrow;
                         wpn.Background = (Brush)(new BrushConverter().ConvertFrom("#FFE7E7F0"));
                         wpn.MouseDown += new MouseButtonEventHandler(Wpnl_MouseDown);
                         wpn.LostMouseCapture += new MouseEventHandler(Wpnl_LostMouseCapture);

@@ -207,6 +207,7 @@ namespace DorriTix
 
                             WrapPanel wraitem = new WrapPanel();
                             wraitem.Tag = row["iditem"]?.ToString() + "," + nrofila.ToString() + "," + row["subopde"]?.ToString();
+                            wraitem.DataContext = row;
                             wraitem.Background = (Brush)(new BrushConverter().ConvertFrom("#FFE7E7F0"));
                             wraitem.MouseDown += Wpnl_MouseDown;
                             wraitem.LostMouseCapture += Wpnl_LostMouseCapture;
@@ -278,16 +279,7 @@ namespace DorriTix
                                 if (wpnits.Tag == WpnItem.Tag)
                                 {
 
-                                    string[] tagsitem = wpnits.Tag.ToString().Split(',');
-                                    foreach (DataRow row in tblitemsMenu.Rows)
-                                    {
-                                        if (row["iditem"].ToString() == tagsitem[0])
-                                        {
-                                            row.Delete();
-                                            break;
-                                        }
-
-                                    }
+                                    ((DataRow)wpnits.DataContext).Delete();
 
                                     pnl1.Children.Remove(wpnits);   // Remueve el wrap del grupo
                                     return;
@@ -329,7 +321,7 @@ namespace DorriTix
             if (not.NotasInst == "")
                 return;
 
-            Int16 nrofila = Convert.ToInt16(tags[1]);
+            DataRow fila = (DataRow)WpnItem.DataContext;
             foreach (object obj1 in WpnItem.Children)
             {
                 if (obj1 is TextBlock)
@@ -340,7 +332,7 @@ namespace DorriTix
                         txtitem.Text = txtitem.Text + not.NotasInst;
 
                         //agregarlo al tbl
-                        tblitemsMenu.Rows[nrofila]["descrip"] = tblitemsMenu.Rows[nrofila]["descrip"].ToString() + not.NotasInst;
+                        fila["descrip"] = fila["descrip"].ToString() + not.NotasInst;
                     }
                 }
             }
@@ -496,6 +488,7 @@ namespace DorriTix
 
                         WrapPanel ItemSelecc = new WrapPanel();
                         ItemSelecc.Tag = tags[0] + "," + (tblitemsMenu.Rows.Count - 1).ToString()+ "," +tags[2];
+                        ItemSelecc.DataContext = row;
 
                         ItemSelecc.Background = (Brush)(new BrushConverter().ConvertFrom("#FFE7E7F0"));
                         ItemSelecc.MouseDown += Wpnl_MouseDown;

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.IO;
 using System.Windows;
-using DevExpress.Xpf.Grid.Native;
 using System.Windows.Input;
 using FastReport;
 
@@ -35,12 +34,12 @@ namespace DorriTix
                     string codigo = txtcodbarra.Text.Trim().Replace("'", "''");
                     DataTable dtPrecio = sqlacc.LoadTable("select a.Codigodearticulo,a.Descripcion, t.Precio,'' codigobarras from TARIFAS t " +
                                            " inner join ARTICULOS a on a.codigodearticulo =t.codigodearticulo " +
-                                           " where a.codigodearticulo = '" + codigo + "' " +
+                                           " where a.codigodearticulo = '" + codigo + "' and TRIM(t.Tarifa)='" + ParametersClass.CodTarifa + "' " +
                                            "union " +
                                            " select a.Codigodearticulo, a.Descripcion, t.Precio,cb.codigobarras from TARIFAS t  " +
                                            " inner join CODIGOSDEBARRAS cb on cb.codigodearticulo = t.codigodearticulo " +
                                            " inner join ARTICULOS a on a.codigodearticulo = t.codigodearticulo " +
-                                           " where cb.codigobarras = '" + codigo + "'");
+                                           " where cb.codigobarras = '" + codigo + "' and TRIM(t.Tarifa)='" + ParametersClass.CodTarifa + "'");
 
 
                     if (dtPrecio.Rows.Count != 0)

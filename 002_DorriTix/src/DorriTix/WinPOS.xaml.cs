@@ -177,7 +177,7 @@ namespace DorriTix
             if (tbl.Rows.Count == 0)
                 return;
 
-            WExtras exs = new WExtras();
+            WExtrasNuevo exs = new WExtrasNuevo();
             exs.iditem = id;
             exs.ShowDialog();
 
@@ -552,7 +552,9 @@ namespace DorriTix
                         //agregar al detalle
                         DataRow drw = tblDetail.NewRow();
                         drw["ID"] = tbl.Rows[0]["CODIGODEARTICULO"].ToString();
+                        drw["nroitem"] = tblDetail.Rows.Count + 1;
                         drw["Qty"] = unid;
+                        drw["CantRe"] = 0;
                         drw["Unidades"] = unid;
                         drw["Descrip"] = tbl.Rows[0]["LABEL_VALUE"].ToString();
                         drw["Unidad"] = tbl.Rows[0]["UNIDAD"].ToString();
@@ -581,6 +583,7 @@ namespace DorriTix
                         drw["esmenu"] = "NO";
                         drw["grupocombo"] = 0;
                         drw["RecFrio"] = Convert.ToInt16(swrecargoFrio);
+                        drw["envprep"] = "NO";
 
                         tblDetail.Rows.Add(drw);
 
@@ -615,17 +618,14 @@ namespace DorriTix
             int colum = 0;
             int row = 0;
 
-            posiback = (posiback / 5 - 1) * 5;
+            posiback = ((posiback - 1) / 5 - 1) * 5;
 
             if (posiback < 0)
             {
                 return;
             }
 
-            if (posiback != 0)
-            {
-                gridcategorias.Children.Clear();
-            }
+            gridcategorias.Children.Clear();
 
             int i;
             for (i = posiback; i <= tblFamilias.Rows.Count - 1; i++)
@@ -683,6 +683,7 @@ namespace DorriTix
             }
 
             posibtn = i;
+            posiback = i;
         }
 
         private void btnforwardcate_Click(object sender, RoutedEventArgs e)

@@ -14,12 +14,10 @@ using System.Drawing;
 using System.Windows.Interop;
 using System.Runtime.InteropServices;
 using DevExpress.Xpf.Grid;
-using DevExpress.Data.Access;
 using Newtonsoft.Json.Linq;
 using System.Net.Http;
 using System.Printing;
 using System.IO.Ports;
-using jsPosPrint;
 using System.Net.Http.Headers;
 using FastReport;
 using DevExpress.Data;
@@ -29,7 +27,6 @@ using Key = System.Windows.Input.Key;
 using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using Image = System.Drawing.Image;
-using DevExpress.Xpf.Grid.Themes;
 
 namespace DorriTix
 {
@@ -53,6 +50,7 @@ namespace DorriTix
             // Sumo los totales para calcular el Service Fee
             for (Int32 i = 0; i <= (tblDetail.Rows.Count) - 1; i++)
             {
+                if (tblDetail.Rows[i]["Subtotal"].ToString() == "MD") continue;
                 suma = suma + (Convert.ToDecimal(tblDetail.Rows[i]["Subtotal"]));
             }
 
@@ -72,6 +70,12 @@ namespace DorriTix
             rw["disc"] = 0;
             rw["disreason"] = string.Empty;
             rw["dispercent"] = 0;
+            rw["TipoIva"] = IvaMenu.ParaLaRejilla(IvaMenu.TipoPorDefecto);
+            rw["nroitem"] = tblDetail.Rows.Count + 1;
+            rw["Elim"] = 0;
+            rw["grupocombo"] = 0;
+            rw["esmenu"] = "NO";
+            rw["RecFrio"] = 0;
 
             tblDetail.Rows.Add(rw);
 
@@ -239,6 +243,12 @@ namespace DorriTix
             rw["disreason"] = string.Empty;
             rw["dispercent"] = 0;
             rw["escombo"] = 0;
+            rw["TipoIva"] = IvaMenu.ParaLaRejilla(IvaMenu.TipoPorDefecto);
+            rw["nroitem"] = tblDetail.Rows.Count + 1;
+            rw["Elim"] = 0;
+            rw["grupocombo"] = 0;
+            rw["esmenu"] = "NO";
+            rw["RecFrio"] = 0;
             tblDetail.Rows.Add(rw);
 
             CalTotal();
@@ -276,6 +286,12 @@ namespace DorriTix
             rw["disreason"] = string.Empty;
             rw["dispercent"] = 0;
             rw["escombo"] = 0;
+            rw["TipoIva"] = IvaMenu.ParaLaRejilla(IvaMenu.TipoPorDefecto);
+            rw["nroitem"] = tblDetail.Rows.Count + 1;
+            rw["Elim"] = 0;
+            rw["grupocombo"] = 0;
+            rw["esmenu"] = "NO";
+            rw["RecFrio"] = 0;
             tblDetail.Rows.Add(rw);
 
             CalTotal();
@@ -444,7 +460,7 @@ namespace DorriTix
                 switch (opdirecarticulo)
                 {
                     case 4:  //DISCOUNT
-                        WdisctipNuevo wdisc = new WdisctipNuevo();
+                        Wdisctip wdisc = new Wdisctip();
                         wdisc.opqty = 1;
                         wdisc.ShowDialog();
                         int fila = grdDetail.SelectedIndex;
@@ -481,7 +497,7 @@ namespace DorriTix
                         swPesoLeido = true;
                         break;
                     case 1:   //QTY
-                        WdisctipNuevo wqty = new WdisctipNuevo();
+                        Wdisctip wqty = new Wdisctip();
                         wqty.opqty = 3;
                         wqty.ShowDialog();
                         int fila1 = grdDetail.SelectedIndex;
@@ -588,7 +604,7 @@ namespace DorriTix
             totalcompra = Convert.ToDecimal(lbltotal.Text);
             if (totalcompra < 20) return;
 
-            WdisctipNuevo w = new WdisctipNuevo();
+            Wdisctip w = new Wdisctip();
             w.opqty = 1;
             w.lblPorcen.Text = "8.00";
             w.ShowDialog();
@@ -733,7 +749,7 @@ namespace DorriTix
 
         private void BtnCliente_Click(object sender, RoutedEventArgs e)
         {
-            WListaClientesNuevo w = new WListaClientesNuevo();
+            WListaClientes w = new WListaClientes();
             w.swselec = true;
             w.ShowDialog();
             if (w.codcli != 0)

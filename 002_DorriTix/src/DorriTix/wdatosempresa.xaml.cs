@@ -37,6 +37,17 @@ namespace DorriTix
 
         private void mostrar()
         {
+            foreach (String printer in System.Drawing.Printing.PrinterSettings.InstalledPrinters)
+            {
+                cmbimpreTPV.Items.Add(printer.ToString());
+                cmbimpreDOC.Items.Add(printer.ToString());
+                cmbimpreBAR.Items.Add(printer.ToString());
+                cmbimpreCOC.Items.Add(printer.ToString());
+            }
+            cmbimpreTPV.Text = Settings.Default.ImpresoraTPV;
+            cmbimpreDOC.Text = Settings.Default.ImpresoraDOC;
+            cmbimpreBAR.Text = Settings.Default.ImpresoraBAR;
+            cmbimpreCOC.Text = Settings.Default.ImpresoraCocina;
             DataTable tbl = cnnfb.LoadTable("Select * from EMPRESA");
             if (tbl == null)
                 return;
@@ -81,18 +92,6 @@ namespace DorriTix
                 bmi.EndInit();
                 imglogo.Source = bmi;
             }
-
-            foreach (String printer in System.Drawing.Printing.PrinterSettings.InstalledPrinters)
-            {
-                cmbimpreTPV.Items.Add(printer.ToString());
-                cmbimpreDOC.Items.Add(printer.ToString());
-                cmbimpreBAR.Items.Add(printer.ToString());
-                cmbimpreCOC.Items.Add(printer.ToString());
-            }
-            cmbimpreTPV.Text = Settings.Default.ImpresoraTPV;
-            cmbimpreDOC.Text = Settings.Default.ImpresoraDOC;
-            cmbimpreBAR.Text = Settings.Default.ImpresoraBAR;
-            cmbimpreCOC.Text = Settings.Default.ImpresoraCocina;
         }
 
         private bool ValCampos()
@@ -149,10 +148,13 @@ namespace DorriTix
                 ParametersClass.prnCocina = Settings.Default.ImpresoraCocina;
 
 
+                // Lo que esta ventana no edita se lee antes de borrar la fila y se vuelve a grabar.
+                DataTable ante = cnnfb.LoadTable("select coalesce(FONDO_FIJO,0) F, coalesce(TOLERANCIA_DESC,0) T, coalesce(RETIRO_AUTORIZA,0) R from EMPRESA");
+                string controlCaja = ante.Rows.Count == 0 ? "0,0,0" : string.Join(",", ante.Rows[0].ItemArray.Select(v => Convert.ToDecimal(v).ToString(System.Globalization.CultureInfo.InvariantCulture)));
                 strSQL = "delete from EMPRESA;";
                 cnnfb.ExeSqlAvisando(strSQL);
 
-                strSQL = " INSERT INTO EMPRESA ( NOMBRE,CIF,DIRECCION,POBLACION,PROVINCIA,PAIS,TEL1,TEL2,EMAIL,WEB,CODIGO_POSTAL,LOGO_NOM,LOGIN_PIN,COCINA_HAB,BARRA_HAB,ARQUEO_HAB) " +
+                strSQL = " INSERT INTO EMPRESA ( NOMBRE,CIF,DIRECCION,POBLACION,PROVINCIA,PAIS,TEL1,TEL2,EMAIL,WEB,CODIGO_POSTAL,LOGO_NOM,LOGIN_PIN,COCINA_HAB,BARRA_HAB,ARQUEO_HAB,FONDO_FIJO,TOLERANCIA_DESC,RETIRO_AUTORIZA) " +
                                 "VALUES(" +
                                 "'" + EscSql(txtnombre.Text) + "'" +
                                 ",'" + EscSql(txtCIF.Text) + "'" +
@@ -170,7 +172,7 @@ namespace DorriTix
                                 "," + Convert.ToInt16(chkcocina.IsChecked).ToString() + "" +
                                 "," + Convert.ToInt16(chkbarra.IsChecked).ToString() + "" +
                                 "," + Convert.ToInt16(chkarqueo.IsChecked).ToString() + "" +
-                                ");";
+                                "," + controlCaja + ");";
                 cnnfb.ExeSqlAvisando(strSQL);
 								
 								cnnfb.LeerParametros();

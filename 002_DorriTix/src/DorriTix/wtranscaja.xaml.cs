@@ -129,11 +129,14 @@ namespace DorriTix
             DataTable infoBilletaje = fbobj.LoadTable("SELECT Tipo,sum(monto*cantidad) monto   from  BILLETES_MONE  where idturno = " + ParametersClass.NbShift.ToString()
                 + " and tipo='A' group by  tipo ");
             if (infoBilletaje.Rows.Count != 0) Billetaje = Convert.ToDecimal(infoBilletaje.Rows[0][1]);
+            DataTable infoTrans = fbobj.LoadTable("select sum(monto) Monto , Tipo from CAJA_TRANS  where ESTADO='A' and  turno = " + ParametersClass.NbShift.ToString() + " GROUP by Tipo");
+            foreach (DataRow dr in infoTrans.Rows)
+                if (Convert.ToInt16(dr["TIPO"]) == 1) Billetaje -= Convert.ToDecimal(dr[0]); else if (Convert.ToInt16(dr["TIPO"]) == 2) Billetaje += Convert.ToDecimal(dr[0]);
             for (int i = 0; i <= dtTotals.Rows.Count - 1; i++)
                 switch (dtTotals.Rows[i][1].ToString()[0])  // ORDER_TYPE
                 {
                     case '4':
-                        DisponOpening = Convert.ToDecimal(dtTotals.Rows[i][0]);
+                        DisponOpening += Convert.ToDecimal(dtTotals.Rows[i][0]);
                         break;
                 }
             CashDisponible = DisponOpening + Billetaje;

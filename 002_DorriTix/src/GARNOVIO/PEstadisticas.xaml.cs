@@ -7,14 +7,10 @@ using System.Windows.Input;
 
 using DevExpress.Xpf.NavBar;
 using DevExpress.Data;
-using DevExpress.Xpf.Bars;
 using DevExpress.Utils;
-using DevExpress.Xpf.Editors.Validation;
-using DevExpress.Xpf.Core.Serialization;
 using DevExpress.Xpf.Core;
 using DevExpress.Xpf.Grid;
 using DevExpress.Xpf.Editors;
-using DevExpress.Xpf.Editors.Popups;
 using DevExpress.Xpf.Editors.Settings;
 using Microsoft.Win32;
 
@@ -33,8 +29,8 @@ namespace DorriTix
         }
         private void generarMargenes()
         {
-            var diadesde = fdesde.DisplayDate;
-            var diahasta = fhasta.DisplayDate;
+            var diadesde = fdesde.SelectedDate ?? DateTime.Today;
+            var diahasta = fhasta.SelectedDate ?? DateTime.Today;
             var Fdesde = new DateTime(diadesde.Year, diadesde.Month, diadesde.Day, 0, 0, 0);
             var Fhasta = new DateTime(diahasta.Year, diahasta.Month, diahasta.Day, 23, 59, 59);
             string strSQL = "";
@@ -95,7 +91,7 @@ namespace DorriTix
                                   "c.order_canceled=0 and c.order_completed=1 and  "+
                                   "c.ws_id <> 0 and d.tipo_linea='GEN' " + where +
                                   " and  c.order_date >= '" + Fdesde.ToString(ParametersClass.StrFormatDate2) +
-                                  "' and c.order_date <= '" + Fhasta.ToString(ParametersClass.StrFormatDate2) + "' " +
+                                  "' and c.order_date <= '" + Fhasta.ToString(ParametersClass.StrFormatDate) + "' " +
                                   "GROUP BY d.item_id,d.item_description " +
                                   "HAVING SUM(d.qty)>0 " +
                                   "union "+
@@ -123,7 +119,7 @@ namespace DorriTix
                                   "c.order_canceled=0 and c.order_completed=1 and  " +
                                   "c.ws_id <> 0 and d.tipo_linea='GEN' " + where +
                                    " and  c.order_date >= '" + Fdesde.ToString(ParametersClass.StrFormatDate2) +
-                                  "' and c.order_date <= '" + Fhasta.ToString(ParametersClass.StrFormatDate2) + "' " +
+                                  "' and c.order_date <= '" + Fhasta.ToString(ParametersClass.StrFormatDate) + "' " +
                                   "GROUP BY 1,d.item_description " +
                                   "HAVING SUM(d.qty)>0 " +
                                   "union " +
@@ -148,7 +144,7 @@ namespace DorriTix
                                   "c.order_canceled=0 and c.order_completed=1 and  " +
                                   "c.ws_id <> 0 and d.tipo_linea='CME' " + where +
                                    " and  c.order_date >= '" + Fdesde.ToString(ParametersClass.StrFormatDate2) +
-                                  "' and c.order_date <= '" + Fhasta.ToString(ParametersClass.StrFormatDate2) + "' " +
+                                  "' and c.order_date <= '" + Fhasta.ToString(ParametersClass.StrFormatDate) + "' " +
                                   "GROUP BY d.item_id,d.item_description " +
                                   "HAVING SUM(d.qty)>0 " +
                                   "ORDER BY 3 desc " +
@@ -278,8 +274,8 @@ namespace DorriTix
         }
         private void mostrarTopProductos()
         {
-            var diadesde = fdesde.DisplayDate;
-            var diahasta = fhasta.DisplayDate;
+            var diadesde = fdesde.SelectedDate ?? DateTime.Today;
+            var diahasta = fhasta.SelectedDate ?? DateTime.Today;
             var Fdesde = new DateTime(diadesde.Year, diadesde.Month, diadesde.Day, 0, 0, 0);
             var Fhasta = new DateTime(diahasta.Year, diahasta.Month, diahasta.Day, 23, 59, 59);
             string strSQL = "";
@@ -358,7 +354,7 @@ namespace DorriTix
                            "  inner join venta_detalle d on d.cab_id = c.order_no and c.ws_id = d.ws_id AND  d.nrocaja = c.nrocaja and d.serie=c.serie " +
                          "  inner join articulos a on a.Codigo = d.item_id " +
                          "  where  c.Order_canceled=0 AND c.ORDER_COMPLETED = 1  and  d.TIPO_LINEA='GEN' and"+
-                         "    c.order_date >= '" + Fdesde.ToString(ParametersClass.StrFormatDate2) + "' and c.order_date <= '" + Fhasta.ToString(ParametersClass.StrFormatDate2) + "'" +
+                         "    c.order_date >= '" + Fdesde.ToString(ParametersClass.StrFormatDate2) + "' and c.order_date <= '" + Fhasta.ToString(ParametersClass.StrFormatDate) + "'" +
                          wherefam1 +  wherefam3 + wherefam4 + wheredesc3 +
                          "  group by d.item_id ,a.Descripcion " +
                          "union " +
@@ -368,13 +364,13 @@ namespace DorriTix
                          "  inner join venta_detalle d on d.cab_id = c.order_no and c.ws_id = d.ws_id AND  d.nrocaja = c.nrocaja and d.serie=c.serie " +
                          "  inner join articulos a on a.Codigo = d.SUBOP_OF " +
                          "  where  c.Order_canceled=0 AND c.ORDER_COMPLETED = 1  and  d.TIPO_LINEA='GEN' and" +
-                         "    c.order_date >= '" + Fdesde.ToString(ParametersClass.StrFormatDate2) + "' and c.order_date <= '" + Fhasta.ToString(ParametersClass.StrFormatDate2) + "'" +
+                         "    c.order_date >= '" + Fdesde.ToString(ParametersClass.StrFormatDate2) + "' and c.order_date <= '" + Fhasta.ToString(ParametersClass.StrFormatDate) + "'" +
                          wherefam1 +  wherefam3 + wherefam4 + wheredesc3 +
                          "  group by d.item_id ,  d.SECOND_DESC " +
                          "  union " +
                          "  select FIRST 10 0 Nro,        d.item_id Codigo,        a.NOMBRE Descripcion,        sum(d.qty) Cantidad,        SUM(d.sub_total) Total,        0.0 Porcen,        0.0 PorcenAcum,         avg(d.price) AvgPrecio,        1 Existe  from venta_cabecera c       inner join venta_detalle d on d.cab_id = c.order_no and " +
                         "  c.ws_id = d.ws_id AND d.nrocaja = c.nrocaja and d.serie = c.serie       inner join MENU a on a.ID = d.ITEM_ID  where c.Order_canceled = 0 AND c.ORDER_COMPLETED = 1 and d.TIPO_LINEA = 'CME' and" +
-                        "    c.order_date >= '" + Fdesde.ToString(ParametersClass.StrFormatDate2) + "' and c.order_date <= '" + Fhasta.ToString(ParametersClass.StrFormatDate2) + "'" +
+                        "    c.order_date >= '" + Fdesde.ToString(ParametersClass.StrFormatDate2) + "' and c.order_date <= '" + Fhasta.ToString(ParametersClass.StrFormatDate) + "'" +
                         wherefam1 + wherefam3 + wherefam4 + wheredesc3  + " group by d.item_id,a.NOMBRE " +
                         "  ORDER BY 4 DESC  ";
 

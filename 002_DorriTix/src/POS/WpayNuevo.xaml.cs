@@ -1128,7 +1128,7 @@ namespace DorriTix
 
         private void btncliente_Click(object sender, RoutedEventArgs e)
         {
-            WListaClientesNuevo wcli = new WListaClientesNuevo();
+            WListaClientes wcli = new WListaClientes();
             wcli.swselec = true;
             wcli.ShowDialog();
             if (wcli.codcli != 0)

@@ -4,7 +4,7 @@ using System.Globalization;
 namespace DorriTix
 {
     /// <summary>
-    /// Una KEY de licencia cifrada con ClassCifrado.
+    /// Una KEY de licencia cifrada con SQLClassFB.Crypt.
     ///
     /// Descifrada son 8 campos separados por ';' en este orden:
     ///
@@ -42,7 +42,7 @@ namespace DorriTix
             if (string.IsNullOrEmpty(keyCifrada)) return null;
             try
             {
-                string claro = new ClassCifrado().Decrypt(keyCifrada, ClaveCifrado);
+                string claro = new SQLClassFB().Decrypt(keyCifrada, ClaveCifrado);
                 string[] p = claro.Split(';');
                 if (p.Length < 8)
                 {

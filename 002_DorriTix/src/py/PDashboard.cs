@@ -91,7 +91,7 @@ namespace DorriTix
                 int ndias = (B.Date - A.Date).Days + 1;
                 DateTime PA = A.AddDays(-ndias), PB = A.AddSeconds(-1);
 
-                string fmt = ParametersClass.StrFormatDate2;
+                string fmt = ParametersClass.StrFormatDate;
                 string cab = " c.order_completed=1 and c.order_canceled=0 and c.ws_id<>0 ";
                 string rango = " and c.order_date >= '" + A.ToString(fmt) + "' and c.order_date <= '" + B.ToString(fmt) + "' ";
                 string rangoP = " and c.order_date >= '" + PA.ToString(fmt) + "' and c.order_date <= '" + PB.ToString(fmt) + "' ";
@@ -201,7 +201,7 @@ namespace DorriTix
 
                 // ---------- Mesas ocupadas ----------
                 DataTable mes = cnn.LoadTable("select first 8 c.table_id M, sum(c.total) IMP from venta_cabecera c where " + cab +
-                    " and c.order_type=1 and c.table_id>0 " + rango + " group by 1 order by 2 desc");
+                    " and c.order_type=2 and c.table_id>0 " + rango + " group by 1 order by 2 desc");
                 DataTable avM = NewAV();
                 foreach (DataRow r in mes.Rows) avM.Rows.Add("Mesa " + ToD(r["M"]).ToString("N0"), ToD(r["IMP"]), C_PLUM);
                 BarChart(hostMesas, avM, C_PLUM, false);
@@ -237,7 +237,7 @@ namespace DorriTix
         private static string TipoOrden(object o)
         {
             string s = (o == null || o is DBNull) ? "" : o.ToString().Trim();
-            switch (s) { case "1": return "Mesa"; case "3": return "Llevar"; case "6": return "Delivery"; case "9": return "Recoger"; default: return "Otro"; }
+            switch (s) { case "2": return "Mesa"; case "9": return "Llevar"; case "3": return "Delivery"; case "6": return "Recoger"; default: return "Otro"; }
         }
 
         private static string Pago(object o)

@@ -5,7 +5,6 @@ using System.Data;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
-using DorriTix.Categories;
 using System.Windows.Resources;
 using System.Data.Odbc;
 using System.Windows.Threading;
@@ -131,7 +130,13 @@ namespace DorriTix
 
                     if (PromCupon == false)
                     {
+                        precioDescuento = precio;
                         AplicarOfertaCli(sel[0], ref precioDescuento, ref listoferta);
+                        if (promCli)
+                        {
+                            dr["Price"] = (precioDescuento + recargo + AgregadosP).ToString("#,#0.00");
+                            dr["Subtotal"] = (Convert.ToDecimal(dr["Qty"]) * (precioDescuento + recargo + AgregadosP)).ToString("#,#0.00");
+                        }
                         if (promCli == false)
                         {
                             if (tblArticulos.Rows[0]["ENOFERTA"].ToString() == "1")
@@ -489,10 +494,10 @@ namespace DorriTix
                         lbltypeorder.Text = " DELIVERY ";
                         break;
                     case "6":
-                        lbltypeorder.Text = " PARA LLEVAR ";
+                        lbltypeorder.Text = " PARA RECOGER ";
                         break;
                     case "9":
-                        lbltypeorder.Text = " PARA RECOGER ";
+                        lbltypeorder.Text = " PARA LLEVAR ";
                         break;
                 }
                 ordertype = Convert.ToInt16(tblOrder.Rows[0]["ORDER_TYPE"]);

@@ -167,7 +167,7 @@ namespace DorriTix
                         //--    el stock, por el procedimiento que el TPV usa
                         DataTable lin = new DataTable();
                         using (var qry = new FirebirdSql.Data.FirebirdClient.FbCommand(
-                            "select d.ITEM_ID, d.QTY, d.SUBOP_OF from VENTA_DETALLE d " +
+                            "select d.ITEM_ID, d.QTY, d.SUBOP_OF, d.INV_MULTIPLIER from VENTA_DETALLE d " +
                             " where d.CAB_ID = " + orden, cnn, tran))
                         using (FirebirdSql.Data.FirebirdClient.FbDataReader rd = qry.ExecuteReader())
                         {
@@ -182,7 +182,7 @@ namespace DorriTix
                                 string articulo = lin.Rows[i]["ITEM_ID"].ToString();
                                 DevolucionDeLinea dev = ReglasAnulacion.LineaDevuelta(
                                     of, articulo, ADecimal(lin.Rows[i]["QTY"]),
-                                    of == 0 ? decimal.One : MultiplicadorDeLaPorcion(cnn, tran, articulo));
+                                    of == 0 ? decimal.One : ADecimal(lin.Rows[i]["INV_MULTIPLIER"]));
                                 if (dev.Articulo.Length == 0) continue;
 
                                 upd.Parameters.Clear();
@@ -209,26 +209,6 @@ namespace DorriTix
             }
 
             return new ResultadoAnulacion { Hecha = true };
-        }
-
-        //================================================================
-        // Cuantas unidades de stock vale una racion: lo que guarda
-        // ARTICULO_OPCION.INVEN_MULTIPLIER.  Leido dentro de la misma
-        // transaccion; sin valor, una unidad.
-        //================================================================
-        private static decimal MultiplicadorDeLaPorcion(
-            FirebirdSql.Data.FirebirdClient.FbConnection cnn,
-            FirebirdSql.Data.FirebirdClient.FbTransaction tran,
-            string itemId)
-        {
-            using (var cmd = new FirebirdSql.Data.FirebirdClient.FbCommand(
-                "select o.INVEN_MULTIPLIER from ARTICULO_OPCION o where o.CODIGO = @c", cnn, tran))
-            {
-                cmd.Parameters.Add("@c", FirebirdSql.Data.FirebirdClient.FbDbType.VarChar, 31).Value = (itemId ?? "").Trim();
-                object v = cmd.ExecuteScalar();
-                if (v == null || v == DBNull.Value) return decimal.One;
-                return Convert.ToDecimal(v, CultureInfo.InvariantCulture);
-            }
         }
 
         private static int AEntero(object v)

@@ -52,13 +52,17 @@ namespace DorriTix
                 // La BD puede estar sin siembra basica: se cae al 1.
                 if (ParametersClass.WorkSTID == 0) ParametersClass.WorkSTID = 1;
                 if (string.IsNullOrWhiteSpace(ParametersClass.CajaID)) ParametersClass.CajaID = "100";
+                ParametersClass.prnReceipt = Properties.Settings.Default.ImpresoraTPV;
+                ParametersClass.prnNormal = Properties.Settings.Default.ImpresoraDOC;
+                ParametersClass.prnBarra = Properties.Settings.Default.ImpresoraBAR;
+                ParametersClass.prnCocina = Properties.Settings.Default.ImpresoraCocina;
 
                 Reloj_Tick(null, null);
                 _reloj = new DispatcherTimer { Interval = TimeSpan.FromSeconds(20) };
                 _reloj.Tick += Reloj_Tick;
                 _reloj.Start();
 
-                if (!string.IsNullOrWhiteSpace(ParametersClass.Empresa)) lblEmpresa.Text = ParametersClass.Empresa;
+                if (!string.IsNullOrWhiteSpace(ParametersClass.Company)) lblEmpresa.Text = ParametersClass.Company;
                 lblSub.Text = "TPV Hostelería · v" + ParametersClass.VersionTPV;
                 if (!string.IsNullOrWhiteSpace(ParametersClass.UserName))
                 {

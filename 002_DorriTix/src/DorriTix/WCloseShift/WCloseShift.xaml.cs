@@ -8,8 +8,6 @@ using System.Windows.Input;
 using System.Data.SqlClient;
 using FastReport;
 using System.Text.RegularExpressions;
-using ISPrinting;
-using DorriTix.Classes;
 using System.Windows.Threading;
 
 
@@ -458,6 +456,8 @@ namespace DorriTix
                     totVisa += totTarj;
                     tot += total + totTarj;
                 }
+                DataTable dtalba = sqlaccfb.LoadTable("select Sum(h.TOTAL) tot from VENTA_CABECERA h WHERE ORDER_COMPLETED=1 and ORDER_CANCELED=0 AND FAC_ALBARAN=0 AND ORDER_TYPE='5' and h.SHIFT_NO=" + ParametersClass.NbShift.ToString());
+                if (dtalba.Rows.Count != 0 && !Convert.IsDBNull(dtalba.Rows[0][0])) totAlba = Convert.ToDecimal(dtalba.Rows[0][0]);
                 lbltotal.Text = tot.ToString("#,#0.00");
                 swcargando = false;
             }

@@ -22,7 +22,7 @@ namespace DorriTix
     public partial class WEmple2 : Window
     {
         SQLClassFB sqlaccfb;
-        ClassCifrado clscifrar;
+        SQLClassFB clscifrar;
         ClassAPI objApi;
         private DataTable tbl;
         private int posibtn;
@@ -62,7 +62,7 @@ namespace DorriTix
             tbl = new DataTable();
             sqlaccfb = new SQLClassFB();
             grdbuttons.Children.Clear();
-            clscifrar = new ClassCifrado();
+            clscifrar = new SQLClassFB();
             objApi = new ClassAPI();
             trDescargarActu = new Thread(DescargarActu);
             trDescargarActu.IsBackground = true;
@@ -280,13 +280,10 @@ namespace DorriTix
             // Nueva Fila
             int fila = 0;
             int num;
-            num = (posiback / 28) - 1;
+            num = ((posiback - 1) / 28) - 1;
             posiback = num * 28;
             if (posiback < 0) return;
-            if (posiback != 0)
-            {
-                grdbuttons.Children.Clear();
-            }
+            grdbuttons.Children.Clear();
 
             int i = posiback;
             for (; i <= tbl.Rows.Count - 1; i++)
@@ -351,6 +348,7 @@ namespace DorriTix
             }
 
             posibtn = i;
+            posiback = i;
         }
 
         /// <summary>
@@ -867,8 +865,8 @@ namespace DorriTix
             {
                 LicenciaUI.MostrarAviso("Sin conexión con el servidor",
                     "No se ha podido contactar con el servidor de licencias para activar su prueba.",
-                    "Conecte el equipo a Internet y vuelva a abrir la aplicación.", aceptar: false, atencion: false,
-                    textoCerrar: "Continuar");
+                    "Conecte el equipo a Internet y vuelva a abrir la aplicación.", ofrecerRenovar: false, ofrecerDemo: false,
+                    textoContinuar: "Continuar");
                 return false;
             }
 
@@ -918,7 +916,7 @@ namespace DorriTix
                 LicenciaLog.Escribir("alta empresa: sin CIF, no se puede identificar la empresa");
                 LicenciaUI.MostrarAviso("Falta el CIF", "No se puede dar de alta la empresa sin su CIF/NIF.",
                     "Vuelva a abrir la aplicación e introdúzcalo en los datos de la empresa.",
-                    aceptar: false, atencion: false, textoCerrar: "Continuar");
+                    ofrecerRenovar: false, ofrecerDemo: false, textoContinuar: "Continuar");
                 return false;
             }
 
@@ -947,7 +945,7 @@ namespace DorriTix
                 LicenciaUI.MostrarAviso("No se pudo registrar la empresa",
                     "El servidor de licencias no pudo dar de alta la empresa en este momento.",
                     "Compruebe la conexión a Internet y vuelva a abrir la aplicación.",
-                    aceptar: false, atencion: false, textoCerrar: "Continuar");
+                    ofrecerRenovar: false, ofrecerDemo: false, textoContinuar: "Continuar");
                 return false;
             }
             if (r.ya_existia)

@@ -48,12 +48,12 @@ namespace DorriTix
                 DataTable dt = sqlacc.LoadTable(
                     "select a.Codigodearticulo,a.Descripcion, t.Precio,'' codigobarras from TARIFAS t " +
                     " inner join ARTICULOS a on a.codigodearticulo = t.codigodearticulo " +
-                    " where a.codigodearticulo = '" + e + "' " +
+                    " where a.codigodearticulo = '" + e + "' and TRIM(t.Tarifa)='" + ParametersClass.CodTarifa + "' " +
                     "union " +
                     " select a.Codigodearticulo, a.Descripcion, t.Precio,cb.codigobarras from TARIFAS t  " +
                     " inner join CODIGOSDEBARRAS cb on cb.codigodearticulo = t.codigodearticulo " +
                     " inner join ARTICULOS a on a.codigodearticulo = t.codigodearticulo " +
-                    " where cb.codigobarras = '" + e + "'");
+                    " where cb.codigobarras = '" + e + "' and TRIM(t.Tarifa)='" + ParametersClass.CodTarifa + "'");
                 if (dt.Rows.Count > 0)
                 {
                     string cod = dt.Rows[0]["Codigodearticulo"].ToString().Trim();

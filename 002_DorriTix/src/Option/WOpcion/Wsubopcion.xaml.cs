@@ -57,14 +57,19 @@ namespace DorriTix {
 
             //leer ultimo codigo
             dt = cnnfb.LoadTable("Select CODIGO, IMAGEN FROM ARTICULO_OPCION ORDER BY CODIGO DESC");
-            nomimagen = dt.Rows[0]["IMAGEN"].ToString();
-            PngBitmapEncoder encoder = (new PngBitmapEncoder()); encoder.Frames.Add(BitmapFrame.Create((BitmapSource)imgprod.Source));
-            using (FileStream fileStream = new FileStream(ParametersClass.pathapp + @"\imgprod\" + (nomimagen), FileMode.Create)) {
-              encoder.Save(fileStream);
+            nomimagen = "i" + dt.Rows[0]["CODIGO"].ToString() + ".png";
+            cnnfb.ExeSqlAvisando("Update ARTICULO_OPCION SET IMAGEN='" + nomimagen + "' where CODIGO=" + dt.Rows[0]["CODIGO"].ToString());
+            if (imgprod.Source != null) {
+              PngBitmapEncoder encoder = (new PngBitmapEncoder()); encoder.Frames.Add(BitmapFrame.Create((BitmapSource)imgprod.Source));
+              using (FileStream fileStream = new FileStream(ParametersClass.pathapp + @"\imgprod\" + (nomimagen), FileMode.Create)) {
+                encoder.Save(fileStream);
+              }
             }
             swgrab = true;
             break;
           case 2: //Modificar
+            if (nomimagen == string.Empty)
+              nomimagen = id.ToString() + ".png";
             if (nomimagen[0] != 'i')
               nomimagen = "i" + nomimagen;
             m = "UPDATE ARTICULO_OPCION set DESCRIPCION='" + txtdescrip.Text.Replace("'", "''") + "',PRECIO=" + spnPrecio.Text + ",ACTIVA=" + act.ToString() + ",POSICION=" + spnposi.Text + ",IMAGEN='" + nomimagen + "' WHERE CODIGO =" + id.ToString() + "\r";
@@ -75,9 +80,11 @@ namespace DorriTix {
             if (File.Exists(ParametersClass.pathapp + @"\imgprod\" + nomimagen))
               File.Delete(ParametersClass.pathapp + @"\imgprod\" + nomimagen);
 
-            PngBitmapEncoder encoder2 = (new PngBitmapEncoder()); encoder2.Frames.Add(BitmapFrame.Create((BitmapSource)imgprod.Source));
-            using (FileStream fileStream = new FileStream(ParametersClass.pathapp + @"\imgprod\" + (nomimagen), FileMode.Create, FileAccess.Write)) {
-              encoder2.Save(fileStream);
+            if (imgprod.Source != null) {
+              PngBitmapEncoder encoder2 = (new PngBitmapEncoder()); encoder2.Frames.Add(BitmapFrame.Create((BitmapSource)imgprod.Source));
+              using (FileStream fileStream = new FileStream(ParametersClass.pathapp + @"\imgprod\" + (nomimagen), FileMode.Create, FileAccess.Write)) {
+                encoder2.Save(fileStream);
+              }
             }
             swgrab = true;
             break;

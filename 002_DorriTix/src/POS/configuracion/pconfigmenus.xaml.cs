@@ -12,7 +12,6 @@ using DevExpress.Xpf.Editors;
 using System.Text.RegularExpressions;
 using DevExpress.Xpf.Grid;
 using System.Windows.Controls.Primitives;
-using DevExpress.Xpf.Grid.TreeList;
 
 namespace DorriTix
 {
@@ -324,7 +323,7 @@ namespace DorriTix
 
                 foreach (object control in gridconfig.Children)
                 {
-                    if (control is StackPanel)
+                    if (control is StackPanel && Grid.GetRow((UIElement)control) == 3)
                     {
                         StackPanel stec = (StackPanel)control;
                         if (stec.Visibility == Visibility.Visible)
@@ -337,7 +336,7 @@ namespace DorriTix
                     return false;  }
 
                 foreach (object control in gridconfig.Children){
-                    if (control is StackPanel)   {
+                    if (control is StackPanel && Grid.GetRow((UIElement)control) == 3)   {
                         StackPanel stpc = (StackPanel)control;
                         if (stpc.Visibility != Visibility.Visible)
                             continue;
@@ -394,7 +393,7 @@ namespace DorriTix
 
                              foreach (object control in gridconfig.Children)
                             {
-                               if (control is StackPanel)
+                               if (control is StackPanel && Grid.GetRow((UIElement)control) == 3)
                                 {
                                     StackPanel stpc = (StackPanel)control;
                                     if (stpc.Visibility != Visibility.Visible)
@@ -452,7 +451,7 @@ namespace DorriTix
 
                         foreach (object control in gridconfig.Children)
                         {
-                            if (control is StackPanel)
+                            if (control is StackPanel && Grid.GetRow((UIElement)control) == 3)
                             {
                                 StackPanel stpc = (StackPanel)control;
                                 if (stpc.Visibility != Visibility.Visible)
@@ -464,7 +463,7 @@ namespace DorriTix
                                 sql = " insert into menu_grupo(FAMILIA,DESCRIP,NRO_ITEMS,ORDEN_PREP,ID_MENU ) values(" + stpc.Tag?.ToString() + ",'" + txtgrupo.Text.Replace("'", "''") + "'," + spnro.Text + "," + spprep.Text + "," + id.ToString() + "); ";
                                 objbd.ExeSqlAvisando(sql);
                                 sql = "  Select max(id) from menu_grupo ;";
-                                DataTable rs = objbd.LoadTable(sql);
+                                rs = objbd.LoadTable(sql);
                                 int idgrupo = Convert.ToInt32(rs.Rows[0][0]);
                                 sql = "";
 
@@ -527,7 +526,7 @@ namespace DorriTix
                 control = false;
                 foreach (object objeto in gridconfig.Children)
                 {
-                    if (objeto is StackPanel)
+                    if (objeto is StackPanel && Grid.GetRow((UIElement)objeto) == 3)
                     {
                         StackPanel pspan = (StackPanel)objeto;
                         gridconfig.Children.Remove(pspan);
@@ -559,7 +558,7 @@ namespace DorriTix
                 control = false;
                 foreach (object objeto in gridconfig.Children)
                 {
-                    if (objeto is StackPanel)
+                    if (objeto is StackPanel && Grid.GetRow((UIElement)objeto) == 3)
                     {
                         StackPanel pspan = (StackPanel)objeto;
                         gridconfig.Children.Remove(pspan);

@@ -1,7 +1,5 @@
-using Dapper;
 using DevExpress.Xpf.Grid;
 using FirebirdSql.Data.FirebirdClient;
-using DorriTix.Class;
 using Microsoft.Win32;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
@@ -14,7 +12,6 @@ using System.Net.Http;
 using System.Net.Mime;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.ServiceProcess;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -286,7 +283,7 @@ namespace DorriTix
                                 command4.Parameters.AddWithValue("@USER_ID", ParametersClass.UserID);
                                 command4.Parameters.AddWithValue("@RESPON", respon);
                                 command4.Parameters.AddWithValue("@SUBOP_OF", subOpOf);
-                                command4.Parameters.AddWithValue("@INV_MULTIPLIER", 1);
+                                command4.Parameters.AddWithValue("@INV_MULTIPLIER", multiplicador);
                                 command4.Parameters.AddWithValue("@NO_TAX", 0);
                                 command4.Parameters.AddWithValue("@COMBOITEMS", tblDetail.Rows[num]["articuloscombo"].ToString());
                                 command4.Parameters.AddWithValue("@NROCAJA", ParametersClass.CajaID);
@@ -336,8 +333,8 @@ namespace DorriTix
 
                             WdialogmessageNuevo.Aviso(ex2.Message, "Error", TipoMensaje.Error, this, "Entendido", false);
                             // En caso de error en la comanda, se avisa
-                            myConnection.Close();
                             myTrans.Rollback();
+                            myConnection.Close();
 
                             RegistrarErrorGuardado(ex2.Message);
 
@@ -359,6 +356,7 @@ namespace DorriTix
 
                             if (ParametersClass.CajaPreventa && OpSave == 1)
                             {
+                                swGuardar = false;
                                 Report1.Load(AppDomain.CurrentDomain.BaseDirectory + "\\Reports\\repticket.frx");
 
                                 Report1.SetParameterValue("nro", ID);
@@ -492,7 +490,7 @@ namespace DorriTix
                             if (Convert.ToInt16(d.Rows[i]["SUBOP_OF"]) != 0)
                             {
                                 command.Parameters.Add("@BUTTON_ID", FbDbType.VarChar).Value = Convert.ToInt16(d.Rows[i]["SUBOP_OF"]);
-                                command.Parameters.Add("@QTYADD", FbDbType.Decimal).Value = Convert.ToDecimal(d.Rows[i]["Qty"]) * Convert.ToDecimal(tblDetail.Rows[i]["Qtymul"]) / 100;
+                                command.Parameters.Add("@QTYADD", FbDbType.Decimal).Value = Convert.ToDecimal(d.Rows[i]["Qty"]) * Convert.ToDecimal(d.Rows[i]["INV_MULTIPLIER"]) / 100;
                             }
                             else
                             {
@@ -541,7 +539,7 @@ namespace DorriTix
                                     tipoLinea = "GEN";
                                     subtotal = Convert.ToDecimal(tblDetail.Rows[num]["Subtotal"]);
                                 }
-                                cantidad = Convert.ToInt16(tblDetail.Rows[num]["Qty"]);
+                                cantidad = Convert.ToDecimal(tblDetail.Rows[num]["Qty"]);
                                 porcDescuento = Convert.ToDecimal(tblDetail.Rows[num]["dispercent"]);
                                 descuento = Convert.ToDecimal(tblDetail.Rows[num]["disc"]);
                                 multiplicador = Convert.ToDecimal(tblDetail.Rows[num]["Qtymul"]);
@@ -590,7 +588,7 @@ namespace DorriTix
                                 command3.Parameters.AddWithValue("@SERVICE_CHARGE", 0);
                                 command3.Parameters.AddWithValue("@RESPON", respon);
                                 command3.Parameters.AddWithValue("@SUBOP_OF", subOpOf);
-                                command3.Parameters.AddWithValue("@INV_MULTIPLIER", 1);
+                                command3.Parameters.AddWithValue("@INV_MULTIPLIER", multiplicador);
                                 command3.Parameters.AddWithValue("@NO_TAX", 0);
                                 command3.Parameters.AddWithValue("@COMBOITEMS", tblDetail.Rows[num]["articuloscombo"].ToString());
                                 command3.Parameters.AddWithValue("@NROCAJA", ParametersClass.CajaID);

@@ -1,7 +1,6 @@
 using DevExpress.Xpf.Grid;
 using DevExpress.Xpf.NavBar;
 using FirebirdSql.Data.FirebirdClient;
-using BririnexPOS.WPF.Windows;
 using Newtonsoft.Json;
 using System;
 using System.Data;
@@ -13,8 +12,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Input;
-using DorriTix.Windows.Comandas;
-using DorriTix.Windows.EndOfDay;
 using WinForms = System.Windows.Forms;
 using Keyboard = System.Windows.Input.Keyboard;
 using Label = System.Windows.Controls.Label;
@@ -225,7 +222,7 @@ namespace DorriTix
                                 myCmdDet.Parameters.AddWithValue("@USER_ID", ParametersClass.UserID);
                                 myCmdDet.Parameters.AddWithValue("@RESPON", parResp);
                                 myCmdDet.Parameters.AddWithValue("@SUBOP_OF", parsubf);
-                                myCmdDet.Parameters.AddWithValue("@INV_MULTIPLIER", 1);
+                                myCmdDet.Parameters.AddWithValue("@INV_MULTIPLIER", parQtyMul);
                                 myCmdDet.Parameters.AddWithValue("@NO_TAX", 0);
                                 myCmdDet.Parameters.AddWithValue("@COMBOITEMS", tblDetail.Rows[i]["articuloscombo"].ToString());
                                 myCmdDet.Parameters.AddWithValue("@NROCAJA", ParametersClass.CajaID);
@@ -264,8 +261,8 @@ namespace DorriTix
                         {
                             Cursor = null;
                             MessageBox.Show(t1.Message + " obj:" + t1.Source);
-                            myconnfb.Close();
                             mytransfb.Rollback();
+                            myconnfb.Close();
                             sqlaccfb.ExeSql("INSERT INTO ADM_LOG_ERRORS VALUES(" + ParametersClass.UserID.ToString() + ",'" + DateTime.Now.ToString("MM/dd/yyyy HH:mm") + "','POS','SAVING:" + (t1.Message ?? "").Replace("'", "''") + "')");
                             return;
                         }
@@ -276,6 +273,7 @@ namespace DorriTix
                         {
                             if (ParametersClass.CajaPreventa && OpSave == 1)
                             {
+                                swGuardar = false;
                                 Report1.Load(AppDomain.CurrentDomain.BaseDirectory + "\\Reports\\repticket.frx");
                                 Report1.SetParameterValue("nro", ID);
                                 Report1.SetParameterValue("cod", "T" + ID.ToString());
@@ -379,7 +377,7 @@ namespace DorriTix
                                 if (Convert.ToInt16(tt1.Rows[i]["SUBOP_OF"]) != 0)
                                 {
                                     myCmdfb1.Parameters.Add("@BUTTON_ID", FbDbType.VarChar).Value = Convert.ToInt16(tt1.Rows[i]["SUBOP_OF"]);
-                                    myCmdfb1.Parameters.Add("@QTYADD", FbDbType.Decimal).Value = (Convert.ToDecimal(tt1.Rows[i]["Qty"])) * Convert.ToDecimal(tblDetail.Rows[i]["Qtymul"]) / 100;
+                                    myCmdfb1.Parameters.Add("@QTYADD", FbDbType.Decimal).Value = (Convert.ToDecimal(tt1.Rows[i]["Qty"])) * Convert.ToDecimal(tt1.Rows[i]["INV_MULTIPLIER"]) / 100;
                                 }
                                 else
                                 {
@@ -420,7 +418,7 @@ namespace DorriTix
                                     parSubTotal = Convert.ToDecimal(tblDetail.Rows[i]["Subtotal"]);
                                 }
 
-                                decimal parQty = Convert.ToInt16(tblDetail.Rows[i]["Qty"]);
+                                decimal parQty = Convert.ToDecimal(tblDetail.Rows[i]["Qty"]);
                                 decimal parDiscVal = Convert.ToDecimal(tblDetail.Rows[i]["dispercent"]);
                                 decimal parDisc = Convert.ToDecimal(tblDetail.Rows[i]["disc"]);
                                 decimal parQtyMul = Convert.ToDecimal(tblDetail.Rows[i]["Qtymul"]);

@@ -191,9 +191,9 @@ namespace DorriTix
                     var acciones = new DockPanel { Margin = new Thickness(0, 6, 0, 0) };
                     Grid.SetRow(acciones, 1);
 
-                    var botonera = new StackPanel
+                    var botonera = new DockPanel
                     {
-                        Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
+                        HorizontalAlignment = HorizontalAlignment.Right,
                         Tag = "op"
                     };
                     DockPanel.SetDock(botonera, Dock.Right);
@@ -317,6 +317,7 @@ namespace DorriTix
                 {
                     pago.Typeorder = Convert.ToInt32(lasventas.Rows[0]["ORDER_TYPE"]);
                     pago.OrderID = Convert.ToInt32(lasventas.Rows[0]["ORDER_NO"]);
+                    pago.tableID = Convert.ToInt32(lasventas.Rows[0]["TABLE_ID"]);
                     pago.CUSTID = Convert.ToInt32(lasventas.Rows[0]["CUSTOMER_ID"]);
                     pago.CustName = lasventas.Rows[0]["CUSTOMER_NAME"].ToString().Trim();
                     pago.Discount = Convert.ToDecimal(lasventas.Rows[0]["DISC_VALUE"]);
@@ -476,7 +477,7 @@ namespace DorriTix
         //--------------------- 
         private void dporder_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            DockPanel pulsado = sender as DockPanel;
+            DockPanel pulsado = (sender as Border)?.Child is Grid interior ? interior.Children[interior.Children.Count - 1] as DockPanel : null;
             if (pulsado == null) return;
 
             // Se muestran los botones de la fila pulsada y se recogen los de la anterior.

@@ -317,7 +317,7 @@ namespace DorriTix
 
 				case EstadoLicencia.EnGracia:
 					// Una demo expirada bloquea distinto que una licencia de pago vencida.
-					Motivo = key.EsDemo ? MotivoBloqueo.DemoAgotada : MotivoBloqueo.SinLicencia;
+					Motivo = key.EsDemo ? MotivoBloqueo.DemoCaducada : MotivoBloqueo.SinLicencia;
 					ParametersClass.LicenciaActiva = true;
 					int diasQueQuedan = ParametersClass.DiasGraciaCaducidad - (int)(DateTime.Now.Date - key.Hasta.Date).TotalDays;
 					AvisoLicencia("Licencia caducada",
@@ -327,7 +327,7 @@ namespace DorriTix
 					return true;
 
 				case EstadoLicencia.Caducada:
-					Motivo = key.EsDemo ? MotivoBloqueo.DemoAgotada : MotivoBloqueo.SinLicencia;
+					Motivo = key.EsDemo ? MotivoBloqueo.DemoCaducada : MotivoBloqueo.SinLicencia;
 					OfrecerActivacionOPago(expirada: true, fexp: key.Hasta, suave: suave);
 					return false;
 
