@@ -225,7 +225,7 @@ namespace DorriTix
 
             if (opsel == 1)
             {//Si estoy seleccionando mesas para asignar a un pedido
-                if (!cnnfb.Tomar_Mesa(id_mesa))
+                if (cnnfb.Tomar_Mesa(id_mesa))
                 {
                     Wdialogmessage damessage = new Wdialogmessage();
                     damessage.lblmessage.Text = "Esa mesa acaba de ocuparse. Elija otra.";

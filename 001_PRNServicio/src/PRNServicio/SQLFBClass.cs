@@ -2,6 +2,7 @@ using System;
 using FirebirdSql.Data.FirebirdClient;
 using FirebirdSql.Data.Isql;
 using System.Data;
+using DorriTix;
 
 namespace PRNServicio
 {
