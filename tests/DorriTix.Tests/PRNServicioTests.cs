@@ -18,6 +18,13 @@ namespace DorriTix.Tests
         private const string ImpresoraCocina = "COCINA-PRUEBA";
         private const string ImpresoraBarra = "BARRA-PRUEBA";
 
+        // SQLFBClass toma la cadena de conexión al crearse: el config.ini va antes.
+        public PRNServicioTests()
+        {
+            ConfigPrueba.Escribir();
+            PRN::DorriTix.ConfigMaquina.Recargar();
+        }
+
         private static string Impresion(string impresora)
         {
             return Path.Combine(AppContext.BaseDirectory, "Impresiones", impresora + ".txt");
@@ -51,8 +58,6 @@ namespace DorriTix.Tests
         // Devuelve lo que EMPRESA tenia, para restaurarlo.
         private static string Preparar(SQLFBClass sql, int cocinaHab, int barraHab)
         {
-            ConfigPrueba.Escribir();
-            PRN::DorriTix.ConfigMaquina.Recargar();
             PRN::PRNServicio.Properties.Settings.Default.ImpresoraCocina = ImpresoraCocina;
             PRN::PRNServicio.Properties.Settings.Default.ImpresoraBAR = ImpresoraBarra;
             Directory.CreateDirectory(Path.GetDirectoryName(Impresion(ImpresoraCocina)));
