@@ -1099,10 +1099,10 @@ namespace DorriTix
         public bool Tomar_Mesa(int ID)
         {
             conexDB();
-            FirebirdSql.Data.FirebirdClient.FbTransaction fbTran;
-            fbTran = cnnDB.BeginTransaction();
+            FirebirdSql.Data.FirebirdClient.FbTransaction fbTran = null;
             try
             {
+                fbTran = cnnDB.BeginTransaction();
                 FirebirdSql.Data.FirebirdClient.FbCommand cmd = new FirebirdSql.Data.FirebirdClient.FbCommand(
                     "select ISTAKEN from TAKE_TABLE(@MESA_ID)", cnnDB, fbTran);
                 cmd.Parameters.Add("@MESA_ID", FirebirdSql.Data.FirebirdClient.FbDbType.Integer).Value = ID;
@@ -1129,9 +1129,10 @@ namespace DorriTix
         {
             CandadoMesa r = new CandadoMesa();
             conexDB();
-            FirebirdSql.Data.FirebirdClient.FbTransaction fbTran = cnnDB.BeginTransaction();
+            FirebirdSql.Data.FirebirdClient.FbTransaction fbTran = null;
             try
             {
+                fbTran = cnnDB.BeginTransaction();
                 FirebirdSql.Data.FirebirdClient.FbCommand cmd = new FirebirdSql.Data.FirebirdClient.FbCommand(
                     "select TOMADA, DUENO, DUENO_NOMBRE from ARRENDAR_MESA(@MESA, @USU, @NOM)", cnnDB, fbTran);
                 cmd.Parameters.Add("@MESA", FirebirdSql.Data.FirebirdClient.FbDbType.Integer).Value = ID;
@@ -1192,9 +1193,10 @@ namespace DorriTix
         public void LiberarMesaSiNoTieneOrden(int ID)
         {
             conexDB();
-            FirebirdSql.Data.FirebirdClient.FbTransaction fbTran = cnnDB.BeginTransaction();
+            FirebirdSql.Data.FirebirdClient.FbTransaction fbTran = null;
             try
             {
+                fbTran = cnnDB.BeginTransaction();
                 FirebirdSql.Data.FirebirdClient.FbCommand cmd = new FirebirdSql.Data.FirebirdClient.FbCommand(
                     "update MESAS m set m.OCUPADA = 0 " +
                     " where m.ID = @MESA " +
@@ -1219,10 +1221,10 @@ namespace DorriTix
         public void Soltar_Mesa(int ID, string usuario)
         {
             conexDB();
-            FirebirdSql.Data.FirebirdClient.FbTransaction fbTran;
-            fbTran = cnnDB.BeginTransaction();
+            FirebirdSql.Data.FirebirdClient.FbTransaction fbTran = null;
             try
             {
+                fbTran = cnnDB.BeginTransaction();
                 FirebirdSql.Data.FirebirdClient.FbCommand cmd = new FirebirdSql.Data.FirebirdClient.FbCommand(
                     "execute procedure SOLTAR_MESA(@MESA, @USU)", cnnDB, fbTran);
                 cmd.Parameters.Add("@MESA", FirebirdSql.Data.FirebirdClient.FbDbType.Integer).Value = ID;
