@@ -18,21 +18,11 @@ namespace DevExpress.Xpf.Editors
 
     public class EditValueChangedEventArgs : RoutedEventArgs
     {
-        public EditValueChangedEventArgs(object oldValue, object newValue)
-        {
-            OldValue = oldValue;
-            NewValue = newValue;
-        }
-
-        public object OldValue { get; private set; }
-        public object NewValue { get; private set; }
     }
 
     /// <summary>Caja de texto; NullText se muestra como ayuda mientras está vacía.</summary>
     public class TextEdit : TextBox
     {
-        private string textoAnterior = "";
-
         public event EditValueChangedEventHandler EditValueChanged;
 
         public string NullText
@@ -50,9 +40,7 @@ namespace DevExpress.Xpf.Editors
         protected override void OnTextChanged(TextChangedEventArgs e)
         {
             base.OnTextChanged(e);
-            string anterior = textoAnterior;
-            textoAnterior = Text;
-            EditValueChanged?.Invoke(this, new EditValueChangedEventArgs(anterior, Text));
+            EditValueChanged?.Invoke(this, new EditValueChangedEventArgs());
         }
     }
 
@@ -63,7 +51,6 @@ namespace DevExpress.Xpf.Editors
         private bool fijando;
 
         public decimal MinValue { get; set; } = decimal.MinValue;
-        public decimal MaxValue { get; set; } = decimal.MaxValue;
         public bool IsFloatValue { get; set; } = true;
         public string Mask { get; set; }
         public bool MaskUseAsDisplayFormat { get; set; }
@@ -79,7 +66,7 @@ namespace DevExpress.Xpf.Editors
             get { return valor; }
             set
             {
-                valor = Math.Max(MinValue, Math.Min(MaxValue, IsFloatValue ? value : Math.Round(value)));
+                valor = Math.Max(MinValue, IsFloatValue ? value : Math.Round(value));
                 fijando = true;
                 Text = valor.ToString(CultureInfo.InvariantCulture);
                 fijando = false;
@@ -111,17 +98,10 @@ namespace DevExpress.Xpf.Editors
             set { SelectedDate = value == null || value == DBNull.Value ? (DateTime?)null : Convert.ToDateTime(value); }
         }
 
-        public DateTime DateTime
-        {
-            get { return SelectedDate ?? DateTime.MinValue; }
-            set { SelectedDate = value; }
-        }
-
         protected override void OnSelectedDateChanged(SelectionChangedEventArgs e)
         {
             base.OnSelectedDateChanged(e);
-            object anterior = e.RemovedItems.Count > 0 ? e.RemovedItems[0] : null;
-            EditValueChanged?.Invoke(this, new EditValueChangedEventArgs(anterior, SelectedDate));
+            EditValueChanged?.Invoke(this, new EditValueChangedEventArgs());
         }
     }
 
@@ -167,7 +147,7 @@ namespace DevExpress.Xpf.Editors
         protected override void OnSelectionChanged(SelectionChangedEventArgs e)
         {
             base.OnSelectionChanged(e);
-            EditValueChanged?.Invoke(this, new EditValueChangedEventArgs(null, EditValue));
+            EditValueChanged?.Invoke(this, new EditValueChangedEventArgs());
         }
     }
 
@@ -205,7 +185,7 @@ namespace DevExpress.Xpf.Editors
         protected override void OnSelectionChanged(SelectionChangedEventArgs e)
         {
             base.OnSelectionChanged(e);
-            EditValueChanged?.Invoke(this, new EditValueChangedEventArgs(null, EditValue));
+            EditValueChanged?.Invoke(this, new EditValueChangedEventArgs());
         }
     }
 

@@ -24,16 +24,12 @@ namespace DevExpress.Xpf.Grid
 
     public class SelectedItemChangedEventArgs : RoutedEventArgs
     {
-        public object OldItem { get; set; }
-        public object NewItem { get; set; }
     }
 
     public delegate void FocusedRowChangedEventHandler(object sender, FocusedRowChangedEventArgs e);
 
     public class FocusedRowChangedEventArgs : RoutedEventArgs
     {
-        public object OldRow { get; set; }
-        public object NewRow { get; set; }
     }
 
     /// <summary>Columna: un campo del origen de datos con su cabecera, ancho, plantilla y formato.</summary>
@@ -243,9 +239,9 @@ namespace DevExpress.Xpf.Grid
             foreach (GridColumn c in Columns) view.Tabla.Columns.Add(c.Crear());
         }
 
-        internal void AvisarSeleccion(object anterior, object nueva)
+        internal void AvisarSeleccion()
         {
-            SelectedItemChanged?.Invoke(this, new SelectedItemChangedEventArgs { OldItem = anterior, NewItem = nueva });
+            SelectedItemChanged?.Invoke(this, new SelectedItemChangedEventArgs());
         }
     }
 
@@ -272,9 +268,8 @@ namespace DevExpress.Xpf.Grid
             Tabla.AddHandler(MouseLeftButtonUpEvent, new MouseButtonEventHandler((s, e) => e.Handled = false), true);
             Tabla.SelectionChanged += (s, e) =>
             {
-                object anterior = e.RemovedItems.Count > 0 ? e.RemovedItems[0] : null;
-                FocusedRowChanged?.Invoke(this, new FocusedRowChangedEventArgs { OldRow = anterior, NewRow = Tabla.SelectedItem });
-                Grid?.AvisarSeleccion(anterior, Tabla.SelectedItem);
+                FocusedRowChanged?.Invoke(this, new FocusedRowChangedEventArgs());
+                Grid?.AvisarSeleccion();
             };
             pie = new TextBlock { Margin = new Thickness(4), FontWeight = FontWeights.Bold, Visibility = Visibility.Collapsed };
             var panel = new DockPanel();
@@ -354,7 +349,6 @@ namespace DevExpress.Xpf.Grid
     public class TableViewHitInfo
     {
         public bool InRowCell { get; internal set; }
-        public bool InRow { get; internal set; }
         public int RowHandle { get; internal set; } = -1;
         public GridColumn Column { get; internal set; }
     }
@@ -384,12 +378,11 @@ namespace DevExpress.Xpf.Grid
                 if (d is DataGridCell c && celda == null) celda = c;
                 if (d is DataGridRow fila)
                 {
-                    info.InRow = true;
                     info.RowHandle = Tabla.ItemContainerGenerator.IndexFromContainer(fila);
                     break;
                 }
             }
-            if (celda != null && info.InRow)
+            if (celda != null && info.RowHandle >= 0)
             {
                 info.InRowCell = true;
                 info.Column = Grid.Columns.FirstOrDefault(g => g.Columna == celda.Column);
@@ -417,10 +410,10 @@ namespace DevExpress.Xpf.Grid
             estilo.Setters.Add(new Setter(TreeViewItem.IsExpandedProperty, new Binding("IsExpanded") { Mode = BindingMode.TwoWay }));
             arbol = new TreeView { ItemsSource = Nodes, ItemTemplate = plantilla, ItemContainerStyle = estilo };
             arbol.SelectedItemChanged += (s, e) =>
-                SelectedItemChanged?.Invoke(this, new SelectedItemChangedEventArgs { OldItem = (e.OldValue as TreeListNode)?.Content, NewItem = SelectedItem });
+                SelectedItemChanged?.Invoke(this, new SelectedItemChangedEventArgs());
             arbol.MouseDoubleClick += (s, e) =>
             {
-                if (arbol.SelectedItem is TreeListNode n) NodeDoubleClick?.Invoke(this, new NodeDoubleClickEventArgs { Node = n });
+                if (arbol.SelectedItem is TreeListNode) NodeDoubleClick?.Invoke(this, new NodeDoubleClickEventArgs());
             };
             Content = arbol;
         }
@@ -511,6 +504,5 @@ namespace DevExpress.Xpf.Grid
 
     public class NodeDoubleClickEventArgs : RoutedEventArgs
     {
-        public TreeListNode Node { get; set; }
     }
 }

@@ -41,12 +41,9 @@ namespace DevExpress.Xpf.Scheduling
 
     public class AppointmentItem
     {
-        public object Id { get; internal set; }
         public DateTime Start { get; internal set; }
         public DateTime End { get; internal set; }
         public string Subject { get; internal set; }
-        public object ResourceId { get; internal set; }
-        public object SourceObject { get; internal set; }
     }
 
     public class CustomAppointmentBackgroundEventArgs : EventArgs
@@ -126,12 +123,9 @@ namespace DevExpress.Xpf.Scheduling
         {
             var cita = new AppointmentItem
             {
-                Id = fila[m.Id],
                 Start = Convert.ToDateTime(fila[m.Start]),
                 End = Convert.ToDateTime(fila[m.End]),
-                Subject = Convert.ToString(fila[m.Subject]),
-                ResourceId = m.ResourceId == null ? null : fila[m.ResourceId],
-                SourceObject = fila
+                Subject = Convert.ToString(fila[m.Subject])
             };
             var fondo = new CustomAppointmentBackgroundEventArgs { AppointmentItem = cita, SourceObject = fila, Background = Brushes.LightSteelBlue };
             CustomAppointmentBackground?.Invoke(this, fondo);
