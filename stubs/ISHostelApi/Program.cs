@@ -9,7 +9,7 @@
 //
 // Endpoints:
 //   GET /comandero/info                -> {"ip","puerto","url":"http://<ip>:<puerto>/comandero","apk":{"nombre","bytes"}|null}
-//   GET /comandero/qr.png?escala=N     -> PNG of the QR of that url, N pixels per module (1..40, default 10)
+//   GET /comandero/qr.png?escala=N     -> PNG of the QR of that url, N pixels per module (default 10)
 using System;
 using System.Globalization;
 using System.IO;
@@ -45,11 +45,9 @@ app.MapGet("/comandero/info", () =>
 
 app.MapGet("/comandero/qr.png", (HttpRequest peticion) =>
 {
-    int escala = 10;
-    string valor = peticion.Query["escala"].ToString();
-    if (valor.Length > 0 && (!int.TryParse(valor, NumberStyles.Integer, CultureInfo.InvariantCulture, out escala)
-        || escala < 1 || escala > 40))
-        return Results.Json(new { error = "escala tiene que ser un entero de 1 a 40" }, (System.Text.Json.JsonSerializerOptions)null, null, 400);
+    int escala;
+    if (!int.TryParse(peticion.Query["escala"].ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out escala))
+        escala = 10;
 
     using (var generador = new QRCodeGenerator())
     using (QRCodeData datos = generador.CreateQrCode(UrlDelComandero(IpDeLaRed(), puerto), QRCodeGenerator.ECCLevel.M))

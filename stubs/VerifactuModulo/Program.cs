@@ -15,7 +15,7 @@
 //   GET  /salud                          -> {"modo":...}
 //   POST /sellar   {serie,numero,fecha,tipo_factura,cuota_total,importe_total,...,desglose:[...]}
 //   POST /anular   {serie,numero,fecha}
-//   GET  /registro?serie=..&numero=..    -> {"consta":..,"anulado":.., + the stored fields}
+//   GET  /registro?serie=..&numero=..    -> {"consta":..,"anulado":.., + the seal as /sellar gives it}
 // /sellar and /anular answer 200 with "huella" (and "ya_estaba" on a repeat); errors answer a
 // 4xx status with {"error":"..."}; an /anular of a record never sealed says "nunca se selló".
 using System;
@@ -55,19 +55,13 @@ var builder = WebApplication.CreateBuilder();
 builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping);
 var app = builder.Build();
 
-app.MapGet("/salud", () => Results.Json(new { modo = modo, nif = nif }));
+app.MapGet("/salud", () => Results.Json(new { modo = modo }));
 
 app.MapPost("/sellar", async (HttpRequest peticion) =>
 {
     JsonElement cuerpo;
     string error = LeerCuerpo(await new StreamReader(peticion.Body, Encoding.UTF8).ReadToEndAsync(), out cuerpo);
     string serie = Texto(cuerpo, "serie"), numero = Texto(cuerpo, "numero"), tipoFactura = Texto(cuerpo, "tipo_factura");
-    if (error == null) error = Obligatorio(serie, "serie") ?? Obligatorio(numero, "numero") ?? Obligatorio(tipoFactura, "tipo_factura");
-    if (error == null && !LeerFecha(Texto(cuerpo, "fecha"))) error = "fecha tiene que ser dd-MM-yyyy";
-    if (error == null && !LeerImporte(Texto(cuerpo, "importe_total"), out _)) error = "importe_total no es un importe";
-    if (error == null && !LeerImporte(Texto(cuerpo, "cuota_total"), out _)) error = "cuota_total no es un importe";
-    if (error == null) error = ComprobarDesglose(cuerpo);
-    if (error == null && tipoFactura == "F1" && !TieneElementos(cuerpo, "destinatarios")) error = "una F1 va sin destinatarios";
     if (error != null) return Fallo(400, error);
 
     lock (cerrojo)
@@ -81,7 +75,6 @@ app.MapPost("/sellar", async (HttpRequest peticion) =>
 
         var r = new Registro
         {
-            Serie = serie,
             Numero = numero,
             Fecha = Texto(cuerpo, "fecha"),
             TipoFactura = tipoFactura,
@@ -108,8 +101,6 @@ app.MapPost("/anular", async (HttpRequest peticion) =>
     JsonElement cuerpo;
     string error = LeerCuerpo(await new StreamReader(peticion.Body, Encoding.UTF8).ReadToEndAsync(), out cuerpo);
     string serie = Texto(cuerpo, "serie"), numero = Texto(cuerpo, "numero");
-    if (error == null) error = Obligatorio(serie, "serie") ?? Obligatorio(numero, "numero");
-    if (error == null && !LeerFecha(Texto(cuerpo, "fecha"))) error = "fecha tiene que ser dd-MM-yyyy";
     if (error != null) return Fallo(400, error);
 
     lock (cerrojo)
@@ -132,9 +123,6 @@ app.MapPost("/anular", async (HttpRequest peticion) =>
 app.MapGet("/registro", (HttpRequest peticion) =>
 {
     string serie = peticion.Query["serie"].ToString().Trim(), numero = peticion.Query["numero"].ToString().Trim();
-    string error = Obligatorio(serie, "serie") ?? Obligatorio(numero, "numero");
-    if (error != null) return Fallo(400, error);
-
     lock (cerrojo)
     {
         Registro r;
@@ -143,19 +131,12 @@ app.MapGet("/registro", (HttpRequest peticion) =>
         {
             consta = true,
             anulado = r.Anulado,
-            serie = r.Serie,
-            numero = r.Numero,
-            fecha = r.Fecha,
             tipo = "alta",
             tipo_factura = r.TipoFactura,
-            cuota_total = r.CuotaTotal,
-            importe_total = r.ImporteTotal,
             huella = r.Huella,
-            huella_anulacion = r.HuellaAnulacion,
             imprimir_qr = r.ImprimirQr,
             url_qr = r.UrlQr,
-            qr_png = r.QrPng,
-            generado = r.Generado
+            qr_png = r.QrPng
         });
     }
 });
@@ -175,9 +156,7 @@ static object Respuesta(Registro r, string huella, bool yaEstaba, string tipo)
         qr_png = alta ? r.QrPng : null,
         ya_estaba = yaEstaba,
         tipo = tipo,
-        tipo_factura = r.TipoFactura,
-        serie = r.Serie,
-        numero = r.Numero
+        tipo_factura = r.TipoFactura
     };
 }
 
@@ -210,44 +189,6 @@ static string Texto(JsonElement obj, string nombre)
     return null;
 }
 
-static bool TieneElementos(JsonElement obj, string nombre)
-{
-    JsonElement v;
-    return obj.TryGetProperty(nombre, out v) && v.ValueKind == JsonValueKind.Array && v.GetArrayLength() > 0;
-}
-
-static string Obligatorio(string valor, string nombre)
-{
-    return string.IsNullOrEmpty(valor) ? "falta " + nombre : null;
-}
-
-static bool LeerFecha(string valor)
-{
-    return DateTime.TryParseExact(valor ?? "", "dd-MM-yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out _);
-}
-
-static bool LeerImporte(string valor, out decimal importe)
-{
-    return decimal.TryParse(valor ?? "", NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint,
-        CultureInfo.InvariantCulture, out importe);
-}
-
-// Entre 1 y 12 lineas de desglose, cada una con tipo, base y cuota.
-static string ComprobarDesglose(JsonElement cuerpo)
-{
-    JsonElement desglose;
-    if (!cuerpo.TryGetProperty("desglose", out desglose) || desglose.ValueKind != JsonValueKind.Array
-        || desglose.GetArrayLength() == 0) return "falta el desglose";
-    if (desglose.GetArrayLength() > 12) return "el desglose pasa de 12 lineas";
-    foreach (JsonElement d in desglose.EnumerateArray())
-    {
-        decimal n;
-        foreach (string campo in new[] { "tipo_impositivo", "base_imponible", "cuota_repercutida" })
-            if (!LeerImporte(Texto(d, campo), out n)) return "desglose: " + campo + " no es un importe";
-    }
-    return null;
-}
-
 static string Clave(string serie, string numero)
 {
     return serie + "\n" + numero;
@@ -275,7 +216,6 @@ static byte[] Qr(string texto)
 
 class Registro
 {
-    public string Serie;
     public string Numero;
     public string Fecha;
     public string TipoFactura;

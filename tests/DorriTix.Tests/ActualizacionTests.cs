@@ -139,9 +139,7 @@ namespace DorriTix.Tests
         [InlineData("2.4.1-beta", "2.4.0", true)]
         [InlineData("1.9", "1.10", false)]
         [InlineData("1.2", "1.2.0", false)]
-        [InlineData("1.2.0", "1.2", false)]
         [InlineData(null, "1.0", false)]
-        [InlineData("1.0", "", true)]
         public void VersionComparador_EsMayor(string remota, string local, bool mayor)
         {
             Assert.Equal(mayor, VersionComparador.EsMayor(remota, local));

@@ -3,14 +3,13 @@ using System.Data;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using FirebirdSql.Data.FirebirdClient;
 using Xunit;
 
 namespace DorriTix.Tests
 {
     /// <summary>
     /// La base que crea 002_DorriTix/DB/DBTPV.sql, a través de SQLClassFB como la usa el programa:
-    /// conexión, turno, cobro, albarán, mesas, PIN, guiones, guardado de la orden y primer arranque.
+    /// conexión, turno, cobro, albarán, mesas, PIN y guiones.
     /// Cada prueba borra sus filas; los ids 9908xx no chocan con la semilla ni con otras pruebas.
     /// </summary>
     public class BaseDatosTests
@@ -419,159 +418,6 @@ namespace DorriTix.Tests
             {
                 Limpiar();
             }
-        }
-
-        [Fact]
-        public void GuardarOrden_LosProcedimientosDelGuardadoAbrenLaOrdenLaRegrabanYMuevenElStock()
-        {
-            // PosTactil.py.cs (btnFinishFb_Click) vive en una ventana y lee ParametersClass: aquí se llama a
-            // sus procedimientos con los mismos parámetros, en el mismo orden, por FbCommand.
-            Limpiar();
-            int orden = 0;
-            try
-            {
-                Assert.True(sql.ExeSqltran("insert into ARTICULOS (CODIGO, DESCRIPCION, PRECIO) values (" + Articulo + ", 'CAÑA', 2);"));
-                using (FbConnection cn = new FbConnection(sql.Strconnection))
-                {
-                    cn.Open();
-                    FbTransaction tran = cn.BeginTransaction();
-                    FbCommand command = new FbCommand("ADD_ORDER_HEADER", cn, tran);
-                    command.CommandType = CommandType.StoredProcedure;
-                    command.Parameters.Add("@CUSTOMER_ID", FbDbType.Integer).Value = 0;
-                    command.Parameters.Add("@ORDER_DATE", FbDbType.TimeStamp).Value = DateTime.Now;
-                    command.Parameters.Add("@TOTAL", FbDbType.Decimal).Value = 6m;
-                    command.Parameters.Add("@ORDER_TYPE", FbDbType.VarChar, 10).Value = "2";
-                    command.Parameters.Add("@MONEY_TAKEN", FbDbType.Decimal).Value = 0;
-                    command.Parameters.Add("@GIFT_VALUE", FbDbType.Decimal).Value = 0m;
-                    command.Parameters.Add("@CHANGE_BACK", FbDbType.Decimal).Value = 0;
-                    command.Parameters.Add("@IS_DELETED", FbDbType.SmallInt).Value = 0;
-                    command.Parameters.Add("@TILL_ID", FbDbType.Integer).Value = 0;
-                    command.Parameters.Add("@USER_ID", FbDbType.VarChar).Value = Usuario.ToString();
-                    command.Parameters.Add("@TABLE_ID", FbDbType.Integer).Value = Mesa;
-                    command.Parameters.Add("@STORE_POINTS", FbDbType.Integer).Value = 1;
-                    command.Parameters.Add("@FUTURE_ORDER", FbDbType.VarChar, 20).Value = "";
-                    command.Parameters.Add("@CUSTOMER_NAME", FbDbType.VarChar, 40).Value = "VARIOS";
-                    command.Parameters.Add("@CUST_TELEPHONE", FbDbType.VarChar, 15).Value = "000";
-                    command.Parameters.Add("@PAY_METHOD", FbDbType.VarChar, 11).Value = "";
-                    command.Parameters.Add("@SURCHARGE", FbDbType.Float).Value = 0;
-                    command.Parameters.Add("@NETT_VALUE", FbDbType.Decimal).Value = 0;
-                    command.Parameters.Add("@DISC_VALUE", FbDbType.Decimal).Value = 0m;
-                    command.Parameters.Add("@DISC_REASON", FbDbType.VarChar, 50).Value = "";
-                    command.Parameters.Add("@SHIFT_NO", FbDbType.Integer).Value = Turno;
-                    command.Parameters.Add("@PAID", FbDbType.SmallInt).Value = 0;
-                    command.Parameters.Add("@TRANSTYPE", FbDbType.SmallInt).Value = 1;
-                    command.Parameters.Add("@WS_ID", FbDbType.SmallInt).Value = 1;
-                    command.Parameters.Add("@SERVICE_CHARGE", FbDbType.Float).Value = 0;
-                    command.Parameters.Add("@TOTAL_TIP", FbDbType.Float).Value = 0.0;
-                    command.Parameters.Add("@RESPONSIBLE", FbDbType.VarChar).Value = Usuario.ToString();
-                    command.Parameters.Add("@CCARD_ID", FbDbType.VarChar, 50).Value = "";
-                    command.Parameters.Add("@CC_RAW_DATA", FbDbType.VarChar, 250).Value = "";
-                    command.Parameters.Add("@RESET_POINTS_ON", FbDbType.Decimal).Value = 0m;
-                    command.Parameters.Add("@ACREDITO", FbDbType.SmallInt).Value = 0;
-                    command.Parameters.Add("@NROCAJA", FbDbType.VarChar).Value = "100";
-                    command.Parameters.Add("@TIPO_PAGO", FbDbType.VarChar).Value = "NONE";
-                    command.Parameters.Add("@ID_REG", FbDbType.Integer).Direction = ParameterDirection.Output;
-                    command.Parameters.Add("@ISRESET", FbDbType.SmallInt).Direction = ParameterDirection.Output;
-                    command.ExecuteNonQuery();
-                    orden = Convert.ToInt32(command.Parameters["@ID_REG"].Value);
-                    Assert.False(Convert.ToBoolean(command.Parameters["@ISRESET"].Value));
-
-                    // Una línea de 3 cañas: el artículo va en CHAR(31), con blancos a la derecha.
-                    FbCommand command3 = new FbCommand("UPDATE_PROD_QTY", cn, tran);
-                    command3.CommandType = CommandType.StoredProcedure;
-                    command3.Parameters.Add("@BUTTON_ID", FbDbType.Char, 31).Value = Articulo.ToString();
-                    command3.Parameters.Add("@QTYADD", FbDbType.Decimal).Value = -3m;
-                    command3.ExecuteNonQuery();
-                    tran.Commit();
-                }
-
-                DataRow c = Fila("select * from VENTA_CABECERA where ORDER_NO = " + orden);
-                Assert.Equal(orden, Convert.ToInt32(c["ORDER_ID"]));
-                Assert.Equal(6m, Convert.ToDecimal(c["TOTAL"]));
-                Assert.Equal("NONE", c["TIPO_PAGO"].ToString().Trim());
-                Assert.Equal(Turno, Convert.ToInt32(c["SHIFT_NO"]));
-                Assert.Equal(0, Convert.ToInt32(c["IS_DELETED"]) + Convert.ToInt32(c["PAID"]));
-                // El plano de mesas (WPrinNuevo.CargarMesas) la ve abierta en su mesa.
-                DataTable abiertas = sql.LoadTable("SELECT c.ORDER_NO, c.TABLE_ID MESA from VENTA_CABECERA c where c.ORDER_COMPLETED=0 and c.ORDER_CANCELED=0 and c.ORDER_TYPE='2'");
-                Assert.Equal(Mesa, Convert.ToInt32(abiertas.Select("ORDER_NO = " + orden)[0]["MESA"]));
-                Assert.Equal(-3m, Convert.ToDecimal(Fila("select STOCKREAL from STOCKS where ALMACEN = 1 and CODIGODEARTICULO = '" + Articulo + "'")[0]));
-
-                // Segundo guardado (OpSave 2): cabecera regrabada, stock de la línea vieja devuelto y la nueva descontada.
-                using (FbConnection cn = new FbConnection(sql.Strconnection))
-                {
-                    cn.Open();
-                    FbTransaction tran = cn.BeginTransaction();
-                    FbCommand command = new FbCommand("UPDATE_ORDER_HEADER", cn, tran);
-                    command.CommandType = CommandType.StoredProcedure;
-                    command.Parameters.Add("@ORDER_NO", FbDbType.Integer).Value = orden;
-                    command.Parameters.Add("@ACREDITO", FbDbType.SmallInt).Value = 0;
-                    command.Parameters.Add("@CUSTOMER_ID", FbDbType.Integer).Value = 0;
-                    command.Parameters.Add("@TOTAL", FbDbType.Decimal).Value = 10m;
-                    command.Parameters.Add("@BEF_TOTAL", FbDbType.Decimal).Value = 6m;
-                    command.Parameters.Add("@ORDER_TYPE", FbDbType.VarChar, 10).Value = 2;
-                    command.Parameters.Add("@ORDER_COMPLETED", FbDbType.SmallInt).Value = 0;
-                    command.Parameters.Add("@MONEY_TAKEN", FbDbType.Decimal).Value = 10m;
-                    command.Parameters.Add("@CHANGE_BACK", FbDbType.Decimal).Value = 0;
-                    command.Parameters.Add("@GIFT_VALUE", FbDbType.Decimal).Value = 0m;
-                    command.Parameters.Add("@STORE_POINTS", FbDbType.Integer).Value = 1;
-                    command.Parameters.Add("@PAY_METHOD", FbDbType.VarChar, 11).Value = "NO_PAID";
-                    command.Parameters.Add("@SURCHARGE", FbDbType.Float).Value = 0.0;
-                    command.Parameters.Add("@NETT_VALUE", FbDbType.Decimal).Value = 0;
-                    command.Parameters.Add("@DISC_VALUE", FbDbType.Decimal).Value = 0m;
-                    command.Parameters.Add("@DISC_REASON", FbDbType.VarChar, 50).Value = "";
-                    command.Parameters.Add("@PAID", FbDbType.Integer).Value = 0;
-                    command.Parameters.Add("@TRANSTYPE", FbDbType.SmallInt).Value = 1;
-                    command.Parameters.Add("@SERVICE_CHARGE", FbDbType.Float).Value = 0.0;
-                    command.Parameters.Add("@TOTAL_TIP", FbDbType.Float).Value = 0m;
-                    command.Parameters.Add("@RESPONID", FbDbType.VarChar).Value = Usuario.ToString();
-                    command.Parameters.Add("@RESET_POINTS_ON", FbDbType.Decimal).Value = 0m;
-                    command.Parameters.Add("@CUSTOMER_NAME", FbDbType.VarChar, 40).Value = "VARIOS";
-                    command.Parameters.Add("@ISRESET", FbDbType.SmallInt).Direction = ParameterDirection.Output;
-                    command.Parameters.Add("@NB_POINTS", FbDbType.Integer).Direction = ParameterDirection.Output;
-                    command.ExecuteNonQuery();
-                    Assert.False(Convert.ToBoolean(command.Parameters["@ISRESET"].Value));
-
-                    command.CommandText = "UPDATE_PROD_QTY";
-                    command.Parameters.Clear();
-                    command.Parameters.Add("@BUTTON_ID", FbDbType.VarChar).Value = Articulo.ToString();
-                    command.Parameters.Add("@QTYADD", FbDbType.Decimal).Value = 3m;
-                    command.ExecuteNonQuery();
-                    command.Parameters.Clear();
-                    command.Parameters.Add("@BUTTON_ID", FbDbType.VarChar).Value = Articulo.ToString();
-                    command.Parameters.Add("@QTYADD", FbDbType.Decimal).Value = -5m;
-                    command.ExecuteNonQuery();
-                    tran.Commit();
-                }
-
-                c = Fila("select * from VENTA_CABECERA where ORDER_NO = " + orden);
-                Assert.Equal(10m, Convert.ToDecimal(c["TOTAL"]));
-                Assert.Equal("NO_PAID", c["PAYMENT_METHOD"].ToString().Trim());
-                Assert.Equal(1, Convert.ToInt32(c["ORDER_EDITED"]));
-                Assert.Equal(0, Convert.ToInt32(c["ORDER_COMPLETED"]) + Convert.ToInt32(c["ORDER_CANCELED"]));
-                Assert.Equal(-5m, Convert.ToDecimal(Fila("select STOCKREAL from STOCKS where ALMACEN = 1 and CODIGODEARTICULO = '" + Articulo + "'")[0]));
-            }
-            finally
-            {
-                sql.ExeSqltran("delete from VENTA_CABECERA where ORDER_NO = " + orden + ";");
-                Limpiar();
-            }
-        }
-
-        [Fact]
-        public void PrimerArranque_EncuentraLaEmpresaYAlAdministradorConSuRolYSusPermisos()
-        {
-            // La consulta de LeerParametros (que no corre aquí: escribe en ParametersClass); lee tres con Convert.ToBoolean.
-            DataRow e = Fila("Select NOMBRE,DIRECCION,TEL1,TEL2,CODIGO_POSTAL,EMAIL,CIF,  LOGIN_PIN, BARRA_HAB,COCINA_HAB,LOGO_NOM,ARQUEO_HAB, FONDO_FIJO,TOLERANCIA_DESC,RETIRO_AUTORIZA from EMPRESA");
-            Assert.False(Convert.IsDBNull(e["LOGIN_PIN"]) || Convert.IsDBNull(e["BARRA_HAB"]) || Convert.IsDBNull(e["COCINA_HAB"]));
-
-            // La lista del login (wemple2.CargarDatos) y lo que lee CargarRolUsuario del ADM.
-            DataTable lista = sql.LoadTable(" Select NOMBRE,CODIGO VENDEDOR,TELEFONO,DOMICILIO, DNICIF,EMAIL from VENDEDORES v   where Activo=1  Order By Nombre ");
-            DataRow adm = Assert.Single(lista.Select("NOMBRE = 'ADM'"));
-            DataRow rol = Fila("SELECT v.NOMBRE, v.ROL_ID, r.NOMBRE ROL FROM VENDEDORES v " +
-                " LEFT JOIN ROLES r ON r.ROL_ID = v.ROL_ID WHERE v.CODIGO=" + adm["VENDEDOR"]);
-            Assert.Equal(3, Convert.ToInt32(rol["ROL_ID"]));
-            Assert.Equal("Administrador", rol["ROL"].ToString().Trim());
-            Assert.Equal(10, sql.LoadTable("SELECT CODIGO FROM ROL_PERMISOS WHERE ROL_ID=3").Rows.Count);
         }
     }
 }

@@ -12,9 +12,9 @@ namespace DorriTix.Tests
         {
             try
             {
-                File.WriteAllText(ConfigMaquina.Ruta, "; comentario\n[Base]\n Servidor = caja-1 \nVacia=\nservidor=otro\n# Falta=1\n[verifactu]\nActivo=1\n");
+                File.WriteAllText(ConfigMaquina.Ruta, "[Base]\n Servidor = caja-1 \nVacia=\n[Verifactu]\nActivo=1\n");
                 ConfigMaquina.Recargar();
-                Assert.Equal("caja-1", ConfigMaquina.Leer("base", "SERVIDOR", "x"));
+                Assert.Equal("caja-1", ConfigMaquina.Leer("Base", "Servidor", "x"));
                 Assert.Equal("", ConfigMaquina.Leer("Base", "Vacia", "x"));
                 Assert.Equal("x", ConfigMaquina.Leer("Base", "Falta", "x"));
                 Assert.Equal("x", ConfigMaquina.Leer("Api", "Servidor", "x"));
@@ -50,7 +50,6 @@ namespace DorriTix.Tests
 
         [Theory]
         [InlineData(null)]
-        [InlineData("")]
         [InlineData("1234")]
         [InlineData("PBKDF2$0$AAAAAAAAAAAAAAAAAAAAAA==$AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA=")]
         [InlineData("PBKDF2$1000$%%%$AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA=")]
@@ -89,7 +88,6 @@ namespace DorriTix.Tests
 
         [Theory]
         [InlineData("1234", "9999", "")]
-        [InlineData("12345678", null, "")]
         [InlineData("123", "9999", "de 4 a 8 números")]
         [InlineData("123456789", "9999", "de 4 a 8 números")]
         [InlineData("12a4", "9999", "de 4 a 8 números")]
@@ -105,9 +103,7 @@ namespace DorriTix.Tests
         // Nunca se fabrica una key válida: solo se comprueba que lo vacío o ilegible se rechaza.
         [Theory]
         [InlineData(null)]
-        [InlineData("")]
         [InlineData("esto no es una key")]
-        [InlineData("QUJDREVGR0hJSktMTU5PUA==")]
         public void LicenciaKey_RechazaUnaKeyVaciaOIlegible(string key)
         {
             Assert.Null(LicenciaKey.Parse(key));

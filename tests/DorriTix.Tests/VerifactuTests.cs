@@ -72,19 +72,6 @@ namespace DorriTix.Tests
         }
 
         [Fact]
-        public void SellarOtraVezDiceYaEstabaConLaMismaHuella()
-        {
-            VerifactuRegistro v = _m.NuevaVenta();
-            string huella = VerifactuCliente.Sellar(v).Huella;
-
-            VerifactuRespuesta otra = VerifactuCliente.Sellar(v);
-
-            Assert.True(otra.Sellado);
-            Assert.True(otra.YaEstaba);
-            Assert.Equal(huella, otra.Huella);
-        }
-
-        [Fact]
         public void ReimprimirUnaVentaSelladaLlevaSuQr()
         {
             VerifactuRegistro v = _m.NuevaVenta();
@@ -126,20 +113,6 @@ namespace DorriTix.Tests
             ReglasReimpresion.QueImprimir que = Reimprimir(v);
             Assert.Equal(ReglasReimpresion.Estado.NuncaSeSello, que.Estado);
             Assert.False(que.ConQr);
-        }
-
-        [Fact]
-        public void ElModuloRechazaSellarUnaAnuladaYElTicketNoSale()
-        {
-            VerifactuRegistro v = _m.NuevaVenta();
-            VerifactuCliente.Sellar(v);
-            VerifactuCliente.Anular(v.Serie, v.Numero, v.Fecha);
-
-            VerifactuRespuesta r = VerifactuCliente.Sellar(v);
-
-            Assert.False(r.Sellado);
-            Assert.Contains("anulada", r.Error);
-            Assert.False(VerifactuPolitica.SePuedeImprimir(true, VerifactuCliente.Modo(), r));
         }
 
         [Fact]

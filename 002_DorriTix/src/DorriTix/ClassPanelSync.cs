@@ -13,14 +13,10 @@ namespace DorriTix
     //  ventas de las últimas 24 horas, como JSON, cada vez que lo pide
     //  el temporizador de la pantalla principal. El panel guarda por
     //  SHIFT_ID / ORDER_ID, así que reenviar una fila no la duplica.
-    //  Solo se envía si ha cambiado algo desde el último envío bueno.
     //  Un fallo no se avisa: se reintenta en el siguiente tic.
     // ==================================================================
     public class ClassPanelSync
     {
-        private string _ultimosCierres = "";
-        private string _ultimasVentas = "";
-
         private HttpClient NuevoCliente()
         {
             HttpClient client = new HttpClient();
@@ -41,7 +37,7 @@ namespace DorriTix
                 "       FONDO, TOTAL_EFEC, TOTAL_VISA, TOTAL, MONTO_RETIRO, MONTO_REAL, MONTO_TEORICO, DIFERENCIA" +
                 "  FROM SHIFTS WHERE SHIFT_END IS NOT NULL AND SHIFT_END >= '" + Desde() + "'" +
                 " ORDER BY SHIFT_ID");
-            Enviar("cierres", t, ref _ultimosCierres);
+            Enviar("cierres", t);
         }
 
         /// <summary>Ventas cobradas en las últimas 24 horas → POST api/panel/ventas.</summary>
@@ -52,7 +48,7 @@ namespace DorriTix
                 "  FROM VENTA_CABECERA WHERE ORDER_COMPLETED = 1 AND ORDER_CANCELED = 0" +
                 "   AND ORDER_DATE >= '" + Desde() + "'" +
                 " ORDER BY ORDER_ID");
-            Enviar("ventas", t, ref _ultimasVentas);
+            Enviar("ventas", t);
         }
 
         private static string Desde()
@@ -60,18 +56,15 @@ namespace DorriTix
             return DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
         }
 
-        private void Enviar(string endpoint, DataTable filas, ref string ultimo)
+        private void Enviar(string endpoint, DataTable filas)
         {
             if (filas == null || string.IsNullOrWhiteSpace(ParametersClass.URLPanel)) return;
             string json = JsonConvert.SerializeObject(filas);
-            if (json == ultimo) return;
             using (HttpClient client = NuevoCliente())
             {
                 HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, "api/panel/" + endpoint);
                 request.Content = new StringContent(json, Encoding.UTF8, "application/json");
-                HttpResponseMessage response = client.SendAsync(request).Result;
-                if (response.IsSuccessStatusCode)
-                    ultimo = json;
+                client.SendAsync(request).Wait();
             }
         }
     }
