@@ -356,6 +356,14 @@ namespace DorriTix
                                             {
                                                 dr2["grupocombo"] = nrogrupo;
                                                 tblDetail.ImportRow(dr2);
+                                                DataRow drc = tblDetail.Rows[tblDetail.Rows.Count - 1];
+                                                drc["nroitem"] = tblDetail.Rows.Count;
+                                                drc["qtyenviada"] = 0;
+                                                drc["descenviada"] = "";
+                                                drc["esmenu"] = "NO";
+                                                drc["grupomenu"] = "";
+                                                drc["RecFrio"] = 0;
+                                                drc["envprep"] = "NO";
 
                                             }
                                             tblDetail.AcceptChanges();

@@ -247,7 +247,7 @@ namespace DorriTix
                                     tipoLinea = "CME";
                                     subtotal = Convert.ToDecimal(tblDetail.Rows[num]["Subtotal"]);
                                 }
-                                if ((tblDetail.Rows[num]["grupocombo"].ToString() == "0") && (tblDetail.Rows[num]["esmenu"].ToString() == "NO"))
+                                if (tblDetail.Rows[num]["esmenu"].ToString() == "NO")
                                 {
                                     tipoLinea = "GEN";
                                     subtotal = Convert.ToDecimal(tblDetail.Rows[num]["Subtotal"]);
@@ -475,7 +475,7 @@ namespace DorriTix
                         //Borra los anteriores
 
 
-                        DataTable d = sqlaccfb.LoadTable("Select od.*,pr.ES_COMBO from venta_detalle od INNER JOIN ARTICULOS pr ON pr.CODIGODEARTICULO=od.ITEM_ID where CAB_ID=" + ID + " AND COALESCE(od.ID_PAGO_PAR,0) = 0 order by NUMBEROFITEM ");
+                        DataTable d = sqlaccfb.LoadTable("Select od.*,pr.ES_COMBO from venta_detalle od LEFT JOIN ARTICULOS pr ON pr.CODIGODEARTICULO=od.ITEM_ID where CAB_ID=" + ID + " AND COALESCE(od.ID_PAGO_PAR,0) = 0 order by NUMBEROFITEM ");
                         FbCommand command2 = new FbCommand();
                         command2.Connection = myConnection;
                         command2.CommandType = CommandType.StoredProcedure;
@@ -534,7 +534,7 @@ namespace DorriTix
                                     tipoLinea = "CME";
                                     subtotal = Convert.ToDecimal(tblDetail.Rows[num]["Subtotal"]);
                                 }
-                                if ((tblDetail.Rows[num]["grupocombo"].ToString() == "0") && (tblDetail.Rows[num]["esmenu"].ToString() == "NO"))
+                                if (tblDetail.Rows[num]["esmenu"].ToString() == "NO")
                                 {
                                     tipoLinea = "GEN";
                                     subtotal = Convert.ToDecimal(tblDetail.Rows[num]["Subtotal"]);
