@@ -576,20 +576,31 @@ namespace DorriTix
 
                 Cursor = Cursors.Wait;
                 DataTable tblrep;
-                tblrep = sqlaccfb.LoadTable(" select Sum(h.TOTAL) tot,COUNT(*)NB, ORDER_TYPE, e.NOMBRE,e1.NOMBRE  ENDNAME,s.CAJA ,h.PAID from VENTA_CABECERA  h " +
+                tblrep = sqlaccfb.LoadTable(" select Sum(h.TOTAL) tot,COUNT(*)NB, TIPO_PAGO, e.NOMBRE,e1.NOMBRE  ENDNAME,s.CAJA ,h.PAID from VENTA_CABECERA  h " +
                 " inner JOIN SHIFTS s on s.SHIFT_ID=h.SHIFT_NO left join VENDEDORES e on e.VENDEDOR=s.STARTED_BY  left join VENDEDORES e1 on e1.VENDEDOR=s.ENDED_BY  " +
-                " WHERE ORDER_COMPLETED = 1 and ORDER_CANCELED=0 And PAID = 1 AND FAC_ALBARAN=0 AND " +
-                " s.SHIFT_ID=" + ParametersClass.NbShift + " GROUP BY h.ORDER_TYPE,e.NOMBRE,e1.NOMBRE, s.CAJA,h.PAID " +
+                " WHERE ORDER_COMPLETED = 1 and ORDER_CANCELED=0 And PAID = 1 AND FAC_ALBARAN=0 AND TIPO_PAGO in ('CASH','TARJETA') AND " +
+                " s.SHIFT_ID=" + ParametersClass.NbShift + " GROUP BY h.TIPO_PAGO,e.NOMBRE,e1.NOMBRE, s.CAJA,h.PAID " +
                 " union " +
-                " select Sum(h.TOTAL) tot,COUNT(*)NB, ORDER_TYPE, e.NOMBRE,e1.NOMBRE  ENDNAME,s.CAJA ,h.PAID from VENTA_CABECERA  h " +
+                " select Sum(h.TOTAL) tot,COUNT(*)NB, TIPO_PAGO, e.NOMBRE,e1.NOMBRE  ENDNAME,s.CAJA ,h.PAID from VENTA_CABECERA  h " +
                 " inner JOIN SHIFTS s on s.SHIFT_ID=h.SHIFT_NO left join VENDEDORES e on e.VENDEDOR=s.STARTED_BY  left join VENDEDORES e1 on e1.VENDEDOR=s.ENDED_BY  " +
                 " WHERE ORDER_COMPLETED = 1 and ORDER_CANCELED=0 And PAID = 0 AND FAC_ALBARAN=0 AND " +
-                " s.SHIFT_ID=" + ParametersClass.NbShift + " GROUP BY h.ORDER_TYPE,e.NOMBRE,e1.NOMBRE, s.CAJA,h.PAID ");
+                " s.SHIFT_ID=" + ParametersClass.NbShift + " GROUP BY h.TIPO_PAGO,e.NOMBRE,e1.NOMBRE, s.CAJA,h.PAID ");
 
                 if (tblrep.Rows.Count == 0)
                 {
                     return;
                 }
+                // Como en el cierre: lo cobrado en mixto y en cuentas divididas suma a su efectivo y a su tarjeta.
+                DataTable tblpartes = sqlaccfb.LoadTable("select Sum(h.TOTAL_CASH) totcash,Sum(h.TOTAL_CC) totcc from VENTA_CABECERA h " +
+                " WHERE ORDER_COMPLETED = 1 and ORDER_CANCELED = 0 And PAID = 1 AND FAC_ALBARAN = 0 AND TIPO_PAGO in ('MIXTO') AND h.SHIFT_NO = " + ParametersClass.NbShift +
+                " union all select Sum(p.MONTO_CASH) totcash, Sum(p.MONTO_CC) totcc from VENTA_CABECERA h inner join VENTA_PAGOS p on p.IDVENTA = h.ORDER_NO " +
+                " WHERE ORDER_COMPLETED = 1 AND h.PAID = 1 and ORDER_CANCELED = 0 AND h.TIPO_PAGO in ('PARCIAL') and h.SHIFT_NO = " + ParametersClass.NbShift);
+                foreach (DataRow parte in tblpartes.Rows)
+                    foreach (DataRow r in tblrep.Rows)
+                    {
+                        string col = r["TIPO_PAGO"].ToString() == "CASH" ? "TOTCASH" : r["TIPO_PAGO"].ToString() == "TARJETA" ? "TOTCC" : "";
+                        if (col != "" && !Convert.IsDBNull(parte[col])) r["TOT"] = (Convert.IsDBNull(r["TOT"]) ? 0 : Convert.ToDecimal(r["TOT"])) + Convert.ToDecimal(parte[col]);
+                    }
 
                 Report1.Load(AppDomain.CurrentDomain.BaseDirectory + @"\Reportes\RepCloseShift.frx");
                 Report1.SetParameterValue("Company", ParametersClass.Company);

@@ -343,14 +343,14 @@ namespace DorriTix
             decimal tot = 0;
             decimal A = 0;
 
-            string sql = "select Sum(h.TOTAL) tot,ORDER_TYPE, count(h.ORDER_ID) cant, e.NOMBRE,h.PAID from VENTA_CABECERA  h inner JOIN " +
+            string sql = "select Sum(case when h.TIPO_PAGO='MIXTO' then h.TOTAL_CASH else h.TOTAL end) tot,TIPO_PAGO, count(h.ORDER_ID) cant, e.NOMBRE,h.PAID from VENTA_CABECERA  h inner JOIN " +
             "SHIFTS s on s.SHIFT_ID=h.SHIFT_NO left join VENDEDORES e on e.VENDEDOR=s.STARTED_BY WHERE  " +
             "ORDER_COMPLETED=1 AND PAID=1 and ORDER_CANCELED=0 AND FAC_ALBARAN=0 AND  " +
-             "  h.SHIFT_NO=" + ParametersClass.NbShift.ToString() + " GROUP BY h.ORDER_TYPE,e.NOMBRE,h.PAID union " +
-            "select Sum(h.TOTAL) tot,ORDER_TYPE, count(h.ORDER_ID) cant, e.NOMBRE,h.PAID from VENTA_CABECERA  h inner JOIN " +
+             "  h.SHIFT_NO=" + ParametersClass.NbShift.ToString() + " GROUP BY h.TIPO_PAGO,e.NOMBRE,h.PAID union " +
+            "select Sum(case when h.TIPO_PAGO='MIXTO' then h.TOTAL_CASH else h.TOTAL end) tot,TIPO_PAGO, count(h.ORDER_ID) cant, e.NOMBRE,h.PAID from VENTA_CABECERA  h inner JOIN " +
             "SHIFTS s on s.SHIFT_ID=h.SHIFT_NO left join VENDEDORES e on e.VENDEDOR=s.STARTED_BY WHERE  " +
             "ORDER_COMPLETED=1 AND PAID=0 and ORDER_CANCELED=0 AND FAC_ALBARAN=0  AND  " +
-             "  h.SHIFT_NO=" + ParametersClass.NbShift.ToString() + " GROUP BY h.ORDER_TYPE,e.NOMBRE,h.PAID";
+             "  h.SHIFT_NO=" + ParametersClass.NbShift.ToString() + " GROUP BY h.TIPO_PAGO,e.NOMBRE,h.PAID";
 
             DataTable dt = fbobj.LoadTable(sql);
             DataTable dt2 = fbobj.LoadTable("SELECT Tipo,sum(monto*cantidad) monto   from  BILLETES_MONE " +
@@ -360,12 +360,17 @@ namespace DorriTix
             DataTable dt3 = fbobj.LoadTable("select sum(monto) Monto , Tipo from CAJA_TRANS  where ESTADO='A' and  turno = " + ParametersClass.NbShift + " GROUP by Tipo");
             foreach (DataRow dr in dt3.Rows)
                 if (Convert.ToInt16(dr["TIPO"]) == 1) tot -= Convert.ToDecimal(dr[0]); else if (Convert.ToInt16(dr["TIPO"]) == 2) tot += Convert.ToDecimal(dr[0]);
+            // Lo cobrado en efectivo de las cuentas divididas, como lo cuenta el cierre.
+            DataTable dt4 = fbobj.LoadTable("select Sum(p.MONTO_CASH) totCASH from VENTA_CABECERA h inner join VENTA_PAGOS p on p.IDVENTA = h.ORDER_NO " +
+                                            " where ORDER_COMPLETED = 1 AND h.PAID = 1 and ORDER_CANCELED = 0 AND h.TIPO_PAGO in ('PARCIAL') and h.SHIFT_NO = " + ParametersClass.NbShift);
+            if (dt4.Rows.Count != 0 && !Convert.IsDBNull(dt4.Rows[0][0])) tot += Convert.ToDecimal(dt4.Rows[0][0]);
 
             foreach (DataRow dr in dt.Rows)
             {
-                switch (dr[1].ToString()[0])
+                switch (dr[1].ToString())
                 {
-                    case '4': //efectivo
+                    case "CASH": //efectivo
+                    case "MIXTO": //su parte en efectivo
                         A += Convert.ToDecimal(dr[0]);
                         break;
                     default:

@@ -464,7 +464,7 @@ namespace DorriTix
                         wdisc.opqty = 1;
                         wdisc.ShowDialog();
                         int fila = grdDetail.SelectedIndex;
-                        if (fila >= 0)
+                        if (fila >= 0 && wdisc.Ok)
                         {
                             decimal qty = Convert.ToDecimal(tblDetail.Rows[fila]["Qty"]);
                             tblDetail.Rows[fila]["dispercent"] = wdisc.Amount;
@@ -501,7 +501,7 @@ namespace DorriTix
                         wqty.opqty = 3;
                         wqty.ShowDialog();
                         int fila1 = grdDetail.SelectedIndex;
-                        if (fila1 >= 0)
+                        if (fila1 >= 0 && wqty.Ok)
                         {
                             decimal qty = wqty.Amount;
                             tblDetail.Rows[fila1]["Qty"] = wqty.Amount;

@@ -242,13 +242,15 @@ namespace DorriTix
         {
             if (_detalleRow == null) return;
 
-            // Requiere turno abierto para abrir una mesa
-            if (!ParametersClass.ShiftOpened)
+            // Requiere turno abierto por este usuario para abrir una mesa (como WPrinNuevo.VerTurno)
+            DataTable tblTurno = cnnfb.LoadTable("Select SHIFT_ID, STARTED_BY from SHIFTS where SHIFT_END IS NULL");
+            if (tblTurno == null || tblTurno.Rows.Count == 0 || ParametersClass.UserID != tblTurno.Rows[0]["STARTED_BY"].ToString())
             {
                 MessageBox.Show("Debe abrir el turno para tomar órdenes.", "Reservas",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
+            ParametersClass.NbShift = Convert.ToInt32(tblTurno.Rows[0]["SHIFT_ID"]);
 
             // Selección visual de mesa
             WMesas wm = new WMesas { Owner = Window.GetWindow(this) };

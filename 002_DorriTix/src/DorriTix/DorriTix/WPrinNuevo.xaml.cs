@@ -1186,17 +1186,21 @@ namespace DorriTix
         private void btnRetiro_Click(object sender, RoutedEventArgs e)
         {
             if (!ExigirPermiso("CAJA_MOVIMIENTOS", "retirar dinero de la caja")) return;
+            if (!VerTurno()) return;
             AbrirCajon();
             WtranscajaNuevo dlg = new WtranscajaNuevo { Tipo = 1, op = 1 }; // 1=retiro
             dlg.ShowDialog();
+            ActualizarBotonTurno();
         }
 
         private void btnIngreso_Click(object sender, RoutedEventArgs e)
         {
             if (!ExigirPermiso("CAJA_MOVIMIENTOS", "hacer ingresos en la caja")) return;
+            if (!VerTurno()) return;
             AbrirCajon();
             WtranscajaNuevo dlg = new WtranscajaNuevo { Tipo = 2, op = 1 }; // 2=ingreso
             dlg.ShowDialog();
+            ActualizarBotonTurno();
         }
 
         /// <summary>True si el turno abierto lo abrió el usuario actual.</summary>

@@ -837,7 +837,7 @@ namespace DorriTix
                     DorriTix.Properties.Settings.Default.diasLic = 30;
                     DorriTix.Properties.Settings.Default.Save();
                     // Se reinicia la aplicación con la licencia ya instalada.
-                    System.Diagnostics.Process.Start(System.Windows.Application.ResourceAssembly.Location);
+                    System.Diagnostics.Process.Start(Process.GetCurrentProcess().MainModule.FileName);
                     System.Windows.Application.Current.Shutdown();
                 }
                 catch (Exception)
@@ -1037,6 +1037,11 @@ namespace DorriTix
 
         private void btnClose_Click(object sender, RoutedEventArgs e)
         {
+            if (op == 2)
+            {
+                Close();
+                return;
+            }
             // Aquí no hay nada que apagar todavía: salida directa.
             SalidaLog.Terminar("boton Salir del login");
         }

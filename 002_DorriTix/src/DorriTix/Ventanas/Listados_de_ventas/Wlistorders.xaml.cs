@@ -124,8 +124,8 @@ namespace DorriTix
                 }
 
                 if (rball.IsChecked.Value) { SQLF = " and ORDER_CANCELED=0 "; }
-                if (rbcash.IsChecked.Value) { SQLF = " and OH.ORDER_TYPE='4' and ORDER_COMPLETED=1 AND ORDER_CANCELED=0 "; }
-                if (rbtab.IsChecked.Value) { SQLF = " and OH.ORDER_TYPE='1' and ORDER_COMPLETED=1 AND ORDER_CANCELED=0 "; }
+                if (rbcash.IsChecked.Value) { SQLF = " and OH.TIPO_PAGO in ('CASH','MIXTO') and ORDER_COMPLETED=1 AND ORDER_CANCELED=0 "; }
+                if (rbtab.IsChecked.Value) { SQLF = " and OH.TIPO_PAGO in ('TARJETA','MIXTO') and ORDER_COMPLETED=1 AND ORDER_CANCELED=0 "; }
                 if (rbalbaran.IsChecked.Value) { SQLF = " and OH.ORDER_TYPE='5' and ORDER_COMPLETED=1 AND ORDER_CANCELED=0 and PAID=0 "; }
                 if (rbtabiertas.IsChecked.Value) { SQLF = " and OH.ORDER_COMPLETED = 0  AND ORDER_CANCELED = 0 "; sinCerrar = true; }
                 // Canceladas: solo las que están anuladas.

@@ -560,7 +560,7 @@ namespace DorriTix
 
 			System.Windows.MessageBox.Show("Licencia activada correctamente. La aplicación se reiniciará.",
 				"Licencia activada", MessageBoxButton.OK, MessageBoxImage.Information);
-			Process.Start(System.Windows.Application.ResourceAssembly.Location);
+			Process.Start(Process.GetCurrentProcess().MainModule.FileName);
 			System.Windows.Application.Current.Shutdown();
 		}
 	}
