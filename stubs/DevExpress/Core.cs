@@ -22,7 +22,7 @@ namespace DevExpress.Utils
 
 namespace DevExpress.Data
 {
-    public enum SummaryItemType { Sum, Min, Max, Count, Average, Custom, None }
+    public enum SummaryItemType { Sum, Count }
 
     public enum UnboundColumnType { Bound, Integer, Decimal, DateTime, String, Boolean, Object }
 }

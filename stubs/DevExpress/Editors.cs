@@ -23,24 +23,10 @@ namespace DevExpress.Xpf.Editors
     /// <summary>Caja de texto; NullText se muestra como ayuda mientras está vacía.</summary>
     public class TextEdit : TextBox
     {
-        public event EditValueChangedEventHandler EditValueChanged;
-
         public string NullText
         {
             get { return ToolTip as string; }
             set { ToolTip = value; }
-        }
-
-        public object EditValue
-        {
-            get { return Text; }
-            set { Text = Convert.ToString(value, CultureInfo.InvariantCulture); }
-        }
-
-        protected override void OnTextChanged(TextChangedEventArgs e)
-        {
-            base.OnTextChanged(e);
-            EditValueChanged?.Invoke(this, new EditValueChangedEventArgs());
         }
     }
 
@@ -110,16 +96,21 @@ namespace DevExpress.Xpf.Editors
     {
         public event EditValueChangedEventHandler EditValueChanged;
 
+        public ComboBoxEdit()
+        {
+            IsEditable = true;
+        }
+
         public string DisplayMember
         {
             get { return DisplayMemberPath; }
-            set { DisplayMemberPath = value; }
+            set { DisplayMemberPath = Columna(value); }
         }
 
         public string ValueMember
         {
             get { return SelectedValuePath; }
-            set { SelectedValuePath = value; }
+            set { SelectedValuePath = Columna(value); }
         }
 
         public bool IsTextEditable
@@ -148,6 +139,20 @@ namespace DevExpress.Xpf.Editors
         {
             base.OnSelectionChanged(e);
             EditValueChanged?.Invoke(this, new EditValueChangedEventArgs());
+        }
+
+        protected override void OnItemsSourceChanged(IEnumerable oldValue, IEnumerable newValue)
+        {
+            base.OnItemsSourceChanged(oldValue, newValue);
+            DisplayMember = DisplayMemberPath;
+            ValueMember = SelectedValuePath;
+        }
+
+        // Como en DevExpress, DisplayMember y ValueMember nombran la columna sin distinguir mayúsculas.
+        private string Columna(string nombre)
+        {
+            DataColumnCollection columnas = (ItemsSource as DataView)?.Table?.Columns;
+            return !string.IsNullOrEmpty(nombre) && columnas != null && columnas.Contains(nombre) ? columnas[nombre].ColumnName : nombre;
         }
     }
 

@@ -118,12 +118,8 @@ namespace DevExpress.Xpf.Grid
             {
                 case SummaryItemType.Count: r = filas.Count(); break;
                 case SummaryItemType.Sum: r = valores.Sum(v => Convert.ToDecimal(v)); break;
-                case SummaryItemType.Min: r = valores.Count == 0 ? null : (object)valores.Min(v => Convert.ToDecimal(v)); break;
-                case SummaryItemType.Max: r = valores.Count == 0 ? null : (object)valores.Max(v => Convert.ToDecimal(v)); break;
-                case SummaryItemType.Average: r = valores.Count == 0 ? null : (object)valores.Average(v => Convert.ToDecimal(v)); break;
                 default: return "";
             }
-            if (r == null) return "";
             string fmt = string.IsNullOrEmpty(DisplayFormat) ? "{0}" : DisplayFormat.Contains("{0") ? DisplayFormat : "{0:" + DisplayFormat + "}";
             return (ShowInColumn ?? FieldName) + ": " + string.Format(fmt, r);
         }

@@ -11,6 +11,7 @@ namespace DorriTix
     ///   [Api]        Puerto
     ///   [Verifactu]  Activo, Servidor, Puerto, Desde
     ///   [SaludBD]    CarpetaFirebird, CarpetaBackups, SubidaNube
+    ///   [Central]    Servidor, Puerto, Base, Usuario, Clave (MySQL central)
     ///
     /// Secciones y claves sin distinguir mayúsculas; líneas que empiezan por ';' o '#' son comentarios.
     /// También se compila en PRNServicio: no usa nada de WPF ni de ParametersClass.

@@ -149,11 +149,11 @@ namespace DorriTix
         public static string StrFormatDate2 = "MM-dd-yyyy";
 
 
-        public static string ServerCentral = "203.0.113.20";
-        public static string BDCentral = "bd_central";
-        public static string Usucentral = "admin";
-        public static string PassCentral = "<CENTRAL_PASSWORD>";
-        public static int puerto = 10271;
+        public static string ServerCentral = ConfigMaquina.Leer("Central", "Servidor", "203.0.113.20");
+        public static string BDCentral = ConfigMaquina.Leer("Central", "Base", "bd_central");
+        public static string Usucentral = ConfigMaquina.Leer("Central", "Usuario", "admin");
+        public static string PassCentral = ConfigMaquina.Leer("Central", "Clave", "<CENTRAL_PASSWORD>");
+        public static string puerto = ConfigMaquina.Leer("Central", "Puerto", "10271");
 
        
         public static string StrFormatDateMy = "yyyy/MM/dd HH:mm:ss";
