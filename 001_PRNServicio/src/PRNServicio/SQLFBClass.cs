@@ -145,7 +145,7 @@ namespace PRNServicio
         public void ExeSql(string sql, FbConnection SqlConn, FbTransaction tran)
         {
             var Command = new FbCommand(sql, SqlConn, tran);
-            try { Command.ExecuteNonQuery(); } catch (Exception) { }
+            try { Command.ExecuteNonQuery(); } catch (Exception E) { ParamClass.StrMensaje = E.Message; throw; }
         }
 
         public bool ExeSql(string sql)
