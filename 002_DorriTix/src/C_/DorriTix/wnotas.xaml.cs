@@ -141,7 +141,7 @@ namespace DorriTix
             DialogEventArgs info = new DialogEventArgs();
             string[] tag = btn.Tag.ToString().Split(new char[] { ',' });
 
-            StackPanel sp = (StackPanel)btn.Content;
+            Panel sp = (Panel)btn.Content;
             TextBlock tb = (TextBlock)sp.Children[0];
             if (Convert.ToInt32(tb.Text) == 1) return;
             string qtd = (Convert.ToInt32(tb.Text) + 1).ToString();
@@ -153,13 +153,10 @@ namespace DorriTix
         {
             int col = 0;
             int row = 0;
-            posiback = (posiback / 28 - 1) * 28;
+            posiback = ((posibtn - 1) / 28 - 1) * 28;
             if (posiback < 0) return;
 
-            if (posiback != 0)
-            {
-                grdbuttons.Children.Clear();
-            }
+            grdbuttons.Children.Clear();
 
             int i = posiback;
             for (; i <= tbl.Rows.Count - 1; i++)
@@ -184,6 +181,11 @@ namespace DorriTix
                 tb.Foreground = Brushes.Black;
                 tb.Text = tbl.Rows[i]["LABEL_VALUE"].ToString();
                 tb.TextAlignment = TextAlignment.Left;
+                TextBlock tbc = new TextBlock();
+                tbc.Text = "0";
+                DockPanel.SetDock(tbc, Dock.Top);
+                dp.Children.Add(tbc);
+                dp.Children.Add(img);
                 dp.Children.Add(tb);
 
                 btn.Margin = new Thickness(2);
