@@ -317,6 +317,7 @@ namespace DorriTix
                 DiscAmount += Convert.ToDouble(tblDetail.Rows[i]["disc"]);
             }
             taxAmount -= taxAmount * (double)DiscLoyalty / 100;
+            decimal discLoyalty = DiscLoyalty;
 
             if (ordertype == 1)
             {
@@ -324,12 +325,12 @@ namespace DorriTix
             }
             if (Subtotal1 < 20)//  20Es el monto minimo de consumo mínimo para fidelizació
             {
-                DiscLoyalty = 0;
+                discLoyalty = 0;
             }
 
             lblsubt.Text = Math.Round(SubtotalBruto, 2).ToString("#,#0.00");
 
-            double partDisc = (double)((DiscLoyalty) / 100) * Subtotal1;
+            double partDisc = (double)((discLoyalty) / 100) * Subtotal1;
             lbldesc.Text = (Math.Round(partDisc + DiscAmount, 2)).ToString("#,#0.00");
 
             double Total1 = Subtotal1 + DiscAmount - DiscAmount - partDisc;
