@@ -306,21 +306,29 @@ namespace DorriTix
                               MontoValor.ToString(CultureInfo.InvariantCulture) + ",'" + autoriza.Replace("'", "''") + "');";
                         if (!fbobj.ExeSql(sql)) throw new Exception("No se pudo registrar el movimiento de caja.");
 
-                        dt = fbobj.LoadTable("Select max(ID) from CAJA_TRANS ");
-                        id = (int)dt.Rows[0][0];
+                        try
+                        {
+                            dt = fbobj.LoadTable("Select max(ID) from CAJA_TRANS ");
+                            id = (int)dt.Rows[0][0];
 
-                        dt = fbobj.LoadTable("Select t.*,v.nombre from CAJA_TRANS  t inner join vendedores v on v.vendedor=t.respon " +
-                                              " where t.id=" + id.ToString());
+                            dt = fbobj.LoadTable("Select t.*,v.nombre from CAJA_TRANS  t inner join vendedores v on v.vendedor=t.respon " +
+                                                  " where t.id=" + id.ToString());
 
-                        Report1.Load(AppDomain.CurrentDomain.BaseDirectory + "\\Reportes\\reptransCaja.frx");
-                        Report1.SetParameterValue("Company", ParametersClass.Company);
-                        Report1.SetParameterValue("CompanyAddress", ParametersClass.Address);
-                        Report1.SetParameterValue("Tipo", tipoS);
-                        Report1.SetParameterValue("Phones", ParametersClass.CmpyPhone1 + " " + ParametersClass.CmpyPhone2);
-                        Report1.RegisterData(dt, "Table");
-                        Report1.PrintSettings.Printer = ParametersClass.prnReceipt;
-                        Report1.PrintSettings.ShowDialog = false;
-                        Report1.Print();
+                            Report1.Load(AppDomain.CurrentDomain.BaseDirectory + "\\Reportes\\reptransCaja.frx");
+                            Report1.SetParameterValue("Company", ParametersClass.Company);
+                            Report1.SetParameterValue("CompanyAddress", ParametersClass.Address);
+                            Report1.SetParameterValue("Tipo", tipoS);
+                            Report1.SetParameterValue("Phones", ParametersClass.CmpyPhone1 + " " + ParametersClass.CmpyPhone2);
+                            Report1.RegisterData(dt, "Table");
+                            Report1.PrintSettings.Printer = ParametersClass.prnReceipt;
+                            Report1.PrintSettings.ShowDialog = false;
+                            Report1.Print();
+                        }
+                        catch (Exception errPrn)
+                        {
+                            WdialogmessageNuevo.Aviso("El movimiento quedó registrado, pero no se pudo imprimir el comprobante: " + errPrn.Message,
+                                                      "Comprobante no impreso", TipoMensaje.Advertencia, this, "Entendido", false);
+                        }
                         Close();
                         break;
                     case 2:
