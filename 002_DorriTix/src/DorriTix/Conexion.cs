@@ -126,7 +126,7 @@ namespace DorriTix
                 size = rdr.GetUInt32(rdr.GetOrdinal("Size"));
                 imgBytes = new byte[size];
                 rdr.GetBytes(rdr.GetOrdinal("Actualizador"), 0, imgBytes, 0, (int)size);
-                fs = new FileStream(FileName, FileMode.OpenOrCreate, FileAccess.Write);
+                fs = new FileStream(FileName, FileMode.Create, FileAccess.Write);
                 fs.Write(imgBytes, 0, (int)size);
                 fs.Close();
                 rdr.Close();
@@ -140,6 +140,19 @@ namespace DorriTix
                 winfo1.lblmessage.Text = "Error " + Ex.Number.ToString() + " Descripcion:" + Ex.Message;
                 winfo1.ShowDialog();
                 return false;
+            }
+            catch (Exception Ex)
+            {
+                Wdialogmessage winfo1 = new Wdialogmessage();
+                winfo1.btncancel.Visibility = Visibility.Collapsed;
+                winfo1.lblok.Text = "OK";
+                winfo1.lblmessage.Text = "Error Descripcion:" + Ex.Message;
+                winfo1.ShowDialog();
+                return false;
+            }
+            finally
+            {
+                con.Close();
             }
             return true;
         }
@@ -234,7 +247,7 @@ namespace DorriTix
                             tblpedido.Rows[0]["ORDER_CANCELED"].ToString() + "," +
                             tblpedido.Rows[0]["USER_ID"].ToString() + "," +
                             tblpedido.Rows[0]["PAID"].ToString() + ",'" +
-                            tblpedido.Rows[0]["ORDER_FINISH_TIME"].ToString() + "','" +
+                            (Convert.IsDBNull(tblpedido.Rows[0]["ORDER_FINISH_TIME"]) ? "" : Convert.ToDateTime(tblpedido.Rows[0]["ORDER_FINISH_TIME"]).ToString("yyyy/MM/dd HH:mm:ss:ffff")) + "','" +
                             EscapeText(tblpedido.Rows[0]["CANCELED_REASON"].ToString()) + "','" +
                             EscapeText(tblpedido.Rows[0]["CUSTOMER_NAME"].ToString().Trim()) + "'," +
                             tblpedido.Rows[0]["ORDER_EDITED"].ToString() + ",'" +
@@ -301,7 +314,7 @@ namespace DorriTix
                                 sql = sql + " UPDATE Stocks  set StockReal=StockReal-" + tblpedido.Rows[i]["QTY"].ToString() +
                                 " where RTRIM(CodigoDeArticulo)='" + tblpedido.Rows[i]["ITEM_ID"].ToString().Trim() + "' and Almacen=" + ParametersClass.WorkSTID.ToString() + "; ";
                         }
-                        ExeSql(sql);
+                        if (!ExeSql(sql)) throw new Exception("Error al sincronizar con la central");
                         break;
                     case 2://///////cancelacion de Ventas/////////
                         sql = " delete from  VENTA_CABECERA where ORDER_NO=" + nrodoc.Trim() + "; ";
@@ -329,7 +342,7 @@ namespace DorriTix
                           tblpedido.Rows[0]["ORDER_CANCELED"].ToString() + "," +
                           tblpedido.Rows[0]["USER_ID"].ToString() + "," +
                           tblpedido.Rows[0]["PAID"].ToString() + ",'" +
-                          tblpedido.Rows[0]["ORDER_FINISH_TIME"].ToString() + "','" +
+                          (Convert.IsDBNull(tblpedido.Rows[0]["ORDER_FINISH_TIME"]) ? "" : Convert.ToDateTime(tblpedido.Rows[0]["ORDER_FINISH_TIME"]).ToString("yyyy/MM/dd HH:mm:ss:ffff")) + "','" +
                           EscapeText(tblpedido.Rows[0]["CANCELED_REASON"].ToString()) + "','" +
                           EscapeText(tblpedido.Rows[0]["CUSTOMER_NAME"].ToString().Trim()) + "'," +
                           tblpedido.Rows[0]["ORDER_EDITED"].ToString() + ",'" +
@@ -418,7 +431,7 @@ namespace DorriTix
                                 sql = sql + " UPDATE Stocks  set StockReal=StockReal-" + tblpedido.Rows[i]["QTY"].ToString() +
                                 " where RTRIM(CodigoDeArticulo)='" + tblpedido.Rows[i]["ITEM_ID"].ToString().Trim() + "' and Almacen=" + ParametersClass.WorkSTID.ToString() + "; ";
                         }
-                        ExeSql(sql);
+                        if (!ExeSql(sql)) throw new Exception("Error al sincronizar con la central");
                         break;
                     case 3:
                         sql = " Update  VENTA_CABECERA set ORDER_COMPLETED=1,ORDER_CANCELED=1 where ORDER_NO=" + nrodoc.Trim() + "; ";
@@ -439,15 +452,16 @@ namespace DorriTix
                                     " where RTRIM(CodigoDeArticulo)='" + prodcombo[1].Trim() + "' and Almacen=" + ParametersClass.WorkSTID.ToString() + "; ";
                                 }
                             }
+                            else
                             sql = sql + " UPDATE Stocks  set StockReal=StockReal+" + tblpedido.Rows[i]["QTY"].ToString() +
                                 " where RTRIM(CodigoDeArticulo)='" + tblpedido.Rows[i]["ITEM_ID"].ToString().Trim() + "' and Almacen=" + ParametersClass.WorkSTID.ToString() + "; ";
                         }
-                        ExeSql(sql);
+                        if (!ExeSql(sql)) throw new Exception("Error al sincronizar con la central");
                         break;
                     case 4:
                         tblpedido = sqlaccfb.LoadTable("Select *  from  VENTA_CABECERA where ORDER_NO=" + nrodoc.Trim());
                         sql = " Update VENTA_CABECERA set ORDER_COMPLETED=1,ORDER_FINISH_TIME='" + Convert.ToDateTime(tblpedido.Rows[0]["ORDER_FINISH_TIME"]).ToString("yyyy/MM/dd HH:mm:ss:ffff") + "',PAID=1  Where ORDER_NO=" + nrodoc.Trim() + "; ";
-                        ExeSql(sql);
+                        if (!ExeSql(sql)) throw new Exception("Error al sincronizar con la central");
                         break;
                     case 5:  //Actualizacion de venta para asociar cliente se pasa runt_no y el Order_no
                         tblpedido = sqlaccfb.LoadTable("Select *  from  VENTA_CABECERA where ORDER_NO=" + nrodoc.Trim());
@@ -457,12 +471,12 @@ namespace DorriTix
                             "CUSTOMER_NAME='" + EscapeText(tblpedido.Rows[0]["CUSTOMER_NAME"].ToString()) + "'," +
                             "COD_ALBARAN=" + tblpedido.Rows[0]["COD_ALBARAN"].ToString() +
                             " where ORDER_NO=" + nrodoc + "; ";
-                        ExeSql(sql);
+                        if (!ExeSql(sql)) throw new Exception("Error al sincronizar con la central");
                         break;
                     case 6:  //Actualizacion de venta para cambiar el tipo se pasa runt_no y el Order_no
                         tblpedido = sqlaccfb.LoadTable("Select *  from  VENTA_CABECERA where ORDER_NO=" + nrodoc.Trim());
                         sql = " UPDATE VENTA_CABECERA  SET ORDER_TYPE ='" + tblpedido.Rows[0]["ORDER_TYPE"].ToString().Trim() + "' where ORDER_NO=" + nrodoc + "; ";
-                        ExeSql(sql);
+                        if (!ExeSql(sql)) throw new Exception("Error al sincronizar con la central");
                         break;
                 }
 
