@@ -269,6 +269,8 @@ namespace DorriTix
             txtemail.Text = "";
             txtclave.Password = "";
             txtclave.IsEnabled = true;
+            cmbrol.SelectedValue = 1;
+            cmbrol.IsEnabled = true;
             op = 1;
         }
 
