@@ -224,18 +224,20 @@ namespace DorriTix
 
             if (sBuffer.Length < 7) return;
             string PesoBalanza = sBuffer.Substring(0, 7);
-            PesoBalanza = PesoBalanza.Replace(".", ",");
+            PesoBalanza = PesoBalanza.Replace(",", ".");
             decimal valor;
-            if (decimal.TryParse(PesoBalanza, out valor) && filaPeso >= 0)
+            if (decimal.TryParse(PesoBalanza, NumberStyles.Number, CultureInfo.InvariantCulture, out valor) && filaPeso >= 0)
             {
-                valor = Convert.ToDecimal(PesoBalanza);
+                valor = Convert.ToDecimal(PesoBalanza, CultureInfo.InvariantCulture);
                 if (valor == pesoanterior) return;
-                tblDetail.Rows[filaPeso]["Qty"] = valor;
-                tblDetail.Rows[filaPeso]["Subtotal"] = Math.Round(valor * Convert.ToDecimal(tblDetail.Rows[filaPeso]["PrecioU"]), 2);
-                tblDetail.AcceptChanges();
+                Application.Current.Dispatcher.Invoke(new Action(() =>
+                {
+                    tblDetail.Rows[filaPeso]["Qty"] = valor;
+                    tblDetail.Rows[filaPeso]["Subtotal"] = Math.Round(valor * Convert.ToDecimal(tblDetail.Rows[filaPeso]["PrecioU"]), 2);
+                    tblDetail.AcceptChanges();
+                    CalTotal();
+                }));
                 pesoanterior = valor;
-
-                Application.Current.Dispatcher.Invoke(new Action(() => { CalTotal(); }));
                 swPesoLeido = true;
 
             }
@@ -509,7 +511,8 @@ namespace DorriTix
                   "  from PROMOCIONES p  " +
                   "  inner join OFERTASB o on o.codoferta = p.codigopromocion  " +
                   "  where p.codigodeArticulo = '" + EscaparSql(cod) + "' and " +
-                  "  '" + DateTime.Now.ToString("MM-dd-yyyy") + "' <= p.fechafin ";
+                  "  '" + DateTime.Now.ToString("MM-dd-yyyy") + "' <= p.fechafin and " +
+                  "  p.fechainicio <= '" + DateTime.Now.ToString("MM-dd-yyyy") + "' ";
             tbl = sqlaccfb.LoadTable(sql);
             if (tbl == null)
             {
