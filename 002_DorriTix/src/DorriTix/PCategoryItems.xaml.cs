@@ -122,7 +122,7 @@ namespace DorriTix
             Button button = (Button)sender;
             DialogEventArgs dialogEventArgs = new DialogEventArgs();
             string[] array = button.Tag.ToString().Split(',');
-            if (Convert.ToInt16(idcate) > 0)
+            if (!long.TryParse(idcate, out long codecate) || codecate > 0)
             {
                 string sqlqry = "SELECT PM.DESCRIPCION LABEL_VALUE,PO.DESCRIPCION DESOP, PO.PRECIO, PM.CODIGO BUTTON_ID,PO.CODIGO FROM ARTICULOS PM  INNER JOIN ARTICULO_OPCION PO ON PM.CODIGO = PO.CODIGO_ART  WHERE PM.CODIGO=" + array[0];
                 DataTable dataTable = sqlaccfb.LoadTable(sqlqry);
@@ -235,13 +235,10 @@ namespace DorriTix
         {
             int val = 0;
             int num = 0;
-            posiback = (posiback / 28 - 1) * 28;
+            posiback = ((posibtn - 1) / 28 - 1) * 28;
             if (posiback < 0)
                 return;
-            if (posiback != 0)
-            {
-                grdbuttons.Children.Clear();
-            }
+            grdbuttons.Children.Clear();
 
             int i = posiback;
             for (; i <= tbl.Rows.Count - 1; i++)
@@ -270,6 +267,7 @@ namespace DorriTix
                 textBlock.Foreground = Brushes.Black;
                 textBlock.Text = tbl.Rows[i]["LABEL_VALUE"].ToString();
                 textBlock.TextAlignment = TextAlignment.Left;
+                dockPanel.Children.Add(image);
                 dockPanel.Children.Add(textBlock);
                 button.Margin = new Thickness(2.0);
                 button.Style = Resources["ItemButton"] as Style;
