@@ -377,6 +377,9 @@ namespace DorriTix
             btncargar.IsEnabled = true;
             op = 1;
             gridSubOpciones.ItemsSource = null;
+            imgprod.Source = null;
+            nomimagen = string.Empty;
+            lstextras.SelectedItems.Clear();
      
         }
 
@@ -561,7 +564,7 @@ namespace DorriTix
 
         private void lstextras_EditValueChanged(object sender, EditValueChangedEventArgs e)
         {
-            if (swcarga)
+            if (swcarga || op == 1)
                 return;
             btnedit_Click(sender, e);
         }
