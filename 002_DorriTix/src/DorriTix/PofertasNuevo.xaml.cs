@@ -110,6 +110,7 @@ namespace DorriTix
 
                     case 10: // OFERTAS
                         qryCategory = "Select DISTINCT a.CODIGODEARTICULO BUTTON_ID,a.DESCRIPCION LABEL_VALUE " +
+                                      ",0 subop,0.0 precio,'GEN' tipo " +
                                       " from ARTICULOS a " +
                                       " INNER JOIN TARIFAS t " +
                                       " on t.CODIGODEARTICULO= a.CODIGODEARTICULO" +
@@ -137,7 +138,7 @@ namespace DorriTix
             string qry = "SELECT PM.DESCRIPCION LABEL_VALUE,PO.DESCRIPCION DESOP," +
                 "PO.PRECIO SALE_OP_PRICE, PM.CODIGO BUTTON_ID,PO.CODIGO OPTION_ID " +
                 "FROM ARTICULOS PM " +
-                " INNER JOIN ARTICULO_OPCION PO ON PM.CODIGO = PO.CODIGO " +
+                " INNER JOIN ARTICULO_OPCION PO ON PM.CODIGO = PO.CODIGO_ART " +
                 " WHERE PM.CODIGO=" + (long.TryParse(stockarray[0], out long codigo) ? stockarray[0] : "NULL");
 
             try
@@ -170,7 +171,7 @@ namespace DorriTix
 
         private void btnforward_Click(object sender, RoutedEventArgs e)
         {
-            if ((tbl.Rows.Count == 0) || (tbl.Rows.Count < 9)) return;
+            if (tbl.Rows.Count == 0) return;
 
             try
             {
@@ -223,9 +224,9 @@ namespace DorriTix
             int j = 0, k = 0;
             if ((tbl.Rows.Count == 0) || (tbl.Rows.Count < 9)) return;
 
-            posiback = (posiback / 14 - 1) * 14;
+            posiback = ((posiback - 1) / 14 - 1) * 14;
             if (posiback < 0) return;
-            if (posiback != 0) this.gridofertas.Children.Clear();
+            this.gridofertas.Children.Clear();
 
             int i;
             for (i = posiback; i <= tbl.Rows.Count - 1; i++)
@@ -260,6 +261,7 @@ namespace DorriTix
             }
 
             posibtn = i;
+            posiback = i;
         }
     }
 }
