@@ -136,16 +136,13 @@ namespace DorriTix
             int contb = 0;
             int contg = 0;
            
-            posiback = ((int)(posiback / 24) - 1) * 24;
+            posiback = ((int)((posibtn - 1) / 24) - 1) * 24;
             if (posiback < 0)
             {
                
                 return;
             }
-            if (posiback != 0)
-            {
-                gridofertas.Children.Clear();
-            }
+            gridofertas.Children.Clear();
 
             int i;
             for (i = posiback; i <= tbl.Rows.Count - 1; i++)
@@ -247,7 +244,7 @@ namespace DorriTix
                     dr["Unidad"] = tbl.Rows[0]["UNIDADDEMEDIDA"];
                     dr["Qty"] = 1;
                     string stoper = "";
-                    decimal preciounidad=Convert.ToDecimal(tbl.Rows[0]["SALE_PRICE"]);
+                    decimal preciounidad = tbl.Rows[0]["SALE_PRICE"] == DBNull.Value ? 0 : Convert.ToDecimal(tbl.Rows[0]["SALE_PRICE"]);
                     dr["PrecioU"] = preciounidad;
                     dr["Descrip"] = tbl.Rows[0]["LABEL_VALUE"].ToString();
                     dr["articuloscombo"] = idcombo;
