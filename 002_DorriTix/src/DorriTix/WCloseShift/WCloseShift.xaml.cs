@@ -205,6 +205,7 @@ namespace DorriTix
                             ParametersClass.NbShift, Convert.ToDecimal(lbltotal.Text), totEfec,
                             totVisa, totAlba, ordenINI, ordenFin, turno, fondofinal, monretiro, saldo, saldoefectivo, differencia))
                             {
+                                swShiftClose = true;
                                 if (turno == 1)
                                 {
                                     ActualizacionPendiente.MarcarCierreDia();
@@ -235,6 +236,8 @@ namespace DorriTix
 
                                 if (dt.Rows.Count == 0)
                                 {
+                                    this.Cursor = null;
+                                    Close();
                                     return;
                                 }
                                 DataTable dtmixto = sqlaccfb.LoadTable("select Sum(h.TOTAL) tot,Sum(h.TOTAL_CASH) totcash,Sum(h.TOTAL_CC) totcc, COUNT(*) NB,TIPO_PAGO" +
@@ -249,6 +252,7 @@ namespace DorriTix
                                 {
                                     for (int cm = 0; cm <= dt.Rows.Count - 1; cm++)
                                     {
+                                        if (Convert.IsDBNull(dt.Rows[cm]["PAID"]) || Convert.ToInt32(dt.Rows[cm]["PAID"]) != 1) continue;
                                         switch (dt.Rows[cm]["TIPO_PAGO"].ToString())
                                         {
                                             case "CASH":
@@ -283,6 +287,7 @@ namespace DorriTix
                                 {
                                     for (int cm = 0; cm <= dt.Rows.Count - 1; cm++)
                                     {
+                                        if (Convert.IsDBNull(dt.Rows[cm]["PAID"]) || Convert.ToInt32(dt.Rows[cm]["PAID"]) != 1) continue;
                                         switch (dt.Rows[cm]["TIPO_PAGO"].ToString())
                                         {
                                             case "CASH":
@@ -319,7 +324,6 @@ namespace DorriTix
                                 Report1.Print();
 
                             }
-                            swShiftClose = true;
 
                             this.Cursor = null;
                         }
@@ -328,7 +332,6 @@ namespace DorriTix
                             this.Cursor = null;
                             MessageBox.Show(ex.Message);
                         }
-                        swShiftClose = true;
                         Close();
                     }
                 }
@@ -592,7 +595,7 @@ namespace DorriTix
                 {
                     if (Convert.ToDecimal(lblSaldoReal.Text) != 0)
                     {
-                        if (Convert.ToDecimal(txtimporteRet.Text) >= Convert.ToDecimal(lblSaldoReal.Text))
+                        if (Convert.ToDecimal(txtimporteRet.Text) >= (Convert.ToDecimal(lblcash.Text) + Convert.ToDecimal(lblfondoIni.Text)-Convert.ToDecimal(lblTotRetiros.Text)+Convert.ToDecimal(lblTotIngresos.Text)))
                         {
                             Wdialogmessage wd = new Wdialogmessage();
                             wd.lblmessage.Text = "El monto a Retirar es Mayor al monto Disponible!!!";
