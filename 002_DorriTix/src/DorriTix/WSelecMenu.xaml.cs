@@ -108,7 +108,7 @@ namespace DorriTix
                     if (item is StackPanel)
                     {
                         StackPanel pnl = (StackPanel)item;
-                        string[] dato = pnl.Tag.ToString().Split(',');
+                        string[] dato = SplitTag(pnl.Tag.ToString());
                         string cadena = dr["idgrupo"].ToString();
                         if (dato[0] == cadena)
                         {
@@ -280,8 +280,7 @@ namespace DorriTix
             {
                 posibtn = 0; posiback = 0;
                 int k = 0, l = 0, i;
-                if (posibtn < tblitems.Rows.Count)
-                    gridItems.Children.Clear();
+                gridItems.Children.Clear();
                 lblgrupo.Text = cDatos[1]+ " ["+ tblitems.Rows.Count.ToString() +"]";
                 for (i = posibtn; i <= tblitems.Rows.Count - 1; i++)
                 {
@@ -367,7 +366,7 @@ namespace DorriTix
             string cNota = string.Empty;
 
             Button btn = (Button)sender;
-            string[] cDatos = btn.Tag.ToString().Split(',');
+            string[] cDatos = SplitTag(btn.Tag.ToString());
             cSql = cDatos[0];
             if (cDatos[2] != "0")
                 cSql = cDatos[2];
@@ -378,7 +377,7 @@ namespace DorriTix
                 if (item is StackPanel)
                 {
                     StackPanel pnl = (StackPanel)item;
-                    string[] dato = pnl.Tag.ToString().Split(',');
+                    string[] dato = SplitTag(pnl.Tag.ToString());
                     if (dato[0] == IdgrupoAct)
                     {
                         if ((pnl.Children.Count - 1).ToString() == dato[2]) return;
@@ -417,6 +416,12 @@ namespace DorriTix
                 }
             }
 
+        }
+
+        internal static string[] SplitTag(string cTag)
+        {
+            int ini = cTag.IndexOf(','), fin = cTag.LastIndexOf(',');
+            return new string[] { cTag.Substring(0, ini), cTag.Substring(ini + 1, fin - ini - 1), cTag.Substring(fin + 1) };
         }
 
         private void Wpnl_LostMouseCapture(object sender, MouseEventArgs e)
