@@ -107,7 +107,7 @@ namespace DorriTix
 
         private void btnok_Click(object sender, RoutedEventArgs e)
         {
-            if (currentAmount.Trim() == "")
+            if (currentAmount.Trim() == "" || currentAmount.Trim() == ".")
             {
                 Amount = 0;
                 AuthNB = "";
