@@ -18,15 +18,18 @@ namespace DorriTix
         {
             InitializeComponent();
             sqlacc = new SQLClassMysql();
-            switch (op)
+            Loaded += (s, e) =>
             {
-                case 2:
-                    txtqty.IsEnabled  = false;
-                    break;
-                case 3:
-                    txtqty.IsEnabled  = false;
-                    break;
-            }
+                switch (op)
+                {
+                    case 2:
+                        txtqty.IsEnabled  = false;
+                        break;
+                    case 3:
+                        txtqty.IsEnabled  = false;
+                        break;
+                }
+            };
         }
 
         private void txtdes_GotFocus(object sender, RoutedEventArgs e)
