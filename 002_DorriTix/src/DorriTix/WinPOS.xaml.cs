@@ -37,6 +37,7 @@ namespace DorriTix
 
                     sqlaccfb.ExeSql(" update mesas set ocupada = 0  where ID = " 
                                             + TABLEID.ToString() + "; ");
+                    TABLEID = TABLENEW;
 
                 }
             }
@@ -286,6 +287,7 @@ namespace DorriTix
             if (tipoCliente == "")
             {
                 PromCupon = false;
+                promCli = false;
                 return;
             }
 
@@ -649,7 +651,10 @@ namespace DorriTix
                 btncat.Style = this.Resources["ItemButton"] as Style;
                 btncat.Cursor = System.Windows.Input.Cursors.Hand;
                 btncat.MinWidth = 85;
-                btncat.Click += new RoutedEventHandler(btncate_Click);
+                if (tblFamilias.Rows[i]["TIPO"].ToString() == "GEN")
+                    btncat.Click += new RoutedEventHandler(btncate_Click);
+                else
+                    btncat.Click += new RoutedEventHandler(btncateMenu_Click);
 
                 btncat.Content = dpt;
 
