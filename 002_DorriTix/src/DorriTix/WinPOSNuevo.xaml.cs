@@ -390,7 +390,14 @@ namespace DorriTix
             {
                 string order = txtticket.Text.Trim();
                 order = order.Substring(0, order.Length - 1);
-                DataTable dt = sqlaccfb.LoadTable("Select ORDER_NO,ORDER_COMPLETED FROM Venta_CABECERA where ORDER_NO=" + Convert.ToInt32(order).ToString());
+                int nroOrden;
+                if (!int.TryParse(order, out nroOrden))
+                {
+                    txtticket.Text = string.Empty;
+                    txtbarcode.Focus();
+                    return;
+                }
+                DataTable dt = sqlaccfb.LoadTable("Select ORDER_NO,ORDER_COMPLETED FROM Venta_CABECERA where ORDER_NO=" + nroOrden.ToString());
                 if (dt.Rows.Count != 0)
                 {
                     if (Convert.ToInt16(dt.Rows[0]["ORDER_COMPLETED"]) == 1)
