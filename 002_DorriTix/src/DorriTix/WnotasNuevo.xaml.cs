@@ -150,9 +150,9 @@ namespace DorriTix
         {
             int i = 0;
             int itt = 0;
-            posiback = (posiback / 28 - 1) * 28;
+            posiback = ((posibtn - 1) / 28 - 1) * 28;
             if (posiback < 0) return;
-            if (posiback != 0) grdbuttons.Children.Clear();
+            grdbuttons.Children.Clear();
             int d;
             for (d = posiback; d <= tbl.Rows.Count - 1; d++)
             {
