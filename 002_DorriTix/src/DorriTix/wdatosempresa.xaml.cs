@@ -151,10 +151,9 @@ namespace DorriTix
                 // Lo que esta ventana no edita se lee antes de borrar la fila y se vuelve a grabar.
                 DataTable ante = cnnfb.LoadTable("select coalesce(FONDO_FIJO,0) F, coalesce(TOLERANCIA_DESC,0) T, coalesce(RETIRO_AUTORIZA,0) R from EMPRESA");
                 string controlCaja = ante.Rows.Count == 0 ? "0,0,0" : string.Join(",", ante.Rows[0].ItemArray.Select(v => Convert.ToDecimal(v).ToString(System.Globalization.CultureInfo.InvariantCulture)));
-                strSQL = "delete from EMPRESA;";
-                cnnfb.ExeSqlAvisando(strSQL);
+                strSQL = "EXECUTE BLOCK AS BEGIN delete from EMPRESA;";
 
-                strSQL = " INSERT INTO EMPRESA ( NOMBRE,CIF,DIRECCION,POBLACION,PROVINCIA,PAIS,TEL1,TEL2,EMAIL,WEB,CODIGO_POSTAL,LOGO_NOM,LOGIN_PIN,COCINA_HAB,BARRA_HAB,ARQUEO_HAB,FONDO_FIJO,TOLERANCIA_DESC,RETIRO_AUTORIZA) " +
+                strSQL += " INSERT INTO EMPRESA ( NOMBRE,CIF,DIRECCION,POBLACION,PROVINCIA,PAIS,TEL1,TEL2,EMAIL,WEB,CODIGO_POSTAL,LOGO_NOM,LOGIN_PIN,COCINA_HAB,BARRA_HAB,ARQUEO_HAB,FONDO_FIJO,TOLERANCIA_DESC,RETIRO_AUTORIZA) " +
                                 "VALUES(" +
                                 "'" + EscSql(txtnombre.Text) + "'" +
                                 ",'" + EscSql(txtCIF.Text) + "'" +
@@ -172,13 +171,13 @@ namespace DorriTix
                                 "," + Convert.ToInt16(chkcocina.IsChecked).ToString() + "" +
                                 "," + Convert.ToInt16(chkbarra.IsChecked).ToString() + "" +
                                 "," + Convert.ToInt16(chkarqueo.IsChecked).ToString() + "" +
-                                "," + controlCaja + ");";
+                                "," + controlCaja + "); END";
                 cnnfb.ExeSqlAvisando(strSQL);
 								
 								cnnfb.LeerParametros();
 
                 // Todo OK -> Guarda imagen seleccionada
-                if (imglogo.Source is BitmapSource)
+                if (imglogo.Source is BitmapSource && !string.IsNullOrEmpty(nomLogo))
                 {
                     PngBitmapEncoder encoder = new PngBitmapEncoder();
                     encoder.Frames.Add(BitmapFrame.Create((BitmapSource)imglogo.Source));
