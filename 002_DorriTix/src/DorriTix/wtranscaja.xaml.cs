@@ -76,18 +76,25 @@ namespace DorriTix
                             ParametersClass.UserID + "','" + txtglosa.Text.Replace("'", "''") + "'," + ParametersClass.NbShift.ToString() + "," + ParametersClass.WorkSTID.ToString() + "," + ParametersClass.CajaID + "," + Monto.Value.ToString() + ");";
 
                         fbobj.ExeSql(sqlstr);
-                        DataTable dt = fbobj.LoadTable("Select max(ID) from CAJA_TRANS ");
-                        id = (int)dt.Rows[0][0];
-                        dt = fbobj.LoadTable("Select t.*,v.nombre from CAJA_TRANS  t inner join vendedores v on v.vendedor=t.respon  where t.id=" + id.ToString());
-                        Report1.Load(AppDomain.CurrentDomain.BaseDirectory + "\\Reportes\\reptransCaja.frx");
-                        Report1.SetParameterValue("Company", ParametersClass.Company);
-                        Report1.SetParameterValue("CompanyAddress", ParametersClass.Address);
-                        Report1.SetParameterValue("Tipo", tipodesc);
-                        Report1.SetParameterValue("Phones", ParametersClass.CmpyPhone1 + " " + ParametersClass.CmpyPhone2);
-                        Report1.RegisterData(dt, "Table");
-                        Report1.PrintSettings.Printer = ParametersClass.prnReceipt;
-                        Report1.PrintSettings.ShowDialog = false;
-                        Report1.Print();
+                        try
+                        {
+                            DataTable dt = fbobj.LoadTable("Select max(ID) from CAJA_TRANS ");
+                            id = (int)dt.Rows[0][0];
+                            dt = fbobj.LoadTable("Select t.*,v.nombre from CAJA_TRANS  t inner join vendedores v on v.vendedor=t.respon  where t.id=" + id.ToString());
+                            Report1.Load(AppDomain.CurrentDomain.BaseDirectory + "\\Reportes\\reptransCaja.frx");
+                            Report1.SetParameterValue("Company", ParametersClass.Company);
+                            Report1.SetParameterValue("CompanyAddress", ParametersClass.Address);
+                            Report1.SetParameterValue("Tipo", tipodesc);
+                            Report1.SetParameterValue("Phones", ParametersClass.CmpyPhone1 + " " + ParametersClass.CmpyPhone2);
+                            Report1.RegisterData(dt, "Table");
+                            Report1.PrintSettings.Printer = ParametersClass.prnReceipt;
+                            Report1.PrintSettings.ShowDialog = false;
+                            Report1.Print();
+                        }
+                        catch (Exception errPrn)
+                        {
+                            MessageBox.Show("El movimiento quedó registrado, pero no se pudo imprimir el comprobante: " + errPrn.Message, "Aviso", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        }
                         Close();
 
                         break;
