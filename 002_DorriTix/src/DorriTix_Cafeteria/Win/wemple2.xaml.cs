@@ -52,7 +52,7 @@ namespace DorriTix
         string _pinNuevoTecleado = "";
 
         /// <summary>
-        /// Retardo entre intentos fallidos del PIN actual al cambiarlo.
+        /// Retardo entre intentos fallidos del PIN, al entrar y al cambiarlo.
         /// </summary>
         static readonly LimitadorIntentos _limitadorPin = new LimitadorIntentos();
 
@@ -1129,7 +1129,19 @@ namespace DorriTix
             int usuario;
             int.TryParse((ParametersClass.UserID ?? "").Trim(), out usuario);
 
-            if (!sqlaccfb.ComprobarPin(usuario, txtpassword.Password))
+            int espera = _limitadorPin.SegundosDeEspera(usuario.ToString(), DateTime.Now);
+            if (espera > 0)
+            {
+                txtpassword.Password = "";
+                WdialogmessageNuevo.Aviso("Demasiados intentos. Espera " + espera + " segundos.", "No se pudo entrar",
+                    TipoMensaje.Error, this, "Entendido");
+                return;
+            }
+
+            bool acierto = sqlaccfb.ComprobarPin(usuario, txtpassword.Password);
+            _limitadorPin.Registrar(usuario.ToString(), acierto, DateTime.Now);
+
+            if (!acierto)
             {
                 txtpassword.Password = "";
                 WdialogmessageNuevo.Aviso("Ese PIN no es correcto. Vuelve a intentarlo.", "No se pudo entrar",
