@@ -349,7 +349,7 @@ namespace DorriTix
             string strImporte = " SUM(d.sub_total) ";
 
 
-            strSQL = " select FIRST " + spntopnro.Value.ToString() + " 0 Nro, d.item_id Codigo,a.Descripcion , sum(d.qty)Cantidad," + strImporte + "  Total,0.0 Porcen,0.0 PorcenAcum,avg(d.price)  AvgPrecio ,1 Existe " +
+            strSQL = " select 0 Nro, d.item_id Codigo,a.Descripcion , sum(d.qty)Cantidad," + strImporte + "  Total,0.0 Porcen,0.0 PorcenAcum,avg(d.price)  AvgPrecio ,1 Existe " +
                             "  from venta_cabecera c " +
                            "  inner join venta_detalle d on d.cab_id = c.order_no and c.ws_id = d.ws_id AND  d.nrocaja = c.nrocaja and d.serie=c.serie " +
                          "  inner join articulos a on a.Codigo = d.item_id " +
@@ -358,7 +358,7 @@ namespace DorriTix
                          wherefam1 +  wherefam3 + wherefam4 + wheredesc3 +
                          "  group by d.item_id ,a.Descripcion " +
                          "union " +
-                         " select FIRST " + spntopnro.Value.ToString() + " 0 Nro, d.item_id Codigo,  "+
+                         " select 0 Nro, d.item_id Codigo,  "+
                          "  d.SECOND_DESC Descripcion, sum(d.qty)Cantidad," + strImporte + "  Total,0.0 Porcen,0.0 PorcenAcum,avg(d.price)  AvgPrecio ,1 Existe " +
                           "  from venta_cabecera c " +
                          "  inner join venta_detalle d on d.cab_id = c.order_no and c.ws_id = d.ws_id AND  d.nrocaja = c.nrocaja and d.serie=c.serie " +
@@ -368,7 +368,7 @@ namespace DorriTix
                          wherefam1 +  wherefam3 + wherefam4 + wheredesc3 +
                          "  group by d.item_id ,  d.SECOND_DESC " +
                          "  union " +
-                         "  select FIRST 10 0 Nro,        d.item_id Codigo,        a.NOMBRE Descripcion,        sum(d.qty) Cantidad,        SUM(d.sub_total) Total,        0.0 Porcen,        0.0 PorcenAcum,         avg(d.price) AvgPrecio,        1 Existe  from venta_cabecera c       inner join venta_detalle d on d.cab_id = c.order_no and " +
+                         "  select 0 Nro,        d.item_id Codigo,        a.NOMBRE Descripcion,        sum(d.qty) Cantidad,        SUM(d.sub_total) Total,        0.0 Porcen,        0.0 PorcenAcum,         avg(d.price) AvgPrecio,        1 Existe  from venta_cabecera c       inner join venta_detalle d on d.cab_id = c.order_no and " +
                         "  c.ws_id = d.ws_id AND d.nrocaja = c.nrocaja and d.serie = c.serie       inner join MENU a on a.ID = d.ITEM_ID  where c.Order_canceled = 0 AND c.ORDER_COMPLETED = 1 and d.TIPO_LINEA = 'CME' and" +
                         "    c.order_date >= '" + Fdesde.ToString(ParametersClass.StrFormatDate2) + "' and c.order_date <= '" + Fhasta.ToString(ParametersClass.StrFormatDate) + "'" +
                         wherefam1 + wherefam3 + wherefam4 + wheredesc3  + " group by d.item_id,a.NOMBRE " +
@@ -380,6 +380,9 @@ namespace DorriTix
                 rw.Delete();
 
             dt.AcceptChanges();
+            int top = Convert.ToInt32(spntopnro.Value);
+            for (int i = dt.Rows.Count - 1; i >= top; i--)
+                dt.Rows.RemoveAt(i);
             gridResumen.ItemsSource = null;
             if (dt.Rows.Count == 0)
             {
