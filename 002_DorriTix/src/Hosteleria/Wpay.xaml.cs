@@ -198,6 +198,8 @@ namespace DorriTix
                                     "TOTAL_CC=" + montoTarjeta.ToString(CultureInfo.InvariantCulture) + "," +
                                     "TOTAL_CASH=" + montoEfectivo.ToString(CultureInfo.InvariantCulture) + "," +
                                     "NROCAJA='" + ParametersClass.CajaID + "'," +
+                                    "CUSTOMER_ID=" + CUSTID + "," +
+                                    "CUSTOMER_NAME='" + (CustName ?? string.Empty).Replace("'", "''") + "'," +
                                     "TIPO_PAGO='MIXTO'  Where ORDER_NO=" + OrderID + " and WS_ID=" +
                                     ParametersClass.WorkSTID + "; update VENTA_DETALLE set PAID=1 where CAB_ID=" + OrderID +
                                     "; update mesas set ocupada=0  where ID=" + tableID + ";"))
@@ -346,6 +348,8 @@ namespace DorriTix
                 }
                 else
                 {
+                    if (TypePaid == "ALBARAN")
+                        return true;
                     if (txtchange.Text.Trim() != string.Empty && (TypePaid == "CASH" || TypePaid == "VISA"))
                     {
 
@@ -394,7 +398,7 @@ namespace DorriTix
                                 }
                                 else
                                 {
-                                    if (Convert.ToDecimal(txtcash.Text) >= Convert.ToDecimal(txtpaid.Text))
+                                    if (Convert.ToDecimal(txtcash.Text) > Convert.ToDecimal(txtpaid.Text))
                                     {
                                         txtcash.Focus();
                                         eldialog.lblok.Text = "OK";
@@ -551,6 +555,10 @@ namespace DorriTix
                             MessageBox.Show(ex.Message);
                             return;
                         }
+                        finally
+                        {
+                            conexionCash.Dispose();
+                        }
 
 
 
@@ -584,6 +592,10 @@ namespace DorriTix
                             MessageBox.Show(ex.Message);
                             return;
                         }
+                        finally
+                        {
+                            conexionCC.Dispose();
+                        }
 
 
                         break;
@@ -596,15 +608,18 @@ namespace DorriTix
                         try
                         {
 
+                            if (!ImporteParser.TryParse(txtcc.Text, out decimal montoTarjeta)
+                                || !ImporteParser.TryParse(txtcash.Text, out decimal montoEfectivo))
+                                throw new Exception("No se pudo interpretar el importe Efectivo/Tarjeta del pago mixto.");
                             FbCommand IdPagomix = new FbCommand(sql, conexionmixto, transacccionmixto);
                             IdPagomix.Parameters.AddWithValue("@IDVENTA", OrderID);
                             IdPagomix.Parameters.AddWithValue("@FECHA", DateTime.Now);
                             IdPagomix.Parameters.AddWithValue("@IDCLI", CUSTID);
                             IdPagomix.Parameters.AddWithValue("@TIPO", TypePaid);
                             IdPagomix.Parameters.AddWithValue("@TOTAL", Convert.ToDecimal(txttotal.Text));
-                            IdPagomix.Parameters.AddWithValue("@TOTAL_CASH", txtpaid.Text);
-                            IdPagomix.Parameters.AddWithValue("@MONTO_CASH", txtcash.Text);
-                            IdPagomix.Parameters.AddWithValue("@MONTO_CC", txtcc.Text);
+                            IdPagomix.Parameters.AddWithValue("@TOTAL_CASH", montopagado);
+                            IdPagomix.Parameters.AddWithValue("@MONTO_CASH", montoEfectivo);
+                            IdPagomix.Parameters.AddWithValue("@MONTO_CC", montoTarjeta);
                             IdPagomix.Parameters.AddWithValue("@CAMBIO", montocambio);
                             IdPagomix.Parameters.AddWithValue("@USR_RESP", ParametersClass.UserID);
                             IdPagomix.Parameters.AddWithValue("@IDMESA", tableID);
@@ -616,6 +631,10 @@ namespace DorriTix
                             transacccionmixto.Rollback();
                             MessageBox.Show(ex.Message);
                             return;
+                        }
+                        finally
+                        {
+                            conexionmixto.Dispose();
                         }
 
                         break;
@@ -731,7 +750,10 @@ namespace DorriTix
                 }
                 ReceiptNb = 1;
                 swReceipt = true;
-                UpdateOrder();
+                if (!this.swpagoparcial)
+                    UpdateOrder();
+                else
+                    PagoParcial();
                 swPaid = true;
             }
             catch (Exception ex)
@@ -893,7 +915,10 @@ namespace DorriTix
                 }
                 ReceiptNb = 2;
                 swReceipt = true;
-                UpdateOrder();
+                if (!this.swpagoparcial)
+                    UpdateOrder();
+                else
+                    PagoParcial();
                 swPaid = true;
             }
             catch (Exception ex)
@@ -1224,6 +1249,7 @@ namespace DorriTix
             Typeorder = 5; // albaran
             TypePaid = "ALBARAN";
             escredito = 1;
+            txtchange.Text = "0.00";
             btnexact_Click(sender, e);
             Wdialogmessage eldialog = new Wdialogmessage();
             eldialog.lblmessage.Text = " Esta Pagado el Albaran? ";
