@@ -388,7 +388,14 @@ namespace DorriTix
                 {
                     string fin = txtticket.Text.Trim();
                     fin = fin.Substring(0, fin.Length - 1);
-                    DataTable dt = sqlaccfb.LoadTable("Select ORDER_NO,ORDER_COMPLETED FROM Venta_CABECERA where ORDER_NO=" + Convert.ToInt32(fin).ToString());
+                    int nroVenta;
+                    if (!int.TryParse(fin, out nroVenta))
+                    {
+                        txtticket.Text = string.Empty;
+                        txtbarcode.Focus();
+                        return;
+                    }
+                    DataTable dt = sqlaccfb.LoadTable("Select ORDER_NO,ORDER_COMPLETED FROM Venta_CABECERA where ORDER_NO=" + nroVenta.ToString());
                     if (dt.Rows.Count != 0)
                     {
                         if (Convert.ToInt16(dt.Rows[0]["ORDER_COMPLETED"]) == 1)
@@ -468,7 +475,7 @@ namespace DorriTix
                         wctrl.opqty = 1;
                         wctrl.ShowDialog();
                         int pos = grdDetail.SelectedIndex;
-                        if (pos >= 0)
+                        if (pos >= 0 && wctrl.Ok)
                         {
                             decimal amount = Convert.ToDecimal(tblDetail.Rows[pos]["Qty"]);
                             tblDetail.Rows[pos]["dispercent"] = wctrl.Amount;
@@ -503,7 +510,7 @@ namespace DorriTix
                         wctrl2.opqty = 3;
                         wctrl2.ShowDialog();
                         int pos2 = grdDetail.SelectedIndex;
-                        if (pos2 >= 0)
+                        if (pos2 >= 0 && wctrl2.Ok)
                         {
                             decimal amount2 = Convert.ToDecimal(wctrl2.Amount);
                             tblDetail.Rows[pos2]["Qty"] = wctrl2.Amount;
