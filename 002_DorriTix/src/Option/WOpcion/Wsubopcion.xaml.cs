@@ -108,6 +108,7 @@ namespace DorriTix {
         txtdescrip.Text = dt.Rows[0]["DESCRIPCION"].ToString();
         spnPrecio.Text = dt.Rows[0]["PRECIO"].ToString();
         spnposi.Text = dt.Rows[0]["POSICION"].ToString();
+        chkactivo.IsChecked = dt.Rows[0]["ACTIVA"].ToString() == "1";
         lbldescrip.Text = dt.Rows[0]["ARTICULO"].ToString();
 
         nomimagen = dt.Rows[0]["IMAGEN"].ToString();
