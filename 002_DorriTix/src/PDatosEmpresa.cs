@@ -130,16 +130,15 @@ namespace DorriTix
             if (ValCampos() == false) return;
             try
             {
-                SQL = "delete from EMPRESA;";
-                cnnfb.ExeSqlAvisando(SQL);
+                SQL = "EXECUTE BLOCK AS BEGIN delete from EMPRESA;";
 
-                SQL = " INSERT INTO EMPRESA ( NOMBRE,CIF,DIRECCION,POBLACION,PROVINCIA,PAIS,TEL1,TEL2,EMAIL,WEB,CODIGO_POSTAL,LOGO_NOM,LOGIN_PIN,COCINA_HAB,BARRA_HAB,ARQUEO_HAB, " +
+                SQL += " INSERT INTO EMPRESA ( NOMBRE,CIF,DIRECCION,POBLACION,PROVINCIA,PAIS,TEL1,TEL2,EMAIL,WEB,CODIGO_POSTAL,LOGO_NOM,LOGIN_PIN,COCINA_HAB,BARRA_HAB,ARQUEO_HAB, " +
                       " FONDO_FIJO,TOLERANCIA_DESC,RETIRO_AUTORIZA) VALUES('" +
                     Texto(txtnombre.Text) + "','" + Texto(txtCIF.Text) + "','" + Texto(txtDireccion.Text) + "','" + Texto(cmbpoblacion.Text) + "','" + Texto(cmbprovincia.Text) + "','" + Texto(cmbpais.Text) + "','" +
                     Texto(txtfono1.Text) + "','" + Texto(txtfono2.Text) + "','" + Texto(txtemail.Text) + "','" + Texto(txtweb.Text) + "','" +
                     Texto(txtcodigopostal.Text) + "','" + Texto(nomLogo) + "'," + Convert.ToInt16(chkpin.IsChecked).ToString() + "," +
                     Convert.ToInt16(chkcocina.IsChecked).ToString() + "," + Convert.ToInt16(chkbarra.IsChecked).ToString() + "," + Convert.ToInt16(chkarqueo.IsChecked).ToString() + "," +
-                    Importe(txtfondofijo.Text) + "," + Importe(txttolerancia.Text) + "," + Importe(txtretiroautoriza.Text) + ");";
+                    Importe(txtfondofijo.Text) + "," + Importe(txttolerancia.Text) + "," + Importe(txtretiroautoriza.Text) + "); END";
                 cnnfb.ExeSqlAvisando(SQL);
                 cnnfb.LeerParametros();
 
