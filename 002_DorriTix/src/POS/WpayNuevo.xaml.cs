@@ -195,7 +195,7 @@ namespace DorriTix
                         if (!sqlaccfb.ExeSqltran("Update VENTA_CABECERA set MONEY_TAKEN=" + dPaid.ToString(System.Globalization.CultureInfo.InvariantCulture) +
                                                 ",CHANGE_BACK=" + dChange.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",TOTAL_CC=" +
                                                 dcc.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",TOTAL_CASH=" + cashed.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",NROCAJA='" + ParametersClass.CajaID + "'" +
-                                                ",TIPO_PAGO='MIXTO' " +
+                                                ",CUSTOMER_ID=" + CUSTID + ",CUSTOMER_NAME='" + (CustName ?? string.Empty).Replace("'", "''") + "',TIPO_PAGO='MIXTO' " +
                                                 " Where ORDER_NO=" + OrderID + " and WS_ID=" + ParametersClass.WorkSTID + "; update VENTA_DETALLE set PAID=1 where CAB_ID=" + OrderID + "; update mesas set ocupada=0 " +
                                                 " where ID=" + tableID + ";"))
                             throw new Exception("No se pudo grabar el cobro mixto de la comanda " + OrderID + ".");
@@ -347,6 +347,8 @@ namespace DorriTix
                 wp7.ShowDialog();
                 return false;
             }
+            if (TypePaid == "ALBARAN")
+                return true;
             if (txtchange.Text.Trim() != string.Empty && ((TypePaid == "CASH")|| (TypePaid == "VISA")))
             {
                 decimal dec = Convert.ToDecimal(txtchange.Text);
@@ -386,7 +388,7 @@ namespace DorriTix
                     wp7.ShowDialog();
                     return false;
                 }
-                if(imppagoefec >= importe)
+                if(imppagoefec > importe)
                 {
                     txtcash.Focus();
                     wp7.lblok.Text = "OK";
@@ -478,7 +480,7 @@ namespace DorriTix
 
                 string strsql1= "insert into venta_pagos (IDVENTA,FECHA,IDCLI,TIPO,TOTAL,TOTAL_CASH,MONTO_CASH, MONTO_CC, CAMBIO ,USR_RESP,IDMESA)  Values(" +
                                                     "@IDVENTA,@FECHA,@IDCLI,@TIPO,@TOTAL,@TOTAL_CASH,@MONTO_CASH, @MONTO_CC, @CAMBIO ,@USR_RESP,@IDMESA)  RETURNING ID";
-                var myconn = new FbConnection(this.sqlaccfb.Strconnection);    //Conexion a la BD
+                using var myconn = new FbConnection(this.sqlaccfb.Strconnection);    //Conexion a la BD
                 switch (TypePaid)
                 {
                     case "CASH":
@@ -691,7 +693,10 @@ namespace DorriTix
                         return;
                     ReceiptNb = 1;
                     swReceipt = true;
-                    UpdateOrder();
+                    if (!swpagoparcial)
+                        UpdateOrder();
+                    else
+                        PagoParcial();
                     swPaid = true;
 
                 }
@@ -829,7 +834,10 @@ namespace DorriTix
                         return;
                     ReceiptNb = 2;
                     swReceipt = true;
-                    UpdateOrder();
+                    if (!swpagoparcial)
+                        UpdateOrder();
+                    else
+                        PagoParcial();
                     swPaid = true;
                 }
 
@@ -1176,6 +1184,7 @@ namespace DorriTix
             Typeorder = 5;
             TypePaid = "ALBARAN";
             escredito = 1;
+            txtchange.Text = "0.00";
             btnexact_Click(sender, e);
 
             WdialogmessageNuevo wp7 = new WdialogmessageNuevo();
