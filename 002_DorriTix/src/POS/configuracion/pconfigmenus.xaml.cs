@@ -579,6 +579,7 @@ namespace DorriTix
             rs = objbd.LoadTable(sql);
 
             txtdescrip.Text = rs.Rows[0]["NOMBRE"].ToString();
+            chkactivo.IsChecked = Convert.ToBoolean(rs.Rows[0]["ACTIVO"]);
             chkinctodos.IsChecked= Convert.ToBoolean(rs.Rows[0]["INC_TODO"]);
             if(!Convert.IsDBNull(rs.Rows[0]["FAME"]))
                 cmbfamilia.EditValue = Convert.ToInt32(rs.Rows[0]["FAME"]); // combobox  id
