@@ -103,7 +103,7 @@ namespace DorriTix
                                                 " set d1.ENV_PREP = 'A COCINA', " +
                                                 "     d1.QTY_ENVIADA = d1.QTY, " +
                                                 "     d1.DESC_ENVIADA = d1.ITEM_DESCRIPTION " +
-                                                " where d1.CAB_ID = " + IDVenta.ToString() +
+                                                " where d1.CAB_ID = " + IDVenta.ToString() + " and d1.ENV_PREP = 'NO'" +
                                                 " and EXISTS " +
                                                 "   ( " +
                                                 "   select d.ITEM_ID, d.ENV_PREP " +
@@ -196,7 +196,7 @@ namespace DorriTix
                                                 " set d1.ENV_PREP = 'A BARRA', " +
                                                 "     d1.QTY_ENVIADA = d1.QTY, " +
                                                 "     d1.DESC_ENVIADA = d1.ITEM_DESCRIPTION " +
-                                                " where d1.CAB_ID = " + IDVenta.ToString() +
+                                                " where d1.CAB_ID = " + IDVenta.ToString() + " and d1.ENV_PREP = 'NO'" +
                                                 " and EXISTS" +
                                                 "   (" +
                                                 "   select d.ITEM_ID, d.ENV_PREP" +
