@@ -197,7 +197,7 @@ namespace DorriTix
                                 command.Parameters.Add("@USED", FbDbType.SmallInt).Value = false;
                                 command.Parameters.Add("@AMOUNT", FbDbType.SmallInt).Value = 10;
                                 command.ExecuteNonQuery();
-                                idVale = Convert.ToInt16(command.Parameters["@ID"].Value);
+                                idVale = Convert.ToInt32(command.Parameters["@ID"].Value);
                             }
 
                             if (GCNumber != 0)
@@ -459,7 +459,7 @@ namespace DorriTix
                             command.Parameters.Add("@USED", FbDbType.SmallInt).Value = 0;
                             command.Parameters.Add("@AMOUNT", FbDbType.SmallInt).Value = 10;
                             command.ExecuteNonQuery();
-                            idVale = Convert.ToInt16(command.Parameters["@ID"].Value);
+                            idVale = Convert.ToInt32(command.Parameters["@ID"].Value);
                         }
 
                         if (GCNumber != 0)
