@@ -546,7 +546,7 @@ namespace DorriTix
             }
             catch (FirebirdSql.Data.FirebirdClient.FbException ex)
             {
-
+                SqlLog.Fallo("conexDB", "Open", ex);
             }
         }
 
@@ -1025,11 +1025,11 @@ namespace DorriTix
         {
             int New_ID = 0;
             byte[] bArray = ImageToByteArray(Img);
-            FirebirdSql.Data.FirebirdClient.FbTransaction fbTran;
+            FirebirdSql.Data.FirebirdClient.FbTransaction fbTran = null;
             conexDB();
-            fbTran = cnnDB.BeginTransaction();
             try
             {
+                fbTran = cnnDB.BeginTransaction();
                 FirebirdSql.Data.FirebirdClient.FbCommand cmd = new FirebirdSql.Data.FirebirdClient.FbCommand("ADD_TABLE_ROOM", cnnDB, fbTran);
                 cmd.CommandType = CommandType.StoredProcedure;
                 cmd.Parameters.Add("@ID", FirebirdSql.Data.FirebirdClient.FbDbType.Integer).Value = ID;
@@ -1054,7 +1054,7 @@ namespace DorriTix
             catch (Exception ex)
             {
                 MessageBox.Show("Error :" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
-                fbTran.Rollback();
+                try { fbTran.Rollback(); } catch (Exception) { }
                 cnnDB.Close();
             }
 
@@ -1066,10 +1066,10 @@ namespace DorriTix
         public void Update_TableSizePos(int ID, int CoorTop, int CoorLeft, int W, int H, int MaxGuests, bool ShowName)
         {
             conexDB();
-            FirebirdSql.Data.FirebirdClient.FbTransaction fbTran;
-            fbTran = cnnDB.BeginTransaction();
+            FirebirdSql.Data.FirebirdClient.FbTransaction fbTran = null;
             try
             {
+                fbTran = cnnDB.BeginTransaction();
                 FirebirdSql.Data.FirebirdClient.FbCommand cmd = new FirebirdSql.Data.FirebirdClient.FbCommand("UPDATE_TABLE_SIZEPOS", cnnDB, fbTran);
                 cmd.CommandType = CommandType.StoredProcedure;
                 cmd.Parameters.Add("@ID", FirebirdSql.Data.FirebirdClient.FbDbType.Integer).Value = ID;
@@ -1085,7 +1085,7 @@ namespace DorriTix
             catch (Exception ex)
             {
                 MessageBox.Show("Error :" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
-                fbTran.Rollback();
+                try { fbTran.Rollback(); } catch (Exception) { }
                 cnnDB.Close();
             }
             cnnDB.Close();
