@@ -384,6 +384,7 @@ namespace DorriTix
                         MessageBoxWindow301.btncancel.Visibility = Visibility.Collapsed;
                         MessageBoxWindow301.ShowDialog();
                         this.Close();
+                        return false;
                     }
                     ParametersClass.NbShift =Convert.ToInt32( dlda.Rows[0][0]);
                 }
