@@ -152,9 +152,9 @@ namespace DorriTix
                 for (pp = posibtn; pp <= tbl.Rows.Count - 1; pp++)
                 {
                     Button btnmenu = new Button();
-                    btnmenu.Tag = tbl.Rows[pp]["BUTTON_ID"].ToString() + "," +
-                                  tbl.Rows[pp]["LABEL_VALUE"].ToString() + "," +
-                                          tbl.Rows[pp]["subop"].ToString() + "," + tbl.Rows[pp]["precio"].ToString();
+                    btnmenu.Tag = tbl.Rows[pp]["BUTTON_ID"].ToString() + "\u001F" +
+                                  tbl.Rows[pp]["LABEL_VALUE"].ToString() + "\u001F" +
+                                          tbl.Rows[pp]["subop"].ToString() + "\u001F" + tbl.Rows[pp]["precio"].ToString();
                     btnmenu.Margin = new Thickness(2);
                     btnmenu.Style = Resources["ItemButton"] as Style;
                     btnmenu.Cursor = Cursors.Hand;
@@ -204,7 +204,7 @@ namespace DorriTix
 
             but = (Button)sender;
 
-            String[] tags = but.Tag.ToString().Split(',');
+            String[] tags = but.Tag.ToString().Split('\u001F');
 
             StackPanel stp = (StackPanel)but.Content;
             TextBlock txtCant = (TextBlock)stp.Children[0];
@@ -252,21 +252,20 @@ namespace DorriTix
             int coldes = 0;
             int rowdes = 0;
 
-            posiback = ((Int32)(posiback / 28) - 1) * 28;
+            posiback = ((Int32)((posibtn - 1) / 28) - 1) * 28;
 
             if (posiback < 0)
                 return;
 
-            if (posiback != 0)
-                grdbuttons.Children.Clear();
+            grdbuttons.Children.Clear();
 
             int pp;
             for (pp = posiback; pp <= tbl.Rows.Count - 1; pp++)
             {
                 Button btnmenu = new Button();
-                btnmenu.Tag = tbl.Rows[pp]["BUTTON_ID"].ToString() + "," +
-                              tbl.Rows[pp]["LABEL_VALUE"].ToString() + "," +
-                                      tbl.Rows[pp]["subop"].ToString() + "," +
+                btnmenu.Tag = tbl.Rows[pp]["BUTTON_ID"].ToString() + "\u001F" +
+                              tbl.Rows[pp]["LABEL_VALUE"].ToString() + "\u001F" +
+                                      tbl.Rows[pp]["subop"].ToString() + "\u001F" +
                                       tbl.Rows[pp]["precio"].ToString();
                 btnmenu.Margin = new Thickness(2);
                 btnmenu.Style = Resources["ItemButton"] as Style;
