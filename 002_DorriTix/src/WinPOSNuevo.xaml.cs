@@ -205,20 +205,20 @@ namespace DorriTix
             if (kk.Length < 7) return;
 
             string lecturaPeso = kk.Substring(0, 7);                   
-            lecturaPeso = lecturaPeso.Replace(".", ",");
+            lecturaPeso = lecturaPeso.Replace(",", ".");
 
             decimal r;
-            bool canConvert = Decimal.TryParse(lecturaPeso, out r);
+            bool canConvert = Decimal.TryParse(lecturaPeso, NumberStyles.Number, CultureInfo.InvariantCulture, out r);
             if (canConvert && filaPeso >= 0)
             {
-                r = Convert.ToDecimal(lecturaPeso);
+                r = Convert.ToDecimal(lecturaPeso, CultureInfo.InvariantCulture);
                 if (r == pesoanterior) return;
-                tblDetail.Rows[filaPeso]["Qty"] = r;
-                tblDetail.Rows[filaPeso]["Subtotal"] = Math.Round(r * Convert.ToDecimal(tblDetail.Rows[filaPeso]["PrecioU"]), 2);
-                tblDetail.AcceptChanges();
                 pesoanterior = r;
                 Application.Current.Dispatcher.Invoke(new Action(() => 
                 {
+                    tblDetail.Rows[filaPeso]["Qty"] = r;
+                    tblDetail.Rows[filaPeso]["Subtotal"] = Math.Round(r * Convert.ToDecimal(tblDetail.Rows[filaPeso]["PrecioU"]), 2);
+                    tblDetail.AcceptChanges();
                     CalTotal();
                 }));
                 swPesoLeido = true;
@@ -454,6 +454,7 @@ namespace DorriTix
                   "  from PROMOCIONES p" +
                   "  inner join OFERTASB o on o.codoferta = p.codigopromocion" +
                   "  where p.codigodeArticulo = '" + (cod ?? "").Replace("'", "''") + "' and " +
+                  " '" + System.DateTime.Now.ToString("MM-dd-yyyy") + "' >= p.fechainicio and " +
                   " '" + System.DateTime.Now.ToString("MM-dd-yyyy") + "' <= p.fechafin ";
 
             tblof = sqlaccfb.LoadTable(sql);
