@@ -145,7 +145,7 @@ namespace DorriTix
                                 myCmdfb.Parameters.Add("@USED", FbDbType.SmallInt).Value = false;
                                 myCmdfb.Parameters.Add("@AMOUNT", FbDbType.SmallInt).Value = 10;
                                 myCmdfb.ExecuteNonQuery();
-                                giftnew = Convert.ToInt16(myCmdfb.Parameters["@ID"].Value);
+                                giftnew = Convert.ToInt32(myCmdfb.Parameters["@ID"].Value);
                             }
 
                             if (GCNumber != 0)
@@ -355,7 +355,7 @@ namespace DorriTix
                                 myCmdfb.Parameters.Add("@USED", FbDbType.SmallInt).Value = 0;
                                 myCmdfb.Parameters.Add("@AMOUNT", FbDbType.SmallInt).Value = 10;
                                 myCmdfb.ExecuteNonQuery();
-                                giftid = Convert.ToInt16(myCmdfb.Parameters["@ID"].Value);
+                                giftid = Convert.ToInt32(myCmdfb.Parameters["@ID"].Value);
                             }
 
                             if (GCNumber != 0)
@@ -426,7 +426,7 @@ namespace DorriTix
                                 int parsubf = Convert.ToInt16(tblDetail.Rows[i]["subopof"]);
                                 int parNoiva = Convert.ToInt16(tblDetail.Rows[i]["NoTax"]);
 
-                                strsql = "INSERT INTO VENTA_DETALLE (ITEM_DESCRIPTION,CAB_ID,WS_ID,PRICE,SUB_TOTAL_D,QTY,SUB_TOTAL,ITEM_TYPE,ITEM_ID,CATEGORY_ID, CATEGORY_ORDER,PRINT_LABEL,IS_SPECIAL_OFFER,SECOND_DESC,DISC_VALUE,NETT_VALUE,DISC_REASON,NUMBEROFITEM,PAID,COMPLETED, USER_ID,FOOD_DRINK,SERVICE_CHARGE,RESPON,SUBOP_OF,INV_MULTIPLIER,NO_TAX,COMBOITEMS,NROCAJA,ELIM,GRUPOCOMBO,COD_OFERTA,SERIE,RECARGO_FRIO,TIPOIVA,ENV_PREP,TIPO_LINEA,GRUPOMENU) VALUES(@ITEM_DESCRIPTION,@CAB_ID,@WS_ID,@PRICE,@SUB_TOTAL_D,@QTY,@SUB_TOTAL,1,@ITEM_ID,1,1,0,0,'',@DISC_VALUE,@NETT_VALUE,@DISC_REASON,@NUMBEROFITEM,0,0,@USER_ID,0,0,@RESPON,@SUBOP_OF,1,0,@COMBOITEMS,@NROCAJA,@ELIM,@GRUPOCOMBO,@COD_OFERTA,@SERIE,@RECARGO_FRIO,@TIPOIVA,@ENV_PREP,@TIPO_LINEA,@GRUPOMENU)";
+                                strsql = "INSERT INTO VENTA_DETALLE (ITEM_DESCRIPTION,CAB_ID,WS_ID,PRICE,SUB_TOTAL_D,QTY,SUB_TOTAL,ITEM_TYPE,ITEM_ID,CATEGORY_ID, CATEGORY_ORDER,PRINT_LABEL,IS_SPECIAL_OFFER,SECOND_DESC,DISC_VALUE,NETT_VALUE,DISC_REASON,NUMBEROFITEM,PAID,COMPLETED, USER_ID,FOOD_DRINK,SERVICE_CHARGE,RESPON,SUBOP_OF,INV_MULTIPLIER,NO_TAX,COMBOITEMS,NROCAJA,ELIM,GRUPOCOMBO,COD_OFERTA,SERIE,RECARGO_FRIO,TIPOIVA,ENV_PREP,TIPO_LINEA,GRUPOMENU) VALUES(@ITEM_DESCRIPTION,@CAB_ID,@WS_ID,@PRICE,@SUB_TOTAL_D,@QTY,@SUB_TOTAL,1,@ITEM_ID,1,1,0,0,'',@DISC_VALUE,@NETT_VALUE,@DISC_REASON,@NUMBEROFITEM,0,0,@USER_ID,0,0,@RESPON,@SUBOP_OF,@INV_MULTIPLIER,0,@COMBOITEMS,@NROCAJA,@ELIM,@GRUPOCOMBO,@COD_OFERTA,@SERIE,@RECARGO_FRIO,@TIPOIVA,@ENV_PREP,@TIPO_LINEA,@GRUPOMENU)";
                                 FbCommand myCmdDet = new FbCommand(strsql, myconnfb, mytransfb);
                                 myCmdDet.Parameters.AddWithValue("@ITEM_DESCRIPTION", tblDetail.Rows[i]["Descrip"].ToString());
                                 myCmdDet.Parameters.AddWithValue("@CAB_ID", ID);
@@ -443,6 +443,7 @@ namespace DorriTix
                                 myCmdDet.Parameters.AddWithValue("@USER_ID", ParametersClass.UserID);
                                 myCmdDet.Parameters.AddWithValue("@RESPON", parResp.ToString());
                                 myCmdDet.Parameters.AddWithValue("@SUBOP_OF", parsubf);
+                                myCmdDet.Parameters.AddWithValue("@INV_MULTIPLIER", parQtyMul);
                                 myCmdDet.Parameters.AddWithValue("@COMBOITEMS", tblDetail.Rows[i]["articuloscombo"].ToString());
                                 myCmdDet.Parameters.AddWithValue("@NROCAJA", ParametersClass.CajaID);
                                 myCmdDet.Parameters.AddWithValue("@ELIM", tblDetail.Rows[i]["Elim"].ToString());
