@@ -668,11 +668,9 @@ namespace DorriTix
                 superoffer = (ResultTotal + Convert.ToDouble(ParametersClass.Tax)/100.00 * ResultTax)  * Convert.ToDouble(ParametersClass.SurchargeCCBar)/100;
             }
 
-            if (ResultTotal < 20) DiscLoyalty  = 0;
-
             lblsubt.Text = Math.Round(ResultBruto, 2).ToString("#,#0.00");
 
-            desc = Convert.ToDouble(DiscLoyalty / 100) * ResultTotal;
+            desc = ResultTotal < 20 ? 0 : Convert.ToDouble(DiscLoyalty / 100) * ResultTotal;
             lbldesc.Text = Math.Round(desc + ResultDto, 2).ToString("#,#0.00");
             superofferdtp = ResultTotal - desc;
 
