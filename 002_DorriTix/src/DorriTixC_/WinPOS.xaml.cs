@@ -481,7 +481,7 @@ namespace DorriTix
 
                         sqlaccfb.ExeSqltran("update VENTA_DETALLE d1 " +
                                             " set d1.ENV_PREP = 'A COCINA' " +
-                                            " where d1.CAB_ID = " + IDVenta.ToString() +
+                                            " where d1.CAB_ID = " + IDVenta.ToString() + " and d1.ENV_PREP = 'NO'" +
                                             " and EXISTS " +
                                             "      ( " +
                                             "      select d.ITEM_ID, d.ENV_PREP " +
@@ -585,7 +585,7 @@ namespace DorriTix
 
                         sqlaccfb.ExeSqltran("update VENTA_DETALLE d1 " +
                                             " set d1.ENV_PREP = 'A BARRA' " +
-                                            " where d1.CAB_ID = " + IDVenta.ToString() +
+                                            " where d1.CAB_ID = " + IDVenta.ToString() + " and d1.ENV_PREP = 'NO'" +
                                             " and EXISTS " +
                                             "      ( " +
                                             "      select d.ITEM_ID, d.ENV_PREP " +
