@@ -292,6 +292,7 @@ namespace DorriTix
                         {
                             for (int ix = 0; ix <= tblrep.Rows.Count - 1; ix++)
                             {
+                                if (Convert.IsDBNull(tblrep.Rows[ix]["PAID"]) || Convert.ToInt32(tblrep.Rows[ix]["PAID"]) != 1) continue;
                                 switch (tblrep.Rows[ix]["TIPO_PAGO"].ToString())
                                 {
                                     case "CASH":
@@ -330,6 +331,7 @@ namespace DorriTix
                         {
                             for (int ix = 0; ix <= tblrep.Rows.Count - 1; ix++)
                             {
+                                if (Convert.IsDBNull(tblrep.Rows[ix]["PAID"]) || Convert.ToInt32(tblrep.Rows[ix]["PAID"]) != 1) continue;
                                 switch (tblrep.Rows[ix]["TIPO_PAGO"].ToString())
                                 {
                                     case "CASH":
@@ -599,7 +601,7 @@ namespace DorriTix
                     foreach (DataRow r in tblrep.Rows)
                     {
                         string col = r["TIPO_PAGO"].ToString() == "CASH" ? "TOTCASH" : r["TIPO_PAGO"].ToString() == "TARJETA" ? "TOTCC" : "";
-                        if (col != "" && !Convert.IsDBNull(parte[col])) r["TOT"] = (Convert.IsDBNull(r["TOT"]) ? 0 : Convert.ToDecimal(r["TOT"])) + Convert.ToDecimal(parte[col]);
+                        if (col != "" && Convert.ToInt32(r["PAID"]) == 1 && !Convert.IsDBNull(parte[col])) r["TOT"] = (Convert.IsDBNull(r["TOT"]) ? 0 : Convert.ToDecimal(r["TOT"])) + Convert.ToDecimal(parte[col]);
                     }
 
                 Report1.Load(AppDomain.CurrentDomain.BaseDirectory + @"\Reportes\RepCloseShift.frx");
