@@ -195,7 +195,7 @@ namespace DorriTix
                     if (obj1 is StackPanel)
                     {
                         StackPanel pnl1 = (StackPanel)obj1;
-                        string[] tags1 = pnl1.Tag.ToString().Split(',');
+                        string[] tags1 = WSelecMenu.SplitTag(pnl1.Tag.ToString());
                         string t0 = row["idgrupo"].ToString();
                         if (tags1[0] == t0)
                         {
@@ -374,8 +374,7 @@ namespace DorriTix
                 string tagstr = "";
                 string valorlbl = "";
 
-                if (posibtn < tblitemgrupo.Rows.Count)
-                    gridItems.Children.Clear();
+                gridItems.Children.Clear();
 
                 lblgrupo.Text = tags[1] + " [" + tblitemgrupo.Rows.Count.ToString() + "]";
 
@@ -453,7 +452,7 @@ namespace DorriTix
             string subopde=string.Empty; // para guardar la opcion de seleccion de item
             Button btn = (Button)sender;
 
-            string[] tags = btn.Tag.ToString().Split(',');
+            string[] tags = WSelecMenu.SplitTag(btn.Tag.ToString());
 
             iditem =tags[0];
             if (tags[2] != "0")
@@ -465,7 +464,7 @@ namespace DorriTix
                 if (obj1 is StackPanel)
                 {
                     StackPanel pnl1 = (StackPanel)obj1;
-                    string[] tags1 = pnl1.Tag.ToString().Split(',');
+                    string[] tags1 = WSelecMenu.SplitTag(pnl1.Tag.ToString());
 
                     if (tags1[0] == IdgrupoAct)  // id Grupo
                     {
