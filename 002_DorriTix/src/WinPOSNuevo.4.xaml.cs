@@ -66,6 +66,7 @@ namespace DorriTix
 
                     sqlaccfb.ExeSql("update VENTA_CABECERA set TABLE_ID=" + TABLENEW.ToString() + " where ORDER_NO=" + ID.ToString());
                     sqlaccfb.ExeSql(" update mesas set ocupada = 0  where ID = " + TABLEID.ToString() + "; ");
+                    TABLEID = TABLENEW;
 
                 }
             }
@@ -349,6 +350,7 @@ namespace DorriTix
             if (tipoCliente == "")
             {
                 PromCupon = false;
+                promCli = false;
                 return;
             }
 
