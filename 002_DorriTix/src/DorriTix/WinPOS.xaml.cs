@@ -1,805 +1,792 @@
-#pragma warning disable CS8618
+using FastReport;
+using Newtonsoft.Json;
 using System;
 using System.Data;
+using System.Globalization;
+using System.Management;
+using DevExpress.Xpf.Core;
+using System.IO.Ports;
+using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
+using System.Windows.Media.Media3D;
+using System.Net.Http;
+using System.Data.SqlClient;
 
 namespace DorriTix
 {
     /// <summary>
     /// Interaction logic for WinPOS.xaml
     /// </summary>
-
     public partial class WinPOS : Window
     {
-        private void btnselMesa_Click(object sender, RoutedEventArgs e)
+
+        private SerialPort PuertoBascula;
+        private bool swrecargoFrio { get; set; }
+        public string TipoSelec { get; set; }
+
+        private SQLClassFB sqlaccfb;
+        private SQLClassMysql sqlaccMy;
+        private DataTable tblDetail;
+        private DataTable tblMenus;
+        private DataTable tblMenuAntes;
+        private Report Report1;
+        private string codoferta = "";
+        public string RawData = "0";
+        public string CCEpx = string.Empty;
+        public string CardNumber = "0";
+        public int ordertype;
+        public int OpSave;
+        public int Acredito;
+        public string ResponID;
+        public int ID;
+        public int CUSTID;
+        public int TABLEID;
+        public int TABLENEW;
+        public int GCNumber;
+        public string CustName;
+        public string CustPhone;
+        public string DiscReason;
+        public decimal AmountAuth; //Tiene visibilidad publica
+        private Decimal Discount;
+        private Decimal DiscLoyalty = 0;
+        private Decimal Tip;
+        public decimal DeliveryCharge;
+        public string tranId;
+        public string DesOption;
+        public event EventManager EvMinimizar;
+        private Decimal BeforeTotal;
+
+        private int opselitem = 1;
+        private decimal GiftAmount;
+        private int filaPeso;
+        private int nrogrupo;
+        private bool swPesoLeido;
+        private Boolean swTicket = false;
+        public string NombEmpleado;
+
+        private DataTable tblFamilias;
+        private DataTable tblFamArti;
+        private bool swAparcar = false;
+        private bool swGuardar = false;
+        private DataTable tblMesas;
+        public string tipoCliente;
+        private bool PromCupon = false;
+        private bool promCli = false;
+        private bool porValor;
+        private int posibtn;
+        private int posiback;
+        private DataTable tblBillMone;
+        private Decimal MontoTicket;
+        private Decimal ValorCupon;
+        private decimal pesoanterior = 0;
+        private DataTable tblEtReprin;
+        private Thread trsync;
+        private volatile bool _pararEtiquetas;
+
+        public WinPOS()
         {
-            WMesas wselMesa = new WMesas();
-            wselMesa.ShowDialog();
-
-            if (wselMesa.IDMesa == 0) 
-                return;
-
-            if(wselMesa.IDMesa != TABLEID)
+            InitializeComponent();
+            if (!ParametersClass.TerminarPreventa)
             {
-                TABLENEW = wselMesa.IDMesa;
-                var selectedRows = tblMesas.Select("ID=" + wselMesa.IDMesa.ToString());
-
-                if (selectedRows.Length > 0)
-                {
-                    lblMesa.Text = selectedRows[0]["DESCRIPCION"].ToString();
-                    lblzona.Text = selectedRows[0]["ZONA"].ToString();
-
-                    sqlaccfb.ExeSql("update VENTA_CABECERA set TABLE_ID="
-                                        + TABLENEW.ToString()
-                                        + " where ORDER_NO=" + ID.ToString());
-
-                    sqlaccfb.ExeSql(" update mesas set ocupada = 0  where ID = " 
-                                            + TABLEID.ToString() + "; ");
-                    TABLEID = TABLENEW;
-
-                }
+                txtticket.Visibility = System.Windows.Visibility.Collapsed;
+                lblticket.Visibility = System.Windows.Visibility.Collapsed;
             }
+
+            trEtiquetas = new Thread(AlertaEtiqueta);
+            trEtiquetas.IsBackground = true;
+            Closed += (s, e) => _pararEtiquetas = true;
+            // contexto de sincronización
+            SyncContext = SynchronizationContext.Current;
+
+            //Creando clases para el acceso a los datos
+            sqlaccfb = new SQLClassFB();
+            sqlaccMy = new SQLClassMysql();
+            DiscReason = "NONE";
+            //Instacioando el reporte
+            Report1 = new FastReport.Report();
+
+            PromCupon = false;
+            TABLENEW = 0;
+
+            //creando eventos del control de ofertas
+            Pofertas pofertas = new Pofertas();
+            pofertas.ShowOptions += new DialogEventHandler(pcategory_ShowOptions);
+            pofertas.SelectItem += new DialogEventHandler(pcategory_SelectItem);
+            pofertas.idcate = -10;
+            _oferFrame.NavigationService.Navigate(pofertas);
+
+            tblBillMone = new DataTable();
+            tblBillMone.Columns.Add("Cant", typeof(System.Int16));
+            tblBillMone.Columns.Add("Monto", typeof(System.Decimal));
+
+            //creando la tabla para almacenar los items de la venta
+            tblDetail = new DataTable();
+            tblDetail.Columns.Clear();
+            tblDetail.Columns.Add("ID");
+            tblDetail.Columns.Add("Qty", typeof(decimal));
+            tblDetail.Columns.Add("CantRe", typeof(System.Decimal));
+            tblDetail.Columns.Add("Unidades", typeof(System.Int32));
+            tblDetail.Columns.Add("Unidad");
+            tblDetail.Columns.Add("nroitem", typeof(System.Int32));
+            tblDetail.Columns.Add("pagado");
+            tblDetail.Columns.Add("idpagopar", typeof(Int32)).DefaultValue = 0;
+            tblDetail.Columns.Add("Descrip");
+            tblDetail.Columns.Add("Subtotal", typeof(string));
+            tblDetail.Columns.Add("TipoIva");
+            tblDetail.Columns.Add("Price", typeof(System.Decimal));
+            tblDetail.Columns.Add("PrecioU", typeof(System.Decimal));
+            tblDetail.Columns.Add("Enoferta");
+            tblDetail.Columns.Add("Tipoferta");
+            tblDetail.Columns.Add("Respon");
+            tblDetail.Columns.Add("NameRespon");
+            tblDetail.Columns.Add("HasRespon", System.Type.GetType("System.Boolean"));
+            tblDetail.Columns.Add("Qtymul");
+            tblDetail.Columns.Add("subopof");
+            tblDetail.Columns.Add("disc");
+            tblDetail.Columns.Add("disreason");
+            tblDetail.Columns.Add("dispercent");
+            tblDetail.Columns.Add("NoTax", System.Type.GetType("System.Boolean"));
+            tblDetail.Columns.Add("RecFrio", typeof(System.Int32));
+            tblDetail.Columns.Add("escombo");
+            tblDetail.Columns.Add("esmenu");
+            tblDetail.Columns.Add("tipolinea");
+            tblDetail.Columns.Add("articuloscombo");
+            tblDetail.Columns.Add("Elim");
+            tblDetail.Columns.Add("grupocombo");
+            tblDetail.Columns.Add("grupomenu");
+            tblDetail.Columns.Add("oferta");
+            tblDetail.Columns.Add("envprep");
+
+
+            grdDetail.ItemsSource = tblDetail.DefaultView;
+
+            //creando la tabla para el control de los menus y opciones
+            tblMenus = new DataTable();
+            tblMenus.Columns.Add("nrofila", typeof(System.Int16));
+            tblMenus.Columns.Add("idmenu");
+            tblMenus.Columns.Add("idgrupo");
+            tblMenus.Columns.Add("iditem");
+            tblMenus.Columns.Add("subopde");
+            tblMenus.Columns.Add("descrip");
+            tblMenus.Columns.Add("cant", typeof(System.Int16));
+
+            LoadCategories();
+
+            posibtn = 0;
+
+            txtemplado.Text = "Vendedor:" + ParametersClass.UserName;
+            ResponID = ParametersClass.UserID;
+
+            swrecargoFrio = false;
+
         }
 
-        private bool ComandaSaldada()
+        private Thread trEtiquetas;
+        private SynchronizationContext SyncContext;
+
+        private void AlertaEtiqueta()
         {
+            DataTable tbl;
             try
             {
-                var s = sqlaccfb.LoadTable("select TOTAL, ORDER_COMPLETED from VENTA_CABECERA where ORDER_NO=" + ID.ToString());
+                while (!_pararEtiquetas)
+                {
+                    SyncContext.Post((s) =>
+                    {
+                        if (lblEtiqueta.Visibility == System.Windows.Visibility.Visible)
+                            lblEtiqueta.Visibility = Visibility.Hidden;
+                        else
+                            lblEtiqueta.Visibility = Visibility.Visible;
 
-                if (s.Rows.Count == 0)
-                    return false;
-
-                if (Convert.ToBoolean(s.Rows[0]["ORDER_COMPLETED"]))
-                    return true;
-
-                decimal total = Convert.ToDecimal(s.Rows[0]["TOTAL"]);
-
-                if (total <= 0)
-                    return false;
-
-                return SaldoComanda.PendienteDe(sqlaccfb, ID, total) <= 0;
+                        if (ParametersClass.swApagar)
+                        {
+                            tbl = sqlaccfb.LoadTable("Select * from ERROR_SYNC Order by fecha Asc");
+                            if (tbl.Rows.Count == 0)
+                                lblEtiqueta.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new ThreadStart(this.Close));
+                        }
+                    }, null);
+                    Thread.Sleep(1000);
+                }
             }
-            catch
+            catch (Exception ex)
             {
-                return false;
+                trEtiquetas.Abort();
             }
         }
 
-        private void btnGrabar_Click(object sender, RoutedEventArgs e)
+        // Datos en el puerto de la balanza electronica
+        private void PuertoBascula_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            if (swGuardar)
+            if (swPesoLeido == true) return;
+            Thread.Sleep(200);
+            string sBuffer = PuertoBascula.ReadExisting();
+
+            if (sBuffer.Length < 7) return;
+            string PesoBalanza = sBuffer.Substring(0, 7);
+            PesoBalanza = PesoBalanza.Replace(",", ".");
+            decimal valor;
+            if (decimal.TryParse(PesoBalanza, NumberStyles.Number, CultureInfo.InvariantCulture, out valor) && filaPeso >= 0)
             {
-                if (MessageBox.Show("Desea Guardar los Cambios?", "Aviso", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
-                    btnFinishFb_Click(sender, e);
-                else
+                valor = Convert.ToDecimal(PesoBalanza, CultureInfo.InvariantCulture);
+                if (valor == pesoanterior) return;
+                Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
-                    if (TABLENEW != 0)
+                    tblDetail.Rows[filaPeso]["Qty"] = valor;
+                    tblDetail.Rows[filaPeso]["Subtotal"] = Math.Round(valor * Convert.ToDecimal(tblDetail.Rows[filaPeso]["PrecioU"]), 2);
+                    tblDetail.AcceptChanges();
+                    CalTotal();
+                }));
+                pesoanterior = valor;
+                swPesoLeido = true;
+
+            }
+            else pesoanterior = 0;
+
+        }
+
+        private void btnclose_Click(object sender, RoutedEventArgs e)
+        {
+            if (tblDetail.Rows.Count != 0 && btnFinish.IsEnabled == true)
+            {
+                if (swGuardar)
+                {
+                    if (MessageBox.Show("Desea Guardar los Cambios?", "Aviso",
+                        MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                        btnFinishFb_Click(sender, e);
+
+                    else
                     {
-                        sqlaccfb.ExeSql(" update mesas set ocupada = 0  where ID = " + TABLENEW.ToString() + "; ");
-                        return;
+                        switch (OpSave)
+                        {
+                            case 1:
+                                if (TABLEID != 0)
+                                    sqlaccfb.ExeSql(" update mesas set ocupada = 0 " +
+                                                    " where ID = " + TABLEID + "; ");
+
+                                break;
+
+                            case 2:
+                                if (TABLENEW != 0)
+                                    sqlaccfb.ExeSql(" update mesas set ocupada = 0 " +
+                                                    " where ID = " + TABLENEW + "; ");
+                                break;
+                        }
                     }
                 }
-            }
 
-            if (ordertype == 2)
-            {
-                WtipoCobro wtip = new WtipoCobro();
-                wtip.IDOrden = ID;
-
-                if (colpagado.Visibility == Visibility.Visible)
-                    wtip.swcobrodiv = true;
-
-                wtip.IDMesa = TABLEID;
-                wtip.ShowDialog();
-
-                if (ComandaSaldada())
-                    this.Close();
-                else if (!wtip.swcancel)
-                    this.Close();
-                else
-                {
-                    OpSave = 2;
-                    this.ShowOrder();
-                }
+                if (OpSave == 2)
+                    Close();
             }
             else
             {
-                Wpay wpay = new Wpay();
-                var tblcab = sqlaccfb.LoadTable(" SELECT * FROM venta_cabecera WHERE  ORDER_NO=" + ID.ToString());
-                wpay.Typeorder = Convert.ToInt32(tblcab.Rows[0]["ORDER_TYPE"]);
-                wpay.OrderID = Convert.ToInt32(tblcab.Rows[0]["ORDER_NO"]);
-                wpay.CUSTID = Convert.ToInt32(tblcab.Rows[0]["CUSTOMER_ID"]);
-                wpay.CustName = tblcab.Rows[0]["CUSTOMER_NAME"].ToString().Trim();
-                wpay.tableID = TABLEID;
-                wpay.Discount = Convert.ToDecimal(tblcab.Rows[0]["DISC_VALUE"]);
-                wpay.ResponID = tblcab.Rows[0]["RESPONSIBLE"].ToString();
-                wpay.tip = Convert.ToDecimal(tblcab.Rows[0]["TOTAL_TIP"]);
-                wpay.CardNumber = tblcab.Rows[0]["CCARD_ID"].ToString();
-
-                decimal pendiente = SaldoComanda.PendienteDe(sqlaccfb, tblcab.Rows[0]["ORDER_NO"], Convert.ToDecimal(tblcab.Rows[0]["TOTAL"]));
-                wpay.txttotal.Text = pendiente.ToString("#,#0.00");
-                wpay.txtpaid.Text = wpay.txttotal.Text;
-                wpay.ShowDialog();
-
-                if (!wpay.cancelar)
-                    this.Close();
-                else
-                    OpSave = 2;
-            }
-        }
-
-        private void btnEnviarPrepFalta_Click(object sender, RoutedEventArgs e)
-        {
-            if (colpagado.Visibility == Visibility.Visible)
-                return;
-
-            if (btnFinish.IsEnabled == false)
-                return;
-
-            btnFinishFb_Click(sender, e);
-            EnviarPrepa(ID,false);
-        }
-
-        private void btnextras_Click(object sender, RoutedEventArgs e)
-        {
-            if (btnFinish.IsEnabled == false)
-                return;
-
-            if (grdDetail.SelectedIndex < 0)
-                return;
-
-            int idx = grdDetail.SelectedIndex;
-            string espack = tblDetail.Rows[idx]["esmenu"].ToString();
-            int id = Convert.ToInt32(tblDetail.Rows[idx]["ID"]);
-
-            int subop = Convert.ToInt32(tblDetail.Rows[idx]["subopof"]);
-            string pagado = tblDetail.Rows[idx]["pagado"].ToString();
-
-
-            if (pagado == "SI")
-                return;
-
-            decimal vlrtmp;
-            vlrtmp = 0;
-
-            if (espack == "SI")
-                return;
-
-            if (subop != 0)
-                id = subop;
-
-            var tbl = sqlaccfb.LoadTable("select i.MENU_NAME from INSTRUCTIONES i " +
-                                         " INNER join ARTICULOS a on a.FAMILIA = i.APPLYTO_CATEGORY " +
-                                         " where i.TIPO='E' and a.CODIGO =" + id.ToString());
-
-            if (tbl.Rows.Count == 0)
-                return;
-
-            WExtrasNuevo exs = new WExtrasNuevo();
-            exs.iditem = id;
-            exs.ShowDialog();
-
-            if (exs.tblextras.Rows.Count != 0)
-            {
-                for (int i = 0; i <= exs.tblextras.Rows.Count - 1; i++)
-                {
-                    tblDetail.Rows[idx]["Descrip"] = tblDetail.Rows[idx]["descrip"].ToString() + "\n  + " + exs.tblextras.Rows[i]["descrip"].ToString();
-                    vlrtmp = Convert.ToDecimal(tblDetail.Rows[idx]["Subtotal"]);
-                    vlrtmp = vlrtmp + (Convert.ToDecimal(exs.tblextras.Rows[i]["cant"]) * Convert.ToDecimal(exs.tblextras.Rows[i]["precio"]));
-                    tblDetail.Rows[idx]["Subtotal"] = Convert.ToDecimal(vlrtmp).ToString("#0.00");
-
-                }
-                tblDetail.AcceptChanges();
-                CalTotal();
-            }
-        }
-
-        private void _oferFrame_GotFocus(object sender, RoutedEventArgs e)
-        {
-            TipoSelec = "ITEM";
-        }
-
-        private void btnEnviarPrep_Click(object sender, RoutedEventArgs e)
-        {
-            if (btnFinish.IsEnabled == false)
-                return;
-
-            EnviarPrepa(ID,true);
-        }
-
-        private void pcustomer_SelectCustomer(object sender, DialogEventArgs args)
-        {
-            var p = args.Text.Split(new char[] { ',' });
-            CUSTID = Convert.ToInt32(p[0]);
-            CustName = p[1];
-            lblcustomer.Text = "Cliente :" + p[1];
-        }
-
-        private void btnrespon_Click(object sender, RoutedEventArgs e)
-        {
-            opselitem = 4;
-            Pcategoryitems _pexpress = new Pcategoryitems();
-            _pexpress.ShowOptions += new DialogEventHandler(pcategory_ShowOptions);
-            _pexpress.SelectItem += new DialogEventHandler(pcategory_SelectItem);
-            _pexpress.idcate = "-13";
-            _pexpress.namecate = "DANCERS";
-            _mainFrame.NavigationService.Navigate(_pexpress);
-        }
-
-        private void btnempleado_Click(object sender, RoutedEventArgs e)
-        {
-            WEmple2 we = new WEmple2();
-            we.op = 2;
-            we.SelectEmple += new DialogEventHandler(wemple_SelectEmple);
-            we.ShowDialog();
-            txtbarcode.Focus();
-        }
-
-        private void wemple_SelectEmple(object sender, DialogEventArgs args)
-        {
-            var p = args.Text.Split(new char[] { ',' });
-            ResponID = p[0];
-            txtbarcode.Focus();
-            swGuardar = true;
-        }
-
-        private void Window_KeyDown(object sender, KeyEventArgs e)
-        {
-        }
-
-        private void VerPromoCupon()
-        {
-            PromCupon = false;
-
-            if (tipoCliente == "")
-            {
-                PromCupon = false;
-                return;
+                if (TABLEID != 0)
+                    sqlaccfb.ExeSql("Update MESAS set OCUPADA=0 where ID=" + TABLEID);
             }
 
-            string f = "select p.TIPOCLIENTE,p.TIPOPROMOCION,p.MONTOTICKET,p.VALORCUPON,p.PORVALOR,d.* " +
-                        " from PROMOCIONES_CLIENTE p " +
-                        " left join PROM_DETALLE_CLI d on d.CODPROM = p.CODIGOPROMOCION " +
-                        " inner join APLICAR_OFERTAS_CLI a on CAST(a.CODOFERTA as integer) = p.CODIGOPROMOCION " +
-                        " where (CURRENT_TIMESTAMP between p.FECHAINICIO and p.FECHAFIN) and " +
-                        "  p.ACTIVA = 1 and " +
-                        "  TIPOCLIENTE ='" + (tipoCliente ?? "").Replace("'", "''") + "' and TIPOPROMOCION = 'CUP' " +
-                        " and a.ACTIVA = 1 and a.NROTIENDA = " + ParametersClass.WorkSTID.ToString();
-
-            DataTable tbl = sqlaccfb.LoadTable(f);
-            if (tbl.Rows.Count != 0)
-            {
-                porValor = false;
-                if (Convert.ToInt16(tbl.Rows[0]["PORVALOR"]) == 1)
-                    porValor = true;
-
-                MontoTicket = Convert.ToDecimal(tbl.Rows[0]["MONTOTICKET"]);
-                ValorCupon = Convert.ToDecimal(tbl.Rows[0]["VALORCUPON"]);
-                PromCupon = true;
-            }
+            Close();
         }
 
-        private void AplicarOfertaCli(string item, ref decimal precio, ref string codpromo)
+        private void btncustomername_Click(object sender, RoutedEventArgs e)
         {
-            if (tipoCliente == "")
-            {
-                PromCupon = false;
-                promCli = false;
-                return;
-            }
 
-            string f = "select p.TIPOCLIENTE,p.TIPOPROMOCION,p.MONTOTICKET,p.VALORCUPON,p.PORVALOR,d.* " +
-                        " from PROMOCIONES_CLIENTE p " +
-                        " left join PROM_DETALLE_CLI d on d.CODPROM = p.CODIGOPROMOCION " +
-                        " INNER join APLICAR_OFERTAS_CLI a on CAST(a.CODOFERTA as INTEGER) = p.CODIGOPROMOCION " +
-                        " where (CURRENT_TIMESTAMP between p.FECHAINICIO and p.FECHAFIN) and " +
-                        "  p.ACTIVA = 1 and " +
-                        "  d.codigo ='" + (item ?? "").Replace("'", "''") + "' and TIPOCLIENTE ='" + (tipoCliente ?? "").Replace("'", "''") + "' and " +
-                        " a.ACTIVA = 1 and " +
-                        " a.NROTIENDA =" + ParametersClass.WorkSTID.ToString();
-
-            DataTable tbl = sqlaccfb.LoadTable(f);
-
-            if (tbl.Rows.Count != 0)
-            {
-
-                if (!Convert.IsDBNull(tbl.Rows[0]))
-                {
-                    promCli = true;
-                }
-                else
-                {
-                    promCli = false;
-                    return;
-                }
-            }
-            else
-            {
-                promCli = false;
-                return;
-            }
-
-
-            codpromo = tbl.Rows[0]["CODPROM"].ToString();
-            porValor = false;
-            if (Convert.ToInt16(tbl.Rows[0]["PORVALOR"]) == 1)
-                porValor = true;
-
-            if (porValor)
-            {
-                precio = Convert.ToDecimal(tbl.Rows[0]["VALOR"]);
-            }
-            else
-            {
-                precio = precio - ((precio * Convert.ToDecimal(tbl.Rows[0]["VALOR"]) / 100));
-            }
         }
 
-        private void txtbarcode_KeyDown(object sender, KeyEventArgs e)
+        private void LoadCategories()
         {
-            bool swcal = false;
-            string f = "";
-            decimal precio;
-            decimal precao, precaofrio;
-            precao = 0; precaofrio = 0;
-
-            if (swrecargoFrio)
-                precaofrio = ParametersClass.RecFrio;
-
             try
             {
-                if (e.Key == Key.Return)
-                {
-                    if (txtbarcode.Text.Trim() != string.Empty)
+                tblFamilias = sqlaccfb.LoadTable("Select CODIGO GROUP_ID,DESCRIPCION GROUP_NAME, POSICION, TIPO " +
+                                                 "  from FAMILIASDEARTICULOS  " +
+                                                 " WHERe OCULTARENVENTAS = 0 and TIPO = 'GEN' and " +
+                                                 "       codigo <> 0 and " +
+                                                 "       codigo IN( " +
+                                                 "                          select a.Familia " +
+                                                 "                     from ARTICULOS a " +
+                                                 "                     where a.ACTIVO = 1 " +
+                                                 "                     GROUP BY a.Familia " +
+                                                 "                     HAVING COUNT(a.codigo) > 0) " +
+                                                 "  union " +
+                                                 " Select CODIGO GROUP_ID,DESCRIPCION GROUP_NAME, POSICION, TIPO " +
+                                                 "  from FAMILIASDEARTICULOS " +
+                                                 " WHERe OCULTARENVENTAS = 0 and TIPO = 'MEN' and " +
+                                                 "       codigo <> 0 and " +
+                                                 "       codigo IN( " +
+                                                 "                          select m.FAMILIA " +
+                                                 "                     from MENU m " +
+                                                 "                    where m.ACTIVO = 1 " +
+                                                 "                     GROUP BY m.Familia " +
+                                                 "                     HAVING COUNT(m.ID) > 0 ) " +
+                                                 "  order by 3");
+
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Categorias :" + ex.Message);
+                txtbarcode.Focus();
+            }
+
+
+        }
+
+        private void btncateMenu_Click(object sender, RoutedEventArgs e)
+        {
+            if (btnFinish.IsEnabled == false)
+                return;
+            opselitem = 1;
+            Button btn = (Button)sender;
+            Pcategoryitems pcateitems = new Pcategoryitems();
+            pcateitems.ShowOptions += new DialogEventHandler(pcategory_ShowOptions);
+            pcateitems.SelectItem += new DialogEventHandler(pcategory_SelectItem);
+            string[] datos = btn.Tag.ToString().Split(new Char[] { ',' });
+            pcateitems.idcate = datos[0];
+            pcateitems.namecate = datos[1];
+            pcateitems.tipo = "MEN";
+            TipoSelec = "MENU";
+
+            _mainFrame.NavigationService.Navigate(pcateitems);
+            txtbarcode.Focus();
+        }
+
+        private void btncate_Click(object sender, RoutedEventArgs e)
+        {
+            if (btnFinish.IsEnabled == false)
+                return;
+            opselitem = 1;
+            Button btn = (Button)sender;
+            Pcategoryitems pcateitems = new Pcategoryitems();
+            pcateitems.ShowOptions += new DialogEventHandler(pcategory_ShowOptions);
+            pcateitems.SelectItem += new DialogEventHandler(pcategory_SelectItem);
+            string[] datos = btn.Tag.ToString().Split(new Char[] { ',' });
+            pcateitems.idcate = datos[0];
+            pcateitems.namecate = datos[1];
+            pcateitems.tipo = "GEN";
+            TipoSelec = "ITEM";
+            _mainFrame.NavigationService.Navigate(pcateitems);
+            txtbarcode.Focus();
+        }
+
+        //******************FUNCIONES  PARA CARGAR LAS OFERTA  ************************
+        //******************************************************************************
+
+        //Escapa las comillas simples de un valor de texto para la sentencia SQL
+        private static string EscaparSql(string valor)
+        {
+            return valor == null ? null : valor.Replace("'", "''");
+        }
+
+        //Funcion para obtener el precio de la oferta según códigos y cantidad
+
+        private decimal precioOferta(string cod, string tipoOfer, decimal cant)
+        {
+            DataTable tbl, tbl1;
+            decimal retval = 0;
+            int fin = 10000;
+            DateTime desde, hasta;
+            string sql = string.Empty;
+
+            switch (tipoOfer)
+            {
+                case "AP":      //Oferta por articulo
+                    sql = "select o.* from OFERTASA o where TRIM(CODARTICULO)='" + EscaparSql(cod) + "' ORDER BY  INICIO asc";
+                    ////Buscando el codigo en la tabla ofertaA
+                    tbl = sqlaccfb.LoadTable(sql);
+                    if (tbl.Rows.Count == 1)
                     {
-                        string vsql = string.Empty;
-                        precio = 0;
-                        int unid = 1;
-
-                        string ac = txtbarcode.Text.Trim();
-
-                        swTicket = false;
-
-                        if (ParametersClass.TerminarPreventa)
+                        tbl.Rows[0]["FIN"] = fin;
+                    }
+                    else
+                    {
+                        //Reordenando la descripcion de la cantidad - preventivo
+                        for (int i = 0; i <= tbl.Rows.Count - 1; i++)
                         {
-                            if (ac[0] == 'T')
+                            if (i + 1 == tbl.Rows.Count)
                             {
-                                ac = ac.Substring(1, ac.Length - 1);
-                                var tbltmp = sqlaccfb.LoadTable("Select ORDER_NO,ORDER_COMPLETED FROM Venta_CABECERA where ORDER_NO=" + Convert.ToInt32(ac).ToString());
-                                if (tbltmp.Rows.Count != 0)
+                                fin = 10000;
+                            }
+                            else
+                            {
+                                fin = Convert.ToInt32(tbl.Rows[i + 1]["INICIO"]) - 1;
+                            }
+
+                            tbl.Rows[i]["FIN"] = fin;
+                        }
+                    }
+                    //Obteniendo Precio
+                    if (tbl.Rows.Count > 0)
+                    {
+                        sql = "Select *  from Promociones where Activa=1 and CODIGOPROMOCION='" + EscaparSql(tbl.Rows[0]["CODOFERTA"].ToString().Trim()) + "'";
+                        tbl1 = sqlaccfb.LoadTable(sql);
+                        if (tbl1.Rows.Count > 0)
+                        {
+                            desde = Convert.ToDateTime(tbl1.Rows[0]["FechaInicio"]);
+                            desde = new DateTime(desde.Year, desde.Month, desde.Day, 0, 0, 0);
+                            hasta = Convert.ToDateTime(tbl1.Rows[0]["FechaFin"]);
+                            hasta = new DateTime(hasta.Year, hasta.Month, hasta.Day, 23, 59, 59);
+                            //Validamos la fecha
+                            if ((DateTime.Now >= desde) && (DateTime.Now <= hasta))
+                            {
+                                //buscando el precio segun la cantidad
+                                for (int i = 0; i <= (tbl.Rows.Count - 1); i++)
                                 {
-                                    if (Convert.ToInt16(tbltmp.Rows[0]["ORDER_COMPLETED"]) == 1)
+                                    if ((cant >= Convert.ToDecimal(tbl.Rows[i]["INICIO"]) && (cant <= Convert.ToDecimal(tbl.Rows[i]["FIN"]))))
                                     {
-                                        Wdialogmessage wm = new Wdialogmessage();
-                                        wm.lblmessage.Text = "La Venta " + ac + "\r Ya esta completada!!!!!";
-                                        wm.btncancel.Visibility = Visibility.Collapsed;
-                                        wm.ShowDialog();
-                                        txtbarcode.Text = string.Empty;
-                                        txtbarcode.Focus();
-                                        return;
+                                        retval = Convert.ToDecimal(tbl.Rows[i]["PRECIO"]);
+                                        break;
                                     }
-
-                                    OpSave = 2;
-                                    ID = Convert.ToInt32(ac);
-                                    swTicket = true;
-                                    ShowOrder();
-                                    txtbarcode.Text = string.Empty;
-                                    txtbarcode.Focus();
-                                    return;
-                                }
-                                else
-                                {
-                                    txtbarcode.Text = string.Empty;
-                                    txtbarcode.Focus();
-                                    return;
                                 }
                             }
-                        }
-
-                        if (ac.Length > 1)
-                        {
-                            string vx = ac.Substring(0, 2);
-
-                            if (vx == "99")
+                            else
                             {
-                                swcal = true;
-                                precio = Convert.ToDecimal(ac.Substring(7, 3) + "." + ac.Substring(10, 3), System.Globalization.CultureInfo.InvariantCulture);
-                                ac = ac.Substring(2, 5);
+                                retval = 0;
+                                return retval;
                             }
                         }
-
-                        string acsql = ac.Replace("'", "''");
-
-                        vsql = "Select a.CODIGODEARTICULO, t.precio SALE_PRICE,a.DESCRIPCION LABEL_VALUE, TIPOIVA,a.ENOFERTA,a.TIPOPROMOCION,a.ES_COMBO," +
-                                " a.UNIDADDEMEDIDA Unidad,a.Familia" +
-                                " From ARTICULOS a " +
-                                " left join TARIFAS t on t.CODIGODEARTICULO=a.CODIGODEARTICULO " +
-                                "  Where t.precio>0 and a.OCULTARENTPV=0 and  a.OBSOLETO=0 and" +
-                                " (a.CODIGOBARRAS_EAN13='" + acsql + "' OR a.CODIGODEARTICULO='" + acsql + "') and TRIM(t.Tarifa)='" + ParametersClass.CodTarifa.Trim() + "'";
-                        DataTable tbl = sqlaccfb.LoadTable(vsql);
-
-                        if (tbl.Rows.Count == 0)
-                        {
-                            vsql = "Select a.CODIGODEARTICULO, t.precio SALE_PRICE,a.DESCRIPCION LABEL_VALUE, TIPOIVA,a.ENOFERTA,a.TIPOPROMOCION,a.ES_COMBO,cb.UNIDADES, a.UNIDADDEMEDIDA Unidad,a.Familia " +
-                                   " From ARTICULOS a " +
-                                   " inner join TARIFAS t on t.CODIGODEARTICULO=a.CODIGODEARTICULO " +
-                                   " inner join CODIGOSDEBARRAS cb on cb.CODIGODEARTICULO = a.CODIGODEARTICULO " +
-                                   " Where t.precio>0 and a.OCULTARENTPV=0 and a.OBSOLETO=0 and" +
-                                   " (TRIM(cb.CODIGOBARRAS)='" + acsql + "' and TRIM(t.Tarifa)='" + ParametersClass.CodTarifa + "')";
-                            tbl = sqlaccfb.LoadTable(vsql);
-                            if (tbl.Rows.Count != 0)
-                            {
-                                unid = Convert.ToInt16(tbl.Rows[0]["UNIDADES"]);
-                            }
-                        }
-
-                        if (tbl.Rows.Count == 0)
-                        {
-                            Wdialogmessage cn = new Wdialogmessage();
-                            cn.btncancel.Visibility = Visibility.Hidden;
-                            cn.lblmessage.Text = "El Artículo :" + ac + "\r NO ESTA DADO DE ALTA PARA LA VENTA !!!";
-                            cn.lblok.Text = "OK";
-                            cn.ShowDialog();
-                            txtbarcode.Text = string.Empty;
-                            txtbarcode.Focus();
-                            return;
-                        }
-
-                        if (!swcal)
-                            precio = Convert.ToDecimal(tbl.Rows[0]["SALE_PRICE"]);
-
-                        precio = Math.Round(precio, 2);
-
-                        //Ver si el Articulo ya fue ingresado///////////////////////
-                        if (tbl.Rows[0]["Familia"].ToString().Trim() != "19")
-                            if (tblDetail.Rows.Count != 0)
-                            {
-                                for (int i = 0; i <= tblDetail.Rows.Count - 1; i++)
-                                {
-                                    if (tbl.Rows[0]["CODIGODEARTICULO"].ToString() == tblDetail.Rows[i]["ID"].ToString()
-                                        && tblDetail.Rows[i]["escombo"].ToString() == "0" && tblDetail.Rows[i]["Unidad"].ToString() == "UN" &&
-                                        Convert.ToInt16(tblDetail.Rows[i]["RecFrio"]) == Convert.ToInt16(swrecargoFrio))
-                                    {
-
-                                        decimal units = Convert.ToDecimal(tblDetail.Rows[i]["Qty"]);
-                                        decimal discper = Convert.ToDecimal(tblDetail.Rows[i]["dispercent"]);
-
-                                        decimal tmpofr = precio;
-
-                                        units = units + (decimal)unid;
-
-                                        if (!swcal)
-                                        {
-                                            if (Convert.ToInt16(tblDetail.Rows[i]["Enoferta"]) == 1)
-                                            {
-                                                precio = precioOferta(tblDetail.Rows[i]["ID"].ToString(), tblDetail.Rows[i]["Tipoferta"].ToString(), units);
-                                                precio = Math.Round(precio, 2);
-
-                                                if (precio != 0)
-                                                {
-                                                    tmpofr = precio;
-                                                    tblDetail.Rows[i]["Price"] = (precio + precaofrio).ToString("#,#0.00");
-                                                    tblDetail.Rows[i]["oferta"] = codoferta;
-
-                                                }
-                                                else
-                                                {
-                                                    tblDetail.Rows[i]["Price"] = (tmpofr + precaofrio).ToString("#,#0.00");
-                                                    tblDetail.Rows[i]["oferta"] = "";
-                                                }
-                                            }
-                                        }
-
-                                        tblDetail.Rows[i]["Qty"] = units;
-                                        tblDetail.Rows[i]["disc"] = (units * (tmpofr + precaofrio) * discper / 100).ToString("#,#0.00");
-
-                                        var subtotalnew = units * (tmpofr + precaofrio) - ((units * (tmpofr + precaofrio) * discper) / 100);
-
-                                        tblDetail.Rows[i]["Subtotal"] = subtotalnew.ToString("#,#0.00");
-
-                                        CalTotal();
-
-                                        if (swrecargoFrio)
-                                            btnRecargoFrio_Click(sender, e);
-
-                                        txtbarcode.Text = string.Empty;
-                                        txtbarcode.Focus();
-                                        return;
-                                    }
-
-                                }
-                            }
-
-                        //si no ya esta en la venta agregar al detalle
-                        decimal precao2 = 0;
-                        decimal preciobase, preciofin;
-                        preciofin = 0;
-
-                        if (!swcal)
-                            preciobase = Convert.ToDecimal(tbl.Rows[0]["SALE_PRICE"]);
                         else
-                            preciobase = precio;
-
-                        preciobase = Math.Round(preciobase, 2);
-                        precao2 = precao2 + (decimal)unid;
-
-                        if (!PromCupon)
                         {
-                            if (!swcal)
-                            {
-                                AplicarOfertaCli(tbl.Rows[0]["CODIGODEARTICULO"].ToString(), ref precio, ref f);
+                            retval = 0;
+                            return retval;
+                        }
+                    }
 
-                                if (!promCli)
+                    break;
+                case "BP":      //Oferta por combo
+
+                    //verificando los datos que vienen de la oferta
+                    tbl = sqlaccfb.LoadTable("select  * from OFERTASB where CODARTICULO='" + EscaparSql(cod) + "'");
+                    if (tbl.Rows.Count > 0)
+                    {
+                        //Comprobando la vigencia y si esta activa la oferta
+                        sql = "Select *  from Promociones where Activa=1 and CODIGOPROMOCION='" + EscaparSql(tbl.Rows[0]["CODOFERTA"].ToString().Trim()) + "'";
+                        tbl1 = sqlaccfb.LoadTable(sql);
+                        if (tbl1.Rows.Count > 0)
+                        {
+                            desde = Convert.ToDateTime(tbl1.Rows[0]["FechaInicio"]);
+                            desde = new DateTime(desde.Year, desde.Month, desde.Day, 0, 0, 0);
+                            hasta = Convert.ToDateTime(tbl1.Rows[0]["FechaFin"]);
+                            hasta = new DateTime(hasta.Year, hasta.Month, hasta.Day, 23, 59, 59);
+                            //Validamos la fecha
+                            if ((DateTime.Now >= desde) && (DateTime.Now <= hasta))
+                            {
+                                for (int i = 0; i <= (tbl.Rows.Count - 1); i++)
                                 {
-                                    if (Convert.ToInt16(tbl.Rows[0]["Enoferta"]) == 1)
+                                    if (cant == Convert.ToDecimal(tbl.Rows[i]["CANTIDAD"]))
                                     {
-                                        precio = precioOferta(tbl.Rows[0]["CODIGODEARTICULO"].ToString(), tbl.Rows[0]["TIPOPROMOCION"].ToString(), precao2);
-                                        precio = Math.Round(precio, 2);
-                                        if (precio == 0)
-                                        {
-                                            precio = Convert.ToDecimal(tbl.Rows[0]["SALE_PRICE"]);
-                                            precio = Math.Round(precio, 2);
-                                        }
+                                        retval = Convert.ToDecimal(tbl.Rows[i]["PRECIO"]);
+                                        return retval;
                                     }
                                 }
                             }
+                            else
+                            {
+                                retval = 0;
+                                return retval;
+                            }
+                        }
+                        else
+                        {
+                            retval = 0;
+                            return retval;
+                        }
+                    }
+                    break;
+            }
+
+
+            return retval;
+        }
+
+        //Funcion para obtener el precio de la oferta según códigos y cantidad
+        private decimal precioOfertaEkon(string cod, string tipoOfer, decimal cant, decimal precio)
+        {
+            DataTable tbl;
+            decimal retval = 0;
+            string sql = string.Empty;
+            Int32 valor = 0;
+            decimal porden = 0;
+
+            //Buscando el Articulo y si esta en oferta la busco por fecha de inicio y fecha de fin
+
+            sql = "select p.codigopromocion, p.codigodeArticulo,p.fechainicio, p.fechafin, p.TIPOPROMOCION,o.* " +
+                  "  from PROMOCIONES p  " +
+                  "  inner join OFERTASB o on o.codoferta = p.codigopromocion  " +
+                  "  where p.codigodeArticulo = '" + EscaparSql(cod) + "' and " +
+                  "  '" + DateTime.Now.ToString("MM-dd-yyyy") + "' <= p.fechafin and " +
+                  "  p.fechainicio <= '" + DateTime.Now.ToString("MM-dd-yyyy") + "' ";
+            tbl = sqlaccfb.LoadTable(sql);
+            if (tbl == null)
+            {
+                codoferta = "";
+                retval = 0;
+                return retval;
+            }
+            else if (tbl.Rows.Count == 0)
+            {
+                codoferta = "";
+                retval = 0;
+                return retval;
+            }
+            else
+            {
+                tipoOfer = tbl.Rows[0]["TIPOPROMOCION"].ToString();
+                codoferta = tbl.Rows[0]["codigopromocion"].ToString();
+                //Verificando el tipo de promocion
+                switch (tipoOfer)
+                {
+                    case "3":  //promocion 3 x2 3x1000 - fecha de fin 
+
+                        valor = Convert.ToInt32(tbl.Rows[0]["CANTIDAD"]);
+                        //verificando si multiplo
+                        if (cant % valor == 0)
+                        {
+                            retval = (Convert.ToDecimal(tbl.Rows[0]["PRECIO"]) / valor);
+                        }
+                        else retval = 0;
+                        break;
+
+                    case "4":   //promocion x descuento 
+                        porden = Convert.ToDecimal(tbl.Rows[0]["PORDTO"]);
+                        //Calculo segun el porcentaje de descuento
+                        retval = precio - (porden * precio) / 100;
+
+                        break;
+                }
+                if (retval == 0) codoferta = "";
+                return retval;
+            }
+        }
+
+       
+
+        private static bool CobradaAparte(DataRow fila)
+        {
+            object v = fila["idpagopar"];
+            if (v == null || v == DBNull.Value) return false;
+            return Int32.TryParse(Convert.ToString(v), System.Globalization.NumberStyles.Integer,
+                System.Globalization.CultureInfo.InvariantCulture, out int n) && n != 0;
+        }
+
+        private void cargar_menu(DataTable tbldet, int idmenu, string descrip, decimal precio, int fila, string grupomenu, object ivaDeLaLineaVendida = null)
+        {
+            string opcionadic = "";
+            int n;
+            string codgrupo = "";
+            decimal ivaMenu = IvaMenu.DeLaLineaODelMenu(sqlaccfb, idmenu, ivaDeLaLineaVendida);
+            try
+            {
+                switch (fila)
+                {
+                    case -1:
+                        //los nuevos menus se agregan al final
+                        n = tblDetail.Rows.Count + 1;
+                        codgrupo = idmenu.ToString() + n;
+                        //Agregando el menu padre en detail
+                        DataRow row = tblDetail.NewRow();
+
+                        row["ID"] = idmenu;
+                        row["nroitem"] = tblDetail.Rows.Count + 1;
+                        row["Unidad"] = "UN";
+                        row["Qty"] = 1;
+                        row["CantRe"] = 0;
+                        row["Unidades"] = 0;
+                        row["PrecioU"] = precio;
+                        row["Descrip"] = descrip;
+                        row["articuloscombo"] = opcionadic;
+                        row["escombo"] = "0";
+                        row["esmenu"] = "SI";
+                        row["TipoIva"] = IvaMenu.ParaLaRejilla(ivaMenu);
+                        row["Enoferta"] = "0";
+                        row["Price"] = precio.ToString("#,#0.00");
+                        row["Subtotal"] = precio.ToString("#,#0.00");
+                        row["Tipoferta"] = "";
+                        row["Respon"] = 0;
+                        row["HasRespon"] = false;
+                        row["NoTax"] = false;
+                        row["Elim"] = 0;
+                        row["grupocombo"] = codgrupo;
+                        row["grupomenu"] = "";
+                        row["tipolinea"] = "CME";
+                        row["Qtymul"] = 1;
+                        row["subopof"] = 0;
+                        row["disc"] = 0;
+                        row["disreason"] = "";
+                        row["dispercent"] = 0;
+                        row["RecFrio"] = 0;
+                        row["envprep"] = "NO";
+
+                        tblDetail.Rows.Add(row);
+                        tblDetail.AcceptChanges();
+
+                        //agregando las opciones del menu
+                        foreach (DataRow row1 in tbldet.Rows)
+                        {
+                            DataRow row2 = tblDetail.NewRow();
+
+                            row2["ID"] = row1["iditem"];
+                            row2["nroitem"] = tblDetail.Rows.Count + 1;
+                            row2["Unidad"] = "UN";
+                            row2["Qty"] = 1;
+                            row2["CantRe"] = 0;
+                            row2["Unidades"] = 0;
+                            row2["PrecioU"] = 0.00;
+                            row2["Descrip"] = row1["Descrip"];
+                            row2["articuloscombo"] = "";
+                            row2["escombo"] = "0";
+                            row2["esmenu"] = "SI";
+                            row2["TipoIva"] = IvaMenu.ParaLaRejilla(ivaMenu);
+                            row2["Enoferta"] = "0";
+                            row2["Price"] = "0.00";
+                            row2["Subtotal"] = "MD"; // Mas Dinero
+                            row2["Tipoferta"] = "";
+                            row2["Respon"] = 0;
+                            row2["HasRespon"] = false;
+                            row2["NoTax"] = false;
+                            row2["Elim"] = 0;
+                            row2["grupocombo"] = codgrupo;
+                            row2["grupomenu"] = row1["idgrupo"];
+                            row2["tipolinea"] = "MD"; // Mas Dinero
+                            row2["Qtymul"] = 1;
+                            row2["subopof"] = row1["subopde"];
+                            row2["disc"] = 0;
+                            row2["disreason"] = "";
+                            row2["dispercent"] = 0;
+                            row2["RecFrio"] = 0;
+                            row2["envprep"] = "NO";
+                            tblDetail.Rows.Add(row2);
                         }
 
-                        txtbarcode.Text = string.Empty;
-                        txtbarcode.Focus();
-
-                        //agregar al detalle
-                        DataRow drw = tblDetail.NewRow();
-                        drw["ID"] = tbl.Rows[0]["CODIGODEARTICULO"].ToString();
-                        drw["nroitem"] = tblDetail.Rows.Count + 1;
-                        drw["Qty"] = unid;
-                        drw["CantRe"] = 0;
-                        drw["Unidades"] = unid;
-                        drw["Descrip"] = tbl.Rows[0]["LABEL_VALUE"].ToString();
-                        drw["Unidad"] = tbl.Rows[0]["UNIDAD"].ToString();
-                        drw["Subtotal"] = ((precio + precaofrio) * unid).ToString("#,#0.00");
-                        drw["TipoIva"] = tbl.Rows[0]["TIPOIVA"].ToString();
-                        drw["Price"] = Math.Round((precio + precaofrio), 2);
-
-                        if (!swcal)
-                            drw["PrecioU"] = Math.Round(Convert.ToDecimal(tbl.Rows[0]["SALE_PRICE"].ToString()) + precaofrio, 2);
-                        else
-                            drw["PrecioU"] = Math.Round(precio + precaofrio, 2);
-
-                        drw["Enoferta"] = tbl.Rows[0]["ENOFERTA"].ToString();
-                        drw["Tipoferta"] = tbl.Rows[0]["TIPOPROMOCION"].ToString();
-                        drw["Respon"] = 0;
-                        drw["HasRespon"] = false;
-                        drw["NoTax"] = false;
-                        drw["Elim"] = 0;
-                        drw["Qtymul"] = 1;
-                        drw["subopof"] = 0;
-
-                        drw["disc"] = 0;
-                        drw["disreason"] = string.Empty;
-                        drw["dispercent"] = 0;
-                        drw["escombo"] = 0;
-                        drw["esmenu"] = "NO";
-                        drw["grupocombo"] = 0;
-                        drw["RecFrio"] = Convert.ToInt16(swrecargoFrio);
-                        drw["envprep"] = "NO";
-
-                        tblDetail.Rows.Add(drw);
-
-                        grdDetail.ItemsSource = tblDetail.DefaultView;
-
-                        var lastitem = grdDetail.Items[tblDetail.Rows.Count - 1];
-                        grdDetail.SelectedItem = lastitem;
+                        //Seleccionando la ultima fila del detalle
+                        object last = grdDetail.Items[tblDetail.Rows.Count - 1];
+                        grdDetail.SelectedItem = last;
                         grdDetail.ScrollIntoView(grdDetail.SelectedItem);
                         grdDetail.Focus();
 
+                        swGuardar = true;
                         CalTotal();
-
-                        if (swrecargoFrio)
-                            btnRecargoFrio_Click(sender, e);
-
-                        txtbarcode.Text = string.Empty;
-                        txtbarcode.Focus();
-
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(ex.Message);
-                txtbarcode.Text = string.Empty;
-                txtbarcode.Focus();
-            }
-        }
-
-        private void btnbackcate_Click(object sender, RoutedEventArgs e)
-        {
-            int colum = 0;
-            int row = 0;
-
-            posiback = ((posiback - 1) / 5 - 1) * 5;
-
-            if (posiback < 0)
-            {
-                return;
-            }
-
-            gridcategorias.Children.Clear();
-
-            int i;
-            for (i = posiback; i <= tblFamilias.Rows.Count - 1; i++)
-            {
-                Button btncat = new Button();
-                btncat.Tag = tblFamilias.Rows[i]["GROUP_ID"].ToString() + "," + tblFamilias.Rows[i]["GROUP_NAME"].ToString();
-
-
-
-                DockPanel dpt = new DockPanel();
-                Image img = new Image();
-                DockPanel.SetDock(img, System.Windows.Controls.Dock.Top);
-                TextBlock txtBlk = new TextBlock();
-                txtBlk.TextWrapping = TextWrapping.Wrap;
-                txtBlk.FontSize = 12;
-                txtBlk.Text = tblFamilias.Rows[i]["GROUP_NAME"].ToString();
-                txtBlk.TextAlignment = TextAlignment.Center;
-                dpt.Children.Add(img);
-                dpt.Children.Add(txtBlk);
-                btncat.Margin = new Thickness(1);
-                btncat.Style = this.Resources["ItemButton"] as Style;
-                btncat.Cursor = System.Windows.Input.Cursors.Hand;
-                btncat.MinWidth = 85;
-                if (tblFamilias.Rows[i]["TIPO"].ToString() == "GEN")
-                    btncat.Click += new RoutedEventHandler(btncate_Click);
-                else
-                    btncat.Click += new RoutedEventHandler(btncateMenu_Click);
-
-                btncat.Content = dpt;
-
-                if (colum <= gridcategorias.ColumnDefinitions.Count - 1)
-                {
-                    Grid.SetColumn(btncat, colum);
-                    colum++;
-                    Grid.SetRow(btncat, row);
-                }
-                else
-                {
-                    if (row < gridcategorias.RowDefinitions.Count - 1)
-                    {
-                        row++;
-                    }
-                    else
-                    {
-                        row = 0;
                         break;
-                    }
-
-
-                    colum = 0;
-                    Grid.SetColumn(btncat, colum);
-                    colum++;
-                    Grid.SetRow(btncat, row);
-
-                }
-                gridcategorias.Children.Add(btncat);
-
-            }
-
-            posibtn = i;
-            posiback = i;
-        }
-
-        private void btnforwardcate_Click(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                int colum = 0;
-                int row = 0;
-                if (posibtn < tblFamilias.Rows.Count)
-                {
-                    gridcategorias.Children.Clear();
-                }
-
-                int i;
-                for (i = posibtn; i <= tblFamilias.Rows.Count - 1; i++)
-                {
-                    Button btncat = new Button();
-                    btncat.Tag = tblFamilias.Rows[i]["GROUP_ID"].ToString() + "," + tblFamilias.Rows[i]["GROUP_NAME"].ToString();
-
-
-                    DockPanel dpt = new DockPanel();
-                    Image img = new Image();
-                    DockPanel.SetDock(img, System.Windows.Controls.Dock.Top);
-                    TextBlock txtBlk = new TextBlock();
-                    txtBlk.TextWrapping = TextWrapping.Wrap;
-                    txtBlk.FontSize = 12;
-                    txtBlk.Text = tblFamilias.Rows[i]["GROUP_NAME"].ToString();
-                    txtBlk.TextAlignment = TextAlignment.Center;
-                    dpt.Children.Add(img);
-                    dpt.Children.Add(txtBlk);
-                    btncat.Margin = new Thickness(1);
-                    btncat.Style = this.Resources["ItemButton"] as Style;
-                    btncat.Cursor = System.Windows.Input.Cursors.Hand;
-                    btncat.MinWidth = 85;
-                    btncat.MaxWidth = 100;
-
-
-
-                    if (tblFamilias.Rows[i]["TIPO"].ToString() == "GEN")
-                        btncat.Click += new RoutedEventHandler(btncate_Click);
-                    else
-                        btncat.Click += new RoutedEventHandler(btncateMenu_Click);
-
-                    btncat.Content = dpt;
-
-                    if (colum <= gridcategorias.ColumnDefinitions.Count - 1)
-                    {
-                        Grid.SetColumn(btncat, colum);
-                        colum++;
-                        Grid.SetRow(btncat, row);
-                    }
-                    else
-                    {
-                        if (row < gridcategorias.RowDefinitions.Count - 1)
+                    default:
+                        //eliminando los codigos del grupo de ser necesario
+                        for (int i = tblDetail.Rows.Count - 1; i >= 0; i--)
                         {
-                            row++;
+                            DataRow row1 = tblDetail.Rows[i];
+                            if (row1["grupocombo"].ToString() == grupomenu)
+                                row1.Delete();
                         }
-                        else
+                        tblDetail.AcceptChanges();
+
+                        //para renderizar el menu padre
+                        n = fila;
+                        codgrupo = idmenu.ToString() + n;
+                        DataRow rowM = tblDetail.NewRow();
+
+                        rowM["ID"] = idmenu;
+                        rowM["nroitem"] = fila;
+                        rowM["Unidad"] = "UN";
+                        rowM["Qty"] = 1;
+                        rowM["CantRe"] = 0;
+                        rowM["Unidades"] = 0;
+                        rowM["PrecioU"] = precio;
+                        rowM["Descrip"] = descrip;
+                        rowM["articuloscombo"] = opcionadic;
+                        rowM["escombo"] = "0";
+                        rowM["esmenu"] = "SI";
+                        rowM["TipoIva"] = IvaMenu.ParaLaRejilla(ivaMenu);
+                        rowM["Enoferta"] = "0";
+                        rowM["Price"] = precio.ToString("#,#0.00");
+                        rowM["Subtotal"] = precio.ToString("#,#0.00");
+                        rowM["Tipoferta"] = "";
+                        rowM["Respon"] = 0;
+                        rowM["HasRespon"] = false;
+                        rowM["NoTax"] = false;
+                        rowM["Elim"] = 0;
+                        rowM["grupocombo"] = codgrupo;
+                        rowM["grupomenu"] = codgrupo;
+                        rowM["tipolinea"] = "CME";
+                        rowM["Qtymul"] = 1;
+                        rowM["subopof"] = 0;
+                        rowM["disc"] = 0;
+                        rowM["disreason"] = "";
+                        rowM["dispercent"] = 0;
+                        rowM["RecFrio"] = 0;
+                        rowM["envprep"] = "NO";
+
+                        tblDetail.Rows.InsertAt(rowM, fila);
+                        tblDetail.AcceptChanges();
+
+                        //recorriendo las opciones del menu
+                        foreach (DataRow row1 in tbldet.Rows)
                         {
-                            row = 0;
-                            break;
+                            fila++;
+                            //busco el valor de enviar a preparacion de la opcion
+                            DataRow[] rowsAnt = tblMenuAntes.Select("ID=" + row1["iditem"]);
+
+                            DataRow rowD = tblDetail.NewRow();
+
+                            rowD["ID"] = row1["iditem"];
+                            rowD["nroitem"] = fila;
+                            rowD["Unidad"] = "UN";
+                            rowD["Qty"] = 1;
+                            rowD["CantRe"] = 0;
+                            rowD["Unidades"] = 0;
+                            rowD["PrecioU"] = 0.00;
+                            rowD["Descrip"] = row1["Descrip"];
+                            rowD["articuloscombo"] = "";
+                            rowD["escombo"] = "0";
+                            rowD["esmenu"] = "SI";
+                            rowD["TipoIva"] = IvaMenu.ParaLaRejilla(ivaMenu);
+                            rowD["Enoferta"] = "0";
+                            rowD["Price"] = "0.00";
+                            rowD["Subtotal"] = "MD"; // Mas Dinero
+                            rowD["Tipoferta"] = "";
+                            rowD["Respon"] = 0;
+                            rowD["HasRespon"] = false;
+                            rowD["NoTax"] = false;
+                            rowD["Elim"] = 0;
+                            rowD["grupocombo"] = codgrupo;
+                            rowD["grupomenu"] = row1["idgrupo"];
+                            rowD["tipolinea"] = "MD"; // Mas Dinero
+                            rowD["Qtymul"] = 1;
+                            rowD["subopof"] = row1["subopde"];
+                            rowD["disc"] = 0;
+                            rowD["disreason"] = "";
+                            rowD["dispercent"] = 0;
+                            rowD["RecFrio"] = 0;
+                            if (rowsAnt.Length != 0)
+                            {
+                                rowD["envprep"] = rowsAnt[0]["envprep"];
+                            }
+                            else
+                                rowD["envprep"] = "NO";
+
+                            tblDetail.Rows.InsertAt(rowD, fila);
                         }
-                        colum = 0;
-                        Grid.SetColumn(btncat, colum);
-                        colum++;
-                        Grid.SetRow(btncat, row);
+                        tblDetail.AcceptChanges();
 
-                    }
-                    gridcategorias.Children.Add(btncat);
+                        //tengo que renumerar los renglones
+                        for (int i = 0; i <= tblDetail.Rows.Count - 1; i++)
+                        {
+                            tblDetail.Rows[i]["nroitem"] = i + 1;
+                        }
+                        tblDetail.AcceptChanges();
 
+                        //guardando la fila de seleccion
+                        if (fila > grdDetail.Items.Count - 1) fila = grdDetail.Items.Count - 1;
+                        if (fila >= 0)
+                        {
+                            object focus = grdDetail.Items[fila];
+                            grdDetail.SelectedItem = focus;
+                            grdDetail.ScrollIntoView(grdDetail.SelectedItem);
+                            grdDetail.Focus();
+                        }
+
+                        swGuardar = true;
+                        CalTotal();
+                        break;
                 }
-
-                posibtn = i;
-                posiback = i;
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Ofertas " + ex.Message);
-            }
-        }
-
-        private void btncombos_Click(object sender, RoutedEventArgs e)
-        {
-            opselitem = 1;
-            Pcategoryitems _pexpress = new Pcategoryitems();
-            _pexpress.ShowOptions += new DialogEventHandler(pcategory_ShowOptions);
-            _pexpress.SelectItem += new DialogEventHandler(pcategory_SelectItem);
-            _pexpress.idcate = "-20";
-            _pexpress.namecate = "COMBOS";
-            _mainFrame.NavigationService.Navigate(_pexpress);
-            txtbarcode.Focus();
-        }
-
-        private void btnbuscar_Click(object sender, RoutedEventArgs e)
-        {
-            bool swcal = false;
-            decimal precio;
-            precio = 0;
-            decimal precao;
-            precao = 0;
-
-            try
-            {
-                txtbarcode.Focus();
-                return;
-
-            }
-            catch (Exception)
-            {
-                txtbarcode.Focus();
-                return;
+                MessageBox.Show("Error: " + ex.Message, "Aviso", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
     }
