@@ -1,6 +1,6 @@
 // ReservasApi: small working replacement, in memory, of the reservations API (POS_RESERVAS)
 // that DorriTix reaches through ClassReservasAPI (DorriTix/APIReservas.cs), WConfigReservas
-// (VallaTia/Ventas.cs) and PReservas. Not the real service: it keeps one local's reservations,
+// (WConfigReservas.xaml.cs) and PReservas. Not the real service: it keeps one local's reservations,
 // areas and tables while it runs, and starts with none.
 //
 // Start:  dotnet run --project stubs/ReservasApi -- <puerto> <api_key> [clave=valor ...]
