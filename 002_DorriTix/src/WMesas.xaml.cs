@@ -21,7 +21,7 @@ namespace DorriTix
         SQLClassFB cnnfb;
         public int IDMesa ;
        
-        public int opsel ;//1. tomar mesa desde la WXPapiols
+        public int opsel ;//1. tomar mesa desde la WinPOS
         public WMesas()
         {
             InitializeComponent();

@@ -687,7 +687,7 @@ namespace DorriTix
                 }
             }
         }
-        void SenfAsynEmail()
+        void EnviarEmailDescuentos()
         {
             try
             {

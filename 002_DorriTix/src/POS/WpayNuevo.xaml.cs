@@ -630,7 +630,7 @@ namespace DorriTix
                 swPaid = true;
             }
         }
-        private void SenfAsynEmail()
+        private void EnviarEmailDescuentos()
         {
             try
             {
