@@ -252,7 +252,7 @@ namespace DorriTix
             int coldes = 0;
             int rowdes = 0;
 
-            posiback = ((Int32)((posibtn - 1) / 28) - 1) * 28;
+            posiback = ((posibtn - 1) / 28 - 1) * 28;
 
             if (posiback < 0)
                 return;

@@ -369,9 +369,9 @@ namespace DorriTix
             dr["nroitem"] = tblDetail.Rows.Count + 1;
             dr["Descrip"] = op[3] + " - " + tPreus.Rows[0]["LABEL_VALUE"].ToString() + listoferta;
             m_opPrice = Convert.ToDecimal(tPreus.Rows[0]["SALE_OP_PRICE"]);
-            dr["Subtotal"] = (m_opPrice + 0 + Convert.ToDecimal(0.00)).ToString("#,#0.00");
-            dr["Price"] = (m_opPrice + 0 + Convert.ToDecimal(0.00)).ToString("#0.00");
-            dr["PrecioU"] = (m_opPrice + 0 + Convert.ToDecimal(0.00)).ToString("#0.00");
+            dr["Subtotal"] = m_opPrice.ToString("#,#0.00");
+            dr["Price"] = m_opPrice.ToString("#0.00");
+            dr["PrecioU"] = m_opPrice.ToString("#0.00");
             dr["Enoferta"] = false;
             dr["Respon"] = "0";
             dr["HasRespon"] = false;

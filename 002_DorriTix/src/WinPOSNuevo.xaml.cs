@@ -408,12 +408,12 @@ namespace DorriTix
                     ofinicio = new DateTime(ofinicio.Year, ofinicio.Month, ofinicio.Day, 0, 0, 0);
                     offin = Convert.ToDateTime(tblO.Rows[0]["FechaFin"]);
                     offin = new DateTime(offin.Year, offin.Month, offin.Day, 23, 59, 59);
-                    if (!(DateTime.Now >= ofinicio && DateTime.Now <= offin)) return precio = 0;
+                    if (!(DateTime.Now >= ofinicio && DateTime.Now <= offin)) return 0;
 
                 }
                 else
                 {
-                    return precio = 0;
+                    return 0;
                 }
             }
 
@@ -461,13 +461,13 @@ namespace DorriTix
             if (tblof == null)
             {
                 codoferta = "";
-                return _precioOferta = 0;
+                return 0;
             }
             else
             {
                 if (tblof.Rows.Count == 0) {
                     codoferta = "";
-                    return _precioOferta = 0;
+                    return 0;
                 }
                 else
                 {

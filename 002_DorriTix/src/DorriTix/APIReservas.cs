@@ -46,8 +46,7 @@ namespace DorriTix
                         return null;
 
                     string responseJson = response.Content.ReadAsStringAsync().Result;
-                    DataTable dt = (DataTable)JsonConvert.DeserializeObject(responseJson, typeof(DataTable), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
-                    return dt;
+                    return (DataTable)JsonConvert.DeserializeObject(responseJson, typeof(DataTable), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
                 }
             }
             catch (Exception)

@@ -469,7 +469,7 @@ namespace DorriTix
 
                                         decimal tmpofr = precio;
 
-                                        units = units + (decimal)unid;
+                                        units = units + unid;
 
                                         if (!swcal)
                                         {
@@ -524,7 +524,7 @@ namespace DorriTix
                             preciobase = precio;
 
                         preciobase = Math.Round(preciobase, 2);
-                        precao2 = precao2 + (decimal)unid;
+                        precao2 = precao2 + unid;
 
                         if (!PromCupon)
                         {

@@ -700,7 +700,7 @@ namespace DorriTix
                 EmailExport.Account.UserName = ParametersClass.CmpEmail;
                 EmailExport.Account.EnableSSL = true;
                 EmailExport.Account.Host = ParametersClass.SMTPServer;
-                EmailExport.Account.Port = (int)Convert.ToInt16(ParametersClass.SMTPPort);
+                EmailExport.Account.Port = Convert.ToInt16(ParametersClass.SMTPPort);
                 EmailExport.Address = ParametersClass.CmpTargetEmail;
                 EmailExport.MessageBody = " Discount  Report ";
                 EmailExport.Subject = "Discount Report Order # " + OrderID;

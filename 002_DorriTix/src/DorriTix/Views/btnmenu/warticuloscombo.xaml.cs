@@ -136,7 +136,7 @@ namespace DorriTix
             int contb = 0;
             int contg = 0;
            
-            posiback = ((int)((posibtn - 1) / 24) - 1) * 24;
+            posiback = ((posibtn - 1) / 24 - 1) * 24;
             if (posiback < 0)
             {
                
