@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace DorriTix.SaludBD
 {
-    // FASE SALUD-BD E.1 — parser de la salida de gstat.
+    // Parser de la salida de gstat.
     public static class GstatParser
     {
         // Extrae las 4 cifras de interés de la salida del gstat -h. Las líneas
@@ -37,7 +37,7 @@ namespace DorriTix.SaludBD
         }
     }
 
-    // FASE SALUD-BD E.2-B/F — decisión del sweep por brecha.
+    // Decisión del sweep por brecha.
     public static class SweepDecision
     {
         public const long UmbralPorDefecto = 20000;
@@ -46,7 +46,7 @@ namespace DorriTix.SaludBD
         public static bool HaceFalta(CabeceraGstat cab, long umbral) { return Brecha(cab) >= umbral; }
     }
 
-    // FASE SALUD-BD E.4 — selección pura de copias a borrar (rotación).
+    // Selección pura de copias a borrar (rotación).
     public struct BackupInfo
     {
         public string Ruta;
@@ -66,7 +66,7 @@ namespace DorriTix.SaludBD
         }
     }
 
-    // FASE SALUD-BD E.3 — decisión pura de la guarda de espacio libre.
+    // Decisión pura de la guarda de espacio libre.
     public static class GuardaEspacio
     {
         public const long MargenPorDefectoBytes = 200L * 1024 * 1024;   // 200 MiB
@@ -81,7 +81,7 @@ namespace DorriTix.SaludBD
         }
     }
 
-    // FASE SALUD-BD E.5 — formateo y parseo del historial (TSV).
+    // Formateo y parseo del historial (TSV).
     // 13 campos en este orden estable (no reordenar sin migrar el histórico):
     // fecha · backupOk · rutaBackup · tamBkp · verOk · detalleVer · valOk ·
     // hace · ejec · sweepOk · rotBorrados · duracionSeg · okGlobal.
@@ -177,7 +177,7 @@ namespace DorriTix.SaludBD
         private static string Desescapar(string valor) { return valor; }
     }
 
-    // FASE SALUD-BD E.2 — comparación de conteos vivo vs restaurado.
+    // Comparación de conteos vivo vs restaurado.
     // Dados dos diccionarios tabla->filas, devuelve true si son idénticos
     // y emite un detalle legible.
     public static class VerificacionConteos
@@ -212,7 +212,7 @@ namespace DorriTix.SaludBD
     }
 
     // ============================================================
-    // FASE SALUD-BD E.6 — contexto del motor + resultados.
+    // Contexto del motor + resultados.
     // ============================================================
 
     // Contexto mínimo para el motor: rutas Firebird + credenciales
@@ -260,7 +260,7 @@ namespace DorriTix.SaludBD
         }
     }
 
-    // Resultado E.2 (backup GBK).
+    // Resultado: backup GBK.
     public sealed class ResultadoBackup
     {
         public bool Ok;
@@ -272,7 +272,7 @@ namespace DorriTix.SaludBD
         public string Mensaje;
     }
 
-    // Resultado E.2-C (comparador restaurado vs vivo).
+    // Resultado: comparador restaurado vs vivo.
     public sealed class ResultadoVerificacion
     {
         public bool Ok;
@@ -282,7 +282,7 @@ namespace DorriTix.SaludBD
         public TimeSpan Duracion;
     }
 
-    // Resultado E.3 (validación con gfix).
+    // Resultado: validación con gfix.
     public sealed class ResultadoValidacion
     {
         public bool Ok;
@@ -293,7 +293,7 @@ namespace DorriTix.SaludBD
         public TimeSpan Duracion;
     }
 
-    // Resultado E.2-F (sweep condicional por la brecha).
+    // Resultado: sweep condicional por la brecha.
     public sealed class ResultadoSweep
     {
         public long Oldest;
@@ -308,23 +308,23 @@ namespace DorriTix.SaludBD
         public TimeSpan Duracion;
     }
 
-    // Resultado E.4 (rotación).
+    // Resultado: rotación.
     public sealed class ResultadoRotacion
     {
         public List<string> Borrados = new List<string>();
         public int Conservados;
     }
 
-    // Resultado del ciclo completo de salud (E.7).
+    // Resultado del ciclo completo de salud.
     public sealed class ResultadoCicloCompleto
     {
         public DateTime Inicio;
         public TimeSpan Duracion;
-        public ResultadoBackup Backup;                  // E.2
-        public ResultadoVerificacion Verificacion;      // E.2-C
-        public ResultadoValidacion Validacion;          // E.3
-        public ResultadoSweep Sweep;                    // E.2-F
-        public ResultadoRotacion Rotacion;              // E.4
+        public ResultadoBackup Backup;
+        public ResultadoVerificacion Verificacion;
+        public ResultadoValidacion Validacion;
+        public ResultadoSweep Sweep;
+        public ResultadoRotacion Rotacion;
         public bool SubidaNubeActivada;
         public string MensajeSubidaNube;
         public bool OkGlobal;
