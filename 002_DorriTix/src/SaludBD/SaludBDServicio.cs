@@ -69,7 +69,7 @@ namespace DorriTix.SaludBD
             LimpiarTemporalesDeVerificacionAntiguos(_ctx.CarpetaBackups, progreso);
 
             long tamDb = new FileInfo(_ctx.RutaDb).Length;
-            long necesario = GuardaEspacio.BytesNecesarios(tamDb, 200L * 1024 * 1024);
+            long necesario = GuardaEspacio.BytesNecesarios(tamDb, GuardaEspacio.MargenPorDefectoBytes);
             long libre = EspacioLibreEnDisco(_ctx.CarpetaBackups);
             if (!GuardaEspacio.HaySitio(libre, necesario))
             {
@@ -247,7 +247,7 @@ namespace DorriTix.SaludBD
         public ResultadoSweep BarrerSiHaceFalta(IProgress<string> progreso = null, CancellationToken ct = default(CancellationToken))
         {
             ResultadoSweep r = new ResultadoSweep();
-            r.Umbral = 20000;
+            r.Umbral = SweepDecision.UmbralPorDefecto;
             if (!File.Exists(_ctx.RutaDb) || !File.Exists(_ctx.GstatExe) || !File.Exists(_ctx.GfixExe))
             {
                 Reportar(progreso, "sweep: NO SE PUDO LEER gstat/gfix");
@@ -319,7 +319,7 @@ namespace DorriTix.SaludBD
                 List<BackupInfo> backups = Directory.GetFiles(_ctx.CarpetaBackups, "DBTPV_*.fbk")
                     .Select(ruta => new BackupInfo(ruta, File.GetLastWriteTime(ruta)))
                     .ToList();
-                List<BackupInfo> sobrantes = Rotacion.SeleccionarParaBorrar(backups, 14);
+                List<BackupInfo> sobrantes = Rotacion.SeleccionarParaBorrar(backups, Rotacion.MantenerPorDefecto);
                 r.Conservados = backups.Count - sobrantes.Count;
                 foreach (BackupInfo s in sobrantes)
                 {
@@ -331,7 +331,7 @@ namespace DorriTix.SaludBD
                     }
                     catch (Exception ex) { Reportar(progreso, "rotacion: ERROR borrando " + s.Ruta + ": " + ex.Message); }
                 }
-                if (sobrantes.Count == 0) Reportar(progreso, "rotacion: nada que borrar (se mantienen como mucho " + 14 + ")");
+                if (sobrantes.Count == 0) Reportar(progreso, "rotacion: nada que borrar (se mantienen como mucho " + Rotacion.MantenerPorDefecto + ")");
             }
             catch (Exception ex) { Reportar(progreso, "rotacion: ERROR listando backups en " + _ctx.CarpetaBackups + ": " + ex.Message); }
             return r;
