@@ -37,8 +37,8 @@ namespace DorriTix.Tests
 
     /// <summary>
     /// Sellado, anulación y reimpresión contra el módulo por las piezas que VerifactuTPV junta
-    /// (VerifactuVenta, VerifactuCliente, VerifactuPolitica, ReglasReimpresion). VerifactuTPV mismo no
-    /// corre aquí: lee la cabecera con SQLClassFB.LoadTable, que lleva un MessageBox de WPF.
+    /// (VerifactuVenta, VerifactuCliente, VerifactuPolitica, ReglasReimpresion), y VerifactuTPV
+    /// mismo con una venta de la base de pruebas.
     /// </summary>
     public class VerifactuTests : IClassFixture<ModuloVerifactu>
     {
@@ -133,6 +133,31 @@ namespace DorriTix.Tests
             }
             finally
             {
+                VerifactuCliente.Base = _m.Modulo.Url;
+            }
+        }
+
+        [Fact]
+        public void ConElModuloCalladoCadaVentaDelTpvQuedaComoModuloMudo()
+        {
+            ConfigPrueba.Escribir("[Verifactu]\nActivo=1\nServidor=127.0.0.1\nPuerto=" + ServidorPrueba.PuertoLibre() + "\n");
+            var sql = new SQLClassFB();
+            const string borrar = "delete from VENTA_DETALLE where CAB_ID = 990901;\ndelete from VENTA_CABECERA where ORDER_NO = 990901;\n";
+            sql.ExeSqltran(borrar +
+                "insert into VENTA_CABECERA (ORDER_NO, ORDER_ID, SERIE, ORDER_DATE, TOTAL) values (990901, 990901, 'PRU', current_timestamp, 12.10);\n" +
+                "insert into VENTA_DETALLE (ITEM_DESCRIPTION, CAB_ID, QTY, ITEM_ID, NUMBEROFITEM, SUB_TOTAL, TIPOIVA) values ('CAÑA', 990901, 1, '1', 1, 12.10, 10);\n");
+            try
+            {
+                // La primera venta de la ejecución y también las siguientes.
+                for (int venta = 1; venta <= 2; venta++)
+                {
+                    Assert.False(VerifactuTPV.SellarVentaAntesDeImprimir(sql, 990901, "Bar de Prueba"));
+                    Assert.Equal(MotivoSellado.ModuloMudo, VerifactuTPV.UltimoResultado.Motivo);
+                }
+            }
+            finally
+            {
+                sql.ExeSqltran(borrar);
                 VerifactuCliente.Base = _m.Modulo.Url;
             }
         }

@@ -522,8 +522,8 @@ namespace DorriTix
                     {
                         _moduloMudoAvisado = true;
                         RegistrarSinRegistrar(sql, quien, "respuesta del modulo de sellado");
-                        _ultimoResultado.Motivo = MotivoSellado.ModuloMudo;
                     }
+                    _ultimoResultado.Motivo = MotivoSellado.ModuloMudo;
                 }
                 else if (respuesta.Sellado)
                 {
