@@ -341,8 +341,10 @@ namespace DorriTix
                         rptname = "RepOrderEatIn.frx";
                         break;
                     case 4://Mostrador
+                        rptname = "RepOrderEatIn.frx";
                         break;
                     case 5:
+                        rptname = "RepOrderEatIn.frx";
                         break;
                 }
                 string startPath = System.AppDomain.CurrentDomain.BaseDirectory;
@@ -571,6 +573,7 @@ namespace DorriTix
                     " left join TARIFAS t on t.CODIGODEARTICULO=a.CODIGODEARTICULO " +
                     "  Where t.precio>0 and  a.CODIGODEARTICULO='" + text[0].Replace("'", "''") + "'";
              DataTable dtart = sqlaccfb.LoadTable(query);
+            if (dtart.Rows.Count == 0) return;
 
             DataRow dr = tblDetail.NewRow();
             dr["ID"] = text[0];

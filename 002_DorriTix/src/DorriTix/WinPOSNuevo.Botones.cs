@@ -348,6 +348,10 @@ namespace DorriTix
                         ordtypes = "PARA LLEVAR";
                         reportpath = "RepOrderEatIn.frx";
                         break;
+                    case 4:
+                    case 5:
+                        reportpath = "RepOrderEatIn.frx";
+                        break;
                 }
 
                 string appPath = System.AppDomain.CurrentDomain.BaseDirectory;
@@ -571,6 +575,7 @@ namespace DorriTix
 
             DataTable tab = new DataTable();
             tab = sqlaccfb.LoadTable(b);
+            if (tab.Rows.Count == 0) return;
 
             DataRow rw = tblDetail.NewRow();
             rw["ID"] = tt[0];

@@ -263,10 +263,10 @@ namespace DorriTix
 
                             break;
                         case 4:
-
+                            RepName = "RepOrderEatIn.frx";
                             break;
                         case 5:
-
+                            RepName = "RepOrderEatIn.frx";
                             break;
 
                     }

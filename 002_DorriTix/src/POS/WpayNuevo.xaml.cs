@@ -267,8 +267,10 @@ namespace DorriTix
                             Reporst = "RepOrderEatIn.frx";
                             break;
                         case 4:
+                            Reporst = "RepOrderEatIn.frx";
                             break;
                         case 5:
+                            Reporst = "RepOrderEatIn.frx";
                             break;
                     }
                     Report1 = new FastReport.Report();
