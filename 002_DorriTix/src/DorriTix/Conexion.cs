@@ -27,7 +27,7 @@ namespace DorriTix
             DorriTix.ParametersClass.Usucentral +
             ";Pwd=" +
             DorriTix.ParametersClass.PassCentral +
-            ";old guids=true;Convert Zero Datetime=True;Allow User Variables=True;SslMode=Disabled";
+            ";old guids=true;Convert Zero Datetime=True;Allow User Variables=True;SslMode=Required";
         public SQLClassMysql()
         {
             sqlaccfb = new SQLClassFB();  
